@@ -64,9 +64,7 @@ namespace Nodegram
     // HandleNodeDragContinue 不应再把它的位置同步到父节点（否则父节点会一起被拖走）。
     private HashSet<string> brokenParentNodeIds = new HashSet<string>();
 
-    private float viewScale = 1f;
     private Vector2 viewOffset = Vector2.zero;
-    private float layoutViewScale = 1f;
     private Vector2 layoutViewOffset = Vector2.zero;
     private class BulletData
     {
@@ -191,7 +189,7 @@ namespace Nodegram
                 // 取比例中较小的，保证所有节点都在视口内
                 float scaleX = (canvasW - fitPadding) / bboxW;
                 float scaleY = (canvasH - fitPadding) / bboxH;
-                float fitScale = Mathf.Clamp(Mathf.Min(scaleX, scaleY), BgDoubleClickThreshold, 1.5f);
+                float fitScale = Mathf.Clamp(Mathf.Min(scaleX, scaleY), 0.2f, 1.5f);
 
                 // 中心点 = bounding box 几何中心
                 Vector2 center = new Vector2(minX + bboxW * 0.5f, minY + bboxH * 0.5f);
@@ -511,6 +509,12 @@ namespace Nodegram
                 {
                     if (ui != null)
                     {
+                        // A selected object with a selected ancestor already moves with that
+                        // ancestor's subtree, so it is not moved a second time.
+                        string ancestorId = ui.nodeData.parentNodeId;
+                        while (!string.IsNullOrEmpty(ancestorId) && !selectedNodeIds.Contains(ancestorId))
+                            ancestorId = document.nodes.Find(n => n.id == ancestorId)?.parentNodeId;
+                        if (!string.IsNullOrEmpty(ancestorId)) continue;
                         RectTransform rt = ui.GetComponent<RectTransform>();
                         rt.anchoredPosition += delta;
                         ui.nodeData.layoutPosition = rt.anchoredPosition;

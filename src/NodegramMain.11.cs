@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.Networking;
 using UnityEngine.UI;
 using UnityEngine.InputSystem.UI;
 
@@ -545,6 +547,248 @@ namespace Nodegram
         public void OnLoadButtonClicked()
         {
             OpenLoadDialog();
+        }
+
+        public void OnQuitButtonClicked()
+        {
+            ShowDialog(quitDialog);
+        }
+
+        void SetupSaveDialogUI()
+        {
+            var panel = CreateDialogPanel("SaveDialog", "SAVE", new Vector2(700f, 480f));
+            saveDialog = panel.parent.gameObject;
+
+            var inputGo = new GameObject("NameField", typeof(RectTransform), typeof(Image), typeof(InputField));
+            inputGo.transform.SetParent(panel, false);
+            var inputRect = inputGo.GetComponent<RectTransform>();
+            inputRect.anchoredPosition = new Vector2(0f, 70f);
+            inputRect.sizeDelta = new Vector2(620f, 80f);
+            inputGo.GetComponent<Image>().color = Color.white;
+            var textObj = CreateTextObject("Text", "", 30, Color.black, TextAnchor.MiddleLeft);
+            textObj.transform.SetParent(inputGo.transform, false);
+            StretchToParent(textObj.GetComponent<RectTransform>(), new RectOffset(16, 16, 0, 0));
+            saveNameInput = inputGo.GetComponent<InputField>();
+            saveNameInput.textComponent = textObj.GetComponent<Text>();
+            ConfigureInputCaret(saveNameInput);
+
+            // Auto-save check: the box toggles saveAutoSaveOn, and its fill shows the value.
+            var autoSaveBox = new GameObject("AutoSaveCheck", typeof(RectTransform), typeof(Image), typeof(Button));
+            autoSaveBox.transform.SetParent(panel, false);
+            var boxRect = autoSaveBox.GetComponent<RectTransform>();
+            boxRect.anchoredPosition = new Vector2(-280f, -40f);
+            boxRect.sizeDelta = new Vector2(60f, 60f);
+            autoSaveBox.GetComponent<Image>().color = Color.white;
+            saveAutoSaveFill = new GameObject("Fill", typeof(RectTransform), typeof(Image));
+            saveAutoSaveFill.transform.SetParent(autoSaveBox.transform, false);
+            StretchToParent(saveAutoSaveFill.GetComponent<RectTransform>(), new RectOffset(10, 10, 10, 10));
+            saveAutoSaveFill.GetComponent<Image>().color = new Color(0.2f, 0.6f, 0.4f);
+            var autoSaveLabel = CreateTextObject("AutoSaveLabel", "AUTO SAVE", 30, Color.white, TextAnchor.MiddleLeft);
+            autoSaveLabel.transform.SetParent(panel, false);
+            autoSaveLabel.GetComponent<RectTransform>().anchoredPosition = new Vector2(-180f, -40f);
+            autoSaveBox.GetComponent<Button>().onClick.AddListener(() =>
+            {
+                saveAutoSaveOn = !saveAutoSaveOn;
+                saveAutoSaveFill.SetActive(saveAutoSaveOn);
+            });
+
+            CreateDialogButton(panel, "SAVE", new Vector2(-135f, -160f), new Color(0.2f, 0.55f, 0.85f), () => ExecuteSave());
+            CreateDialogButton(panel, "CANCEL", new Vector2(135f, -160f), new Color(0.45f, 0.45f, 0.5f), () => saveDialog.SetActive(false));
+            saveDialog.SetActive(false);
+        }
+
+        void SetupQuitDialogUI()
+        {
+            quitDialog = CreateConfirmDialog("QuitDialog", "終了しますか？", () => Application.Quit(), () => quitDialog.SetActive(false));
+        }
+
+        void SetupDeleteConnectionDialogUI()
+        {
+            deleteConnectionDialog = CreateConfirmDialog("DeleteConnectionDialog", "接続を削除しますか？", () => ConfirmDeleteConnection(), () => CloseDeleteConnectionDialog());
+        }
+
+        /// <summary>
+        /// A dimmed full-screen overlay with a centred panel and its title, left active so that its
+        /// children are built while it is active; the caller hides it. Returns the panel.
+        /// </summary>
+        private Transform CreateDialogPanel(string name, string title, Vector2 size)
+        {
+            var dialog = CreateFullScreenPanel(name, mainCanvas != null ? mainCanvas.transform : transform);
+            dialog.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0.7f);
+            var panel = new GameObject("Panel", typeof(RectTransform), typeof(Image));
+            panel.transform.SetParent(dialog.transform, false);
+            panel.GetComponent<RectTransform>().sizeDelta = size;
+            panel.GetComponent<Image>().color = new Color(0.16f, 0.16f, 0.2f);
+            var titleObj = CreateTextObject("Title", title, 34, Color.white, TextAnchor.MiddleCenter);
+            titleObj.transform.SetParent(panel.transform, false);
+            titleObj.GetComponent<RectTransform>().anchoredPosition = new Vector2(0f, size.y / 2f - 60f);
+            return panel.transform;
+        }
+
+        private void CreateDialogButton(Transform parent, string label, Vector2 position, Color color, UnityAction onClick)
+        {
+            var btn = new GameObject(label + "Btn", typeof(RectTransform), typeof(Image), typeof(Button));
+            btn.transform.SetParent(parent, false);
+            var btnRect = btn.GetComponent<RectTransform>();
+            btnRect.anchoredPosition = position;
+            btnRect.sizeDelta = new Vector2(240f, 70f);
+            btn.GetComponent<Image>().color = color;
+            var labelObj = CreateTextObject("Label", label, 32, Color.white, TextAnchor.MiddleCenter);
+            labelObj.transform.SetParent(btn.transform, false);
+            StretchToParent(labelObj.GetComponent<RectTransform>());
+            btn.GetComponent<Button>().onClick.AddListener(onClick);
+        }
+
+        /// <summary>
+        /// A hidden YES/NO confirmation whose panel title is the question.
+        /// </summary>
+        private GameObject CreateConfirmDialog(string name, string message, UnityAction onYes, UnityAction onNo)
+        {
+            var panel = CreateDialogPanel(name, message, new Vector2(700f, 300f));
+            CreateDialogButton(panel, "YES", new Vector2(-135f, -70f), new Color(0.7f, 0.2f, 0.2f), onYes);
+            CreateDialogButton(panel, "NO", new Vector2(135f, -70f), new Color(0.4f, 0.4f, 0.45f), onNo);
+            panel.parent.gameObject.SetActive(false);
+            return panel.parent.gameObject;
+        }
+
+        private void ShowDialog(GameObject dialog)
+        {
+            if (dialog == null) return;
+            // Moving it to last sibling draws it above the panels created after it.
+            dialog.transform.SetAsLastSibling();
+            dialog.SetActive(true);
+        }
+
+        private void OpenSaveDialog()
+        {
+            if (saveDialog == null) return;
+            saveNameInput.text = currentFileName;
+            saveAutoSaveOn = GetAutoSaveFlag(currentFileName);
+            saveAutoSaveFill.SetActive(saveAutoSaveOn);
+            ShowDialog(saveDialog);
+        }
+
+        private void ExecuteSave()
+        {
+            // An empty name saves nothing and leaves the dialog open.
+            string name = saveNameInput.text;
+            if (string.IsNullOrEmpty(name)) return;
+            var slots = GetSaveSlots();
+            if (!slots.Contains(name))
+            {
+                // A new name that finds the list full is not saved, so no data is stored that the
+                // load dialog cannot reach.
+                if (slots.Count >= MaxSaveSlots) { ShowToastMessage("これ以上保存できません"); return; }
+                slots.Add(name);
+                SetSaveSlots(slots);
+            }
+            SaveToPlayerPrefs(name);
+            SetAutoSaveFlag(name, saveAutoSaveOn);
+            currentFileName = name;
+            saveDialog.SetActive(false);
+        }
+
+        // A file picked on the platform goes through the same import as a typed URL.
+        private void OpenFileImport()
+        {
+            FilePicker.PickFile(path =>
+            {
+                if (path == null) return;
+                if (importUrlDialog != null) importUrlDialog.SetActive(false);
+                ImportYamlFromUrl(new Uri(System.IO.Path.GetFullPath(path)).AbsoluteUri);
+            });
+        }
+
+        private void ImportYamlFromUrl(string url)
+        {
+            StartCoroutine(ImportYamlRoutine(url));
+        }
+
+        private IEnumerator ImportYamlRoutine(string url)
+        {
+            UnityWebRequest request;
+            try { request = UnityWebRequest.Get(url); }
+            catch (Exception ex)
+            {
+                // A malformed URL fails here, before any request is sent.
+                ShowToastMessage("読み込みに失敗しました: " + ex.Message);
+                yield break;
+            }
+            NodegramDocument doc;
+            using (request)
+            {
+                yield return request.SendWebRequest();
+                if (request.result != UnityWebRequest.Result.Success)
+                {
+                    ShowToastMessage("読み込みに失敗しました: " + request.error);
+                    yield break;
+                }
+                try { doc = NodegramYaml.Deserialize(request.downloadHandler.text); }
+                catch (Exception ex)
+                {
+                    ShowToastMessage("読み込みに失敗しました: " + ex.Message);
+                    yield break;
+                }
+            }
+            // The document is put in place as LoadFromPlayerPrefs does, with a fresh undo history.
+            document = doc;
+            engine = new NodegramEngine(document);
+            undoStack.Clear();
+            redoStack.Clear();
+            RecordStateForUndo();
+            RebuildUI();
+        }
+
+        public void ShowDeleteConnectionDialog(ConnectionData conn)
+        {
+            pendingDeleteConnection = conn;
+            pendingDeleteParentChildNodeId = null;
+            ShowDialog(deleteConnectionDialog);
+        }
+
+        public void ShowDeleteParentChildConnectionDialog(string childNodeId)
+        {
+            pendingDeleteConnection = null;
+            pendingDeleteParentChildNodeId = childNodeId;
+            ShowDialog(deleteConnectionDialog);
+        }
+
+        private void ConfirmDeleteConnection()
+        {
+            if (pendingDeleteConnection != null) document.connections.Remove(pendingDeleteConnection);
+            var child = document.nodes.Find(n => n.id == pendingDeleteParentChildNodeId);
+            if (child != null) child.parentNodeId = "";
+            RecordStateForUndo();
+            RebuildUI();
+            CloseDeleteConnectionDialog();
+        }
+
+        private void CloseDeleteConnectionDialog()
+        {
+            pendingDeleteConnection = null;
+            pendingDeleteParentChildNodeId = null;
+            deleteConnectionDialog.SetActive(false);
+        }
+
+        /// <summary>
+        /// Brings the canvas and the views back in line with the current screen size, for a resize
+        /// the UI missed: the canvas is updated, the views' offsets and scales are re-applied and the
+        /// UI is rebuilt for the current mode.
+        /// </summary>
+        public void ForceViewportResync()
+        {
+            Canvas.ForceUpdateCanvases();
+            if (viewContainer != null)
+            {
+                viewContainer.localScale = new Vector3(viewScale, viewScale, 1f);
+                viewContainer.anchoredPosition = viewOffset;
+            }
+            if (layoutViewContainer != null)
+            {
+                layoutViewContainer.localScale = new Vector3(layoutViewScale, layoutViewScale, 1f);
+                layoutViewContainer.anchoredPosition = layoutViewOffset;
+            }
+            RebuildUI();
         }
 
         private IEnumerator FlashButtonColor(Image img, Color normalColor)

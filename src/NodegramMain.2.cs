@@ -782,6 +782,65 @@ namespace Nodegram
             }
         }
         
+        /// <summary>
+        /// The position of a node's play object in play-container space, as SetRunValue places it:
+        /// coordMode 0 absolute, 1 relative to the object's start (its layout position). Zero when
+        /// the object is not in play.
+        /// </summary>
+        public Vector2 GetPlayObjectPosition(string nodeId, int coordMode)
+        {
+            if (playObjectContainer == null || !activePlayObjects.TryGetValue(nodeId, out LayoutObjectUI playObj) || playObj == null) return Vector2.zero;
+            Vector2 pos = playObjectContainer.InverseTransformPoint(playObj.transform.position);
+            return coordMode == 1 ? pos - playObj.nodeData.layoutPosition : pos;
+        }
+
+        /// <summary>
+        /// The rotation of a node's play object in degrees from -180 to 180, like Arctan:
+        /// coordMode 0 absolute, 1 relative to its layout rotation. Zero when not in play.
+        /// </summary>
+        public float GetPlayObjectRotation(string nodeId, int coordMode)
+        {
+            if (!activePlayObjects.TryGetValue(nodeId, out LayoutObjectUI playObj) || playObj == null) return 0f;
+            float start = coordMode == 1 ? playObj.nodeData.layoutRotation : 0f;
+            return Mathf.Repeat(playObj.transform.eulerAngles.z - start + 180f, 360f) - 180f;
+        }
+
+        /// <summary>
+        /// A Texture node's one input is its visibility: unwired means visible, a wired value of
+        /// zero hides it.
+        /// </summary>
+        public bool IsTextureVisible(string textureNodeId)
+        {
+            if (engine == null || !document.connections.Exists(c => c.inputNodeId == textureNodeId && c.inputPortIndex == 0)) return true;
+            return !Mathf.Approximately(engine.GetInputValue(textureNodeId, 0), 0f);
+        }
+
+        /// <summary>
+        /// Tallies a destroyed play object for the OnBreak nodes (read and cleared by Update on the
+        /// next play tick) and shows the break effect of the first OnBreak node that reads it.
+        /// </summary>
+        public void NotifyObjectDestroyed(LayoutObjectUI obj)
+        {
+            string tag = obj.nodeData.objectTag ?? "";
+            destroyedCountByTag.TryGetValue(tag, out int count);
+            destroyedCountByTag[tag] = count + 1;
+            brokenParentNodeIds.Add(obj.nodeData.id);
+
+            // Same match as the OnBreak reading in Update: its parent is this object, or its tag is
+            // empty (any) or this object's tag.
+            NodeData onBreak = document.nodes.Find(n => n.type == NodeType.OnBreak && (n.parentNodeId == obj.nodeData.id || string.IsNullOrEmpty(n.breakTargetTag) || n.breakTargetTag == tag));
+            if (onBreak == null || playObjectContainer == null) return;
+            GameObject effectGo = new GameObject("BreakEffect", typeof(RectTransform), typeof(BreakEffectUI));
+            effectGo.transform.SetParent(playObjectContainer, false);
+            RectTransform effectRt = effectGo.GetComponent<RectTransform>();
+            effectRt.position = obj.transform.position;
+            effectRt.sizeDelta = obj.rectTransform.sizeDelta;
+            Color effectColor = (onBreak.breakColorIndex >= 0 && onBreak.breakColorIndex < NodeData.RGB8Colors.Length)
+                ? NodeData.RGB8Colors[onBreak.breakColorIndex]
+                : Color.white;
+            effectGo.GetComponent<BreakEffectUI>().Initialize(onBreak.breakEffectType, effectRt.sizeDelta, effectColor);
+        }
+
         private void HandleModeChanged(AppMode oldMode, AppMode newMode)
         {
             editorPanel.SetActive(newMode == AppMode.Editor);
@@ -836,6 +895,16 @@ namespace Nodegram
                     {
                         playPanelImg.color = new Color(0.03f, 0.03f, 0.05f, 1f);
                     }
+                }
+
+                // The STOP border takes the Setting node's colour here, at each Play start: when
+                // SetupTopRightController runs in Awake no document has a Setting node yet.
+                var stopColorNode = document.nodes.Find(n => n.type == NodeType.Setting);
+                int stopColorIndex = stopColorNode != null ? stopColorNode.stopButtonColorIndex : 0;
+                if (stopButton != null && stopColorIndex >= 0 && stopColorIndex < NodeData.RGB8Colors.Length)
+                {
+                    foreach (Image border in stopButton.GetComponentsInChildren<Image>())
+                        if (border.gameObject != stopButton) border.color = NodeData.RGB8Colors[stopColorIndex];
                 }
             }
 

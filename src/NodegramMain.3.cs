@@ -43,8 +43,8 @@ namespace Nodegram
             activePlayObjects.Clear();
 
             // With no state manager the editor falls back to Edit mode.
-            AppMode currentMode = NodegramStateManager.Instance != null ? NodegramStateManager.Instance.CurrentMode : AppMode.Edit;
-            if (currentMode == AppMode.Edit)
+            AppMode currentMode = NodegramStateManager.Instance != null ? NodegramStateManager.Instance.CurrentMode : AppMode.Editor;
+            if (currentMode == AppMode.Editor)
             {
                 foreach (NodeData nodeData in document.nodes)
                 {
@@ -272,11 +272,25 @@ namespace Nodegram
             // Edit mode has no layered objects, so nothing is reordered there.
             AppMode mode = NodegramStateManager.Instance != null
                 ? NodegramStateManager.Instance.CurrentMode
-                : AppMode.Edit;
+                : AppMode.Editor;
             if (mode == AppMode.Layout)
                 ApplySortLayerOrder(activeLayoutObjects);
             else if (mode == AppMode.Play)
                 ApplySortLayerOrder(activePlayObjects);
+        }
+
+        /// <summary>
+        /// Keeps the Layout mode Rotate objects above every other sibling, the one being dragged
+        /// included, in their layer order.
+        /// </summary>
+        public void BringRotateObjectsToFront()
+        {
+            var rotateObjects = new Dictionary<string, LayoutObjectUI>();
+            foreach (var pair in activeLayoutObjects)
+            {
+                if (pair.Value != null && pair.Value.nodeData != null && pair.Value.nodeData.type == NodeType.Rotate) rotateObjects[pair.Key] = pair.Value;
+            }
+            ApplySortLayerOrder(rotateObjects);
         }
 
         private void UpdateEditingNodePosition()
@@ -351,7 +365,7 @@ namespace Nodegram
             activeLines.Clear();
 
             // エディットモード以外の場合は、入力受付配線を描画しない
-            if (NodegramStateManager.Instance != null && NodegramStateManager.Instance.CurrentMode != AppMode.Edit)
+            if (NodegramStateManager.Instance != null && NodegramStateManager.Instance.CurrentMode != AppMode.Editor)
             {
                 return;
             }
@@ -420,6 +434,8 @@ namespace Nodegram
                         RectTransformUtility.ScreenPointToLocalPointInRectangle(lineUI.rectTransform, endWorld, null, out endLocal);
                         lineUI.SetPoints(startLocal, endLocal);
                         lineUI.color = new Color(0.75f, 0.15f, 0.15f, 0.9f);
+                        lineUI.isParentChildLine = true;
+                        lineUI.childNodeId = node.id;
                         activeLines.Add(lineUI);
 
                         // 線が生成された時に「linkの右上のポート(parentPort)」を表示状態にする
@@ -889,11 +905,11 @@ namespace Nodegram
                 float now = Time.unscaledTime;
                 AppMode currentMode = NodegramStateManager.Instance != null
                     ? NodegramStateManager.Instance.CurrentMode
-                    : AppMode.Edit;
+                    : AppMode.Editor;
                 // A second press within the threshold of the previous one starts box selection in
                 // Edit or Layout mode instead of panning.
                 bool isDoublePress = (now - lastBgPointerDownTime) < BgDoubleClickThreshold;
-                if ((currentMode == AppMode.Edit || currentMode == AppMode.Layout) && isDoublePress)
+                if ((currentMode == AppMode.Editor || currentMode == AppMode.Layout) && isDoublePress)
                 {
                     // 範囲選択モードへ。キャンバスパンは開始しない
                     isBgDragSelecting = true;
@@ -930,6 +946,9 @@ namespace Nodegram
                 // キャンバス移動を開始
                 isPanning = true;
                 lastMousePos = pointerData.position;
+                // Layout mode pans its own view, from its own state.
+                layoutIsPanning = currentMode == AppMode.Layout;
+                layoutLastMousePos = pointerData.position;
             }
         }
     }

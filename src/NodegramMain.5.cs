@@ -738,5 +738,327 @@ namespace Nodegram
 
             isInitializingDialog = false;
         }
+
+        /// <summary>
+        /// Controls start this far from the row's right edge; the label takes the rest of the row.
+        /// </summary>
+        private const float PropertyControlWidth = 560f;
+
+        /// <summary>
+        /// Builds the property dialog and the colour palette, both hidden. Every row that
+        /// ShowPropertyDialog fills is made here by one of the row builders below, each control
+        /// writing back the NodeData field that ShowPropertyDialog fills it from;
+        /// UpdatePropertyDialogLayout places the rows when the dialog opens.
+        /// </summary>
+        void SetupPropertyDialogUI()
+        {
+            Transform parent = mainCanvas != null ? mainCanvas.transform : transform;
+            fontSizeDialog = CreateFullScreenPanel("PropertyDialog", parent);
+            fontSizeDialog.GetComponent<Image>().color = new Color(0.10f, 0.10f, 0.12f, 0.96f);
+
+            // The scroll view is the first ScrollRect under the dialog, as ShowPropertyDialog
+            // expects; the dropdown templates below it are inactive.
+            GameObject scrollObj = new GameObject("PropertyScroll", typeof(RectTransform), typeof(Image), typeof(ScrollRect), typeof(RectMask2D));
+            scrollObj.transform.SetParent(fontSizeDialog.transform, false);
+            StretchToParent(scrollObj.GetComponent<RectTransform>(), new RectOffset(0, 0, 170, 0));
+            scrollObj.GetComponent<Image>().color = Color.clear;
+            GameObject contentObj = new GameObject("Content", typeof(RectTransform));
+            contentObj.transform.SetParent(scrollObj.transform, false);
+            RectTransform contentRt = contentObj.GetComponent<RectTransform>();
+            contentRt.anchorMin = contentRt.anchorMax = contentRt.pivot = new Vector2(0.5f, 1f);
+            ScrollRect scroll = scrollObj.GetComponent<ScrollRect>();
+            scroll.content = contentRt;
+            scroll.horizontal = false;
+            scroll.movementType = ScrollRect.MovementType.Clamped;
+            propertyScrollContent = contentObj.transform;
+
+            separatorLine = new GameObject("SeparatorLine", typeof(RectTransform), typeof(Image));
+            separatorLine.transform.SetParent(fontSizeDialog.transform, false);
+            RectTransform lineRt = separatorLine.GetComponent<RectTransform>();
+            lineRt.anchorMin = new Vector2(0f, 1f);
+            lineRt.anchorMax = Vector2.one;
+            lineRt.offsetMin = new Vector2(0f, -168f);
+            lineRt.offsetMax = new Vector2(0f, -164f);
+            separatorLine.GetComponent<Image>().color = new Color(1f, 1f, 1f, 0.3f);
+            separatorLine.GetComponent<Image>().raycastTarget = false;
+
+            closeButton = CreatePropertyButton(fontSizeDialog.transform, "CloseButton", "\u00D7", new Color(0.75f, 0.15f, 0.15f), SubmitFontSizeDialog);
+            RectTransform closeRt = closeButton.GetComponent<RectTransform>();
+            closeRt.anchorMin = closeRt.anchorMax = closeRt.pivot = Vector2.one;
+            closeRt.sizeDelta = new Vector2(160f, 160f);
+            closeButton.GetComponentInChildren<Text>().fontSize = 125;
+
+            propertyInputFieldGroup = CreateInputRow("PropertyInputFieldGroup", "VALUE:", out propertyInputField, OnPropertyInputFieldChanged);
+            sizeInputGroup = CreateInputRow("SizeInputGroup", "SIZE:", out sizeInputField, text => { float.TryParse(text, out float size); OnFontSizeSliderChanged(size); });
+            widthRatioGroup = CreateInputRow("WidthRatioGroup", "WIDTH RATIO:", out widthRatioInputField, text => { float.TryParse(text, out float ratio); OnWidthRatioSliderChanged(ratio); });
+            widthRatioLabel = widthRatioGroup.transform.Find("Label").GetComponent<Text>();
+            // The second cell of the width ratio group: the outline check, along its bottom.
+            RectTransform outlineRt = CreateCheckRow(widthRatioGroup.transform, "OutlineToggle", "OUTLINE:", out outlineCheckMark, TogglePlayOutline).GetComponent<RectTransform>();
+            outlineRt.anchorMin = Vector2.zero;
+            outlineRt.anchorMax = new Vector2(1f, 0f);
+            outlineRt.pivot = new Vector2(0.5f, 0f);
+            outlineRt.sizeDelta = new Vector2(0f, 120f);
+            rectWidthGroup = CreateInputRow("RectWidthGroup", "WIDTH:", out rectWidthInputField, text => float.TryParse(text, out editingNodeData.layoutWidthRatio));
+            rectHeightGroup = CreateInputRow("RectHeightGroup", "HEIGHT:", out rectHeightInputField, text => int.TryParse(text, out editingNodeData.fontSize));
+            layerInputGroup = CreateInputRow("LayerInputGroup", "LAYER:", out layerInputField, text => int.TryParse(text, out editingNodeData.layer));
+            settingGravityGroup = CreateInputRow("SettingGravityGroup", "GRAVITY:", out settingGravityInputField, text => float.TryParse(text, out editingNodeData.gravityValue));
+            settingFrictionGroup = CreateInputRow("SettingFrictionGroup", "FRICTION:", out settingFrictionInputField, text => float.TryParse(text, out editingNodeData.settingFriction));
+            settingBouncinessGroup = CreateInputRow("SettingBouncinessGroup", "BOUNCINESS:", out settingBouncinessInputField, text => float.TryParse(text, out editingNodeData.settingBounciness));
+            settingDragGroup = CreateInputRow("SettingDragGroup", "DRAG:", out settingDragInputField, text => float.TryParse(text, out editingNodeData.settingDrag));
+            triggerDelayGroup = CreateInputRow("TriggerDelayGroup", "DELAY:", out triggerDelayInputField, text => int.TryParse(text, out editingNodeData.triggerDelay));
+            velocityFramesGroup = CreateInputRow("VelocityFramesGroup", "FRAMES:", out velocityFramesInputField, text => int.TryParse(text, out editingNodeData.velocityFrames));
+            counterMinGroup = CreateInputRow("CounterMinGroup", "MIN:", out counterMinInputField, text => float.TryParse(text, out editingNodeData.counterMin));
+            counterMaxGroup = CreateInputRow("CounterMaxGroup", "MAX:", out counterMaxInputField, text => float.TryParse(text, out editingNodeData.counterMax));
+            contactSizeGroup = CreateInputRow("ContactSizeGroup", "SIZE:", out contactSizeInputField, text => int.TryParse(text, out editingNodeData.fontSize));
+            bulletCountGroup = CreateInputRow("BulletCountGroup", "BULLETS:", out bulletCountInputField, text => int.TryParse(text, out editingNodeData.bulletCount));
+            shootIntervalGroup = CreateInputRow("ShootIntervalGroup", "INTERVAL:", out shootIntervalInputField, text => int.TryParse(text, out editingNodeData.shootInterval));
+            shootSpeedGroup = CreateInputRow("ShootSpeedGroup", "SPEED:", out shootSpeedInputField, text => float.TryParse(text, out editingNodeData.shootSpeed));
+            soundVolumeGroup = CreateInputRow("SoundVolumeGroup", "VOLUME:", out soundVolumeInputField, text => float.TryParse(text, out editingNodeData.soundVolume));
+            keyboardKeysGroup = CreateInputRow("KeyboardKeysGroup", "KEYS:", out keyboardKeysInputField, text => editingNodeData.keyboardKeys = text);
+            // Shown in percent, stored as a fraction.
+            stickThresholdGroup = CreateInputRow("StickThresholdGroup", "THRESHOLD %:", out stickThresholdInputField, text => { float.TryParse(text, out float percent); editingNodeData.stickThreshold = percent / 100f; });
+            // Comma separated, read back as NodegramYaml reads "av".
+            arrayValuesGroup = CreateInputRow("ArrayValuesGroup", "VALUES:", out arrayValuesInputField, text => editingNodeData.arrayInitValues = Array.ConvertAll(text.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), part => float.TryParse(part, out float value) ? value : 0f));
+
+            compareModeGroup = CreateDropdownRow("CompareModeGroup", "MODE:", new[] { "==", ">", "<", "!=", ">=", "<=" }, out compareModeDropdown, index => editingNodeData.compareMode = index);
+            // The counter type and the stick signal mode show or hide rows, so the dialog refills.
+            counterTypeGroup = CreateDropdownRow("CounterTypeGroup", "TYPE:", new[] { "FREE", "FIXED", "LOOP" }, out counterTypeDropdown, index => { editingNodeData.counterType = index; ShowPropertyDialog(editingNodeData); });
+            stickSignalModeGroup = CreateDropdownRow("StickSignalModeGroup", "SIGNAL:", new[] { "ANALOG", "DIGITAL" }, out stickSignalModeDropdown, index => { editingNodeData.stickSignalMode = index; ShowPropertyDialog(editingNodeData); });
+            intTypeGroup = CreateDropdownRow("IntTypeGroup", "ROUNDING:", new[] { "TRUNCATE", "FLOOR" }, out intTypeDropdown, index => editingNodeData.intType = index);
+            // Entries as PopulateContactTargetDropdown lists them: five fixed types, then the tags (type 5).
+            contactTargetGroup = CreateDropdownRow("ContactTargetGroup", "TARGET:", null, out contactTargetDropdown, index => { editingNodeData.contactTargetType = Mathf.Min(index, 5); editingNodeData.contactTargetTag = index >= 5 ? document.tags[index - 5] : ""; });
+            contactShapeGroup = CreateDropdownRow("ContactShapeGroup", "SHAPE:", new[] { "RECT", "CIRCLE" }, out contactShapeDropdown, index => editingNodeData.contactShapeType = index);
+            objectTagGroup = CreateDropdownRow("ObjectTagGroup", "TAG:", null, out objectTagDropdown, index => editingNodeData.objectTag = index > 0 ? document.tags[index - 1] : "");
+            destroyedByGroup = CreateDropdownRow("DestroyedByGroup", "DESTROYED BY:", null, out destroyedByDropdown, index => editingNodeData.destroyedByTag = BreakByValueToTag(editingNodeData, index));
+            destroyedByGroup2 = CreateDropdownRow("DestroyedByGroup2", "DESTROYED BY 2:", null, out destroyedByDropdown2, index => editingNodeData.destroyedByTag2 = BreakByValueToTag(editingNodeData, index));
+            destroyedByGroup3 = CreateDropdownRow("DestroyedByGroup3", "DESTROYED BY 3:", null, out destroyedByDropdown3, index => editingNodeData.destroyedByTag3 = BreakByValueToTag(editingNodeData, index));
+            breakTargetTagGroup = CreateDropdownRow("BreakTargetTagGroup", "TARGET TAG:", null, out breakTargetTagDropdown, index => editingNodeData.breakTargetTag = index > 0 ? document.tags[index - 1] : "");
+            breakEffectGroup = CreateDropdownRow("BreakEffectGroup", "EFFECT:", new[] { "NONE", "PARTICLES", "LINES", "SMOKE CIRCLE", "SMOKE SQUARE" }, out breakEffectDropdown, index => editingNodeData.breakEffectType = index);
+            stickKeyModeGroup = CreateDropdownRow("StickKeyModeGroup", "KEYS:", new[] { "NONE", "A/D/S/W", "J/L/K/I", "ARROWS", "4/6/2/8" }, out stickKeyModeDropdown, index => editingNodeData.stickKeyMode = index);
+            stickCntlModeGroup = CreateDropdownRow("StickCntlModeGroup", "GAMEPAD:", new[] { "NONE", "L-STICK", "R-STICK", "D-PAD" }, out stickCntlModeDropdown, index => editingNodeData.stickCntlMode = index);
+            buttonCntlModeGroup = CreateDropdownRow("ButtonCntlModeGroup", "GAMEPAD:", new[] { "NONE", "A", "B", "X", "Y", "LB", "RB", "START", "BACK" }, out buttonCntlModeDropdown, index => editingNodeData.buttonCntlMode = index);
+            objectStyleGroup = CreateDropdownRow("ObjectStyleGroup", "STYLE:", new[] { "FILL", "LINE" }, out objectStyleDropdown, index => editingNodeData.objectStyle = index);
+            orientationModeGroup = CreateDropdownRow("OrientationModeGroup", "ORIENTATION:", new[] { "LANDSCAPE", "PORTRAIT" }, out orientationModeDropdown, index => editingNodeData.orientationMode = index);
+            coordModeGroup = CreateDropdownRow("CoordModeGroup", "COORD:", new[] { "ABSOLUTE", "RELATIVE" }, out coordModeDropdown, index => editingNodeData.coordMode = index);
+            getCoordModeGroup = CreateDropdownRow("GetCoordModeGroup", "COORD:", new[] { "ABSOLUTE", "RELATIVE" }, out getCoordModeDropdown, index => editingNodeData.getCoordMode = index);
+            shotShapeGroup = CreateDropdownRow("ShotShapeGroup", "SHAPE:", new[] { "CIRCLE", "SQUARE" }, out shotShapeDropdown, index => editingNodeData.shotShapeType = index);
+            settingFpsGroup = CreateDropdownRow("SettingFpsGroup", "FPS:", new[] { "60", "30" }, out settingFpsDropdown, index => editingNodeData.settingFps = index == 1 ? 30 : 60);
+            buttonVisualGroup = CreateDropdownRow("ButtonVisualGroup", "VISUAL:", new[] { "LINE", "FILL", "ROUND LINE", "ROUND FILL", "INVISIBLE" }, out buttonVisualDropdown, index => editingNodeData.buttonVisualType = index);
+            buttonOutputGroup = CreateDropdownRow("ButtonOutputGroup", "OUTPUT:", new[] { "PULSE", "HOLD" }, out buttonOutputDropdown, index => editingNodeData.buttonOutputType = index);
+            stickVisualGroup = CreateDropdownRow("StickVisualGroup", "VISUAL:", new[] { "SQUARE", "PLAIN", "INVISIBLE" }, out stickVisualDropdown, index => editingNodeData.stickVisualType = index);
+            // In DropdownIndexToRigidbodyMode's order; its handler takes its own undo snapshot.
+            rigidbodyModeGroup = CreateDropdownRow("RigidbodyModeGroup", "BODY:", new[] { "NONE", "STATIC", "KINEMATIC", "DYNAMIC" }, out rigidbodyModeDropdown, null);
+            rigidbodyModeDropdown.onValueChanged.AddListener(OnRigidbodyModeDropdownChanged);
+
+            rectNullGroup = CreateCheckRow(propertyScrollContent, "RectNullGroup", "NULL:", out rectNullCheckMark, () => ApplyPropertyEdit(() => rectNullCheckMark.SetActive(editingNodeData.isNull = !editingNodeData.isNull)));
+            visibleGroup = CreateCheckRow(propertyScrollContent, "VisibleGroup", "VISIBLE:", out visibleCheckMark, () => ApplyPropertyEdit(() => visibleCheckMark.SetActive(editingNodeData.visible = !editingNodeData.visible)));
+            hideOnPcGroup = CreateCheckRow(propertyScrollContent, "HideOnPcGroup", "HIDE ON PC:", out hideOnPcCheckMark, () => ApplyPropertyEdit(() => hideOnPcCheckMark.SetActive(editingNodeData.hideOnPC = !editingNodeData.hideOnPC)));
+            textureFlipGroup = CreateCheckRow(propertyScrollContent, "TextureFlipGroup", "FLIP:", out textureFlipCheckMark, () => ApplyPropertyEdit(() => textureFlipCheckMark.SetActive(editingNodeData.textureFlip = !editingNodeData.textureFlip)));
+            stickLimitAxisGroup = CreateCheckRow(propertyScrollContent, "StickLimitAxisGroup", "ONE AXIS:", out stickLimitAxisCheckMark, () => ApplyPropertyEdit(() => stickLimitAxisCheckMark.SetActive(editingNodeData.stickLimitToOneAxis = !editingNodeData.stickLimitToOneAxis)));
+            dynamicsGroup = CreateCheckRow(propertyScrollContent, "DynamicsGroup", "DYNAMICS:", out dynamicsCheckMark, () => ApplyPropertyEdit(() => dynamicsCheckMark.SetActive(editingNodeData.dynamicsEnabled = !editingNodeData.dynamicsEnabled)));
+
+            Color rowButtonColor = new Color(0.3f, 0.3f, 0.35f);
+            colorSettingButton = CreatePropertyButton(propertyScrollContent, "ColorSettingButton", "COLOR", rowButtonColor, OpenColorPalette);
+            colorSettingButtonPreview = CreateColorPreview(colorSettingButton);
+            stopButtonColorButton = CreatePropertyButton(propertyScrollContent, "StopButtonColorButton", "STOP BUTTON COLOR", rowButtonColor, OpenStopButtonColorPalette);
+            stopButtonColorPreview = CreateColorPreview(stopButtonColorButton);
+            textureOpenButton = CreatePropertyButton(propertyScrollContent, "TextureOpenButton", "EDIT TEXTURE", rowButtonColor, () => OpenTextureEditor(editingNodeData));
+            addTagButton = CreatePropertyButton(propertyScrollContent, "AddTagButton", "ADD TAG", rowButtonColor, OpenAddTagDialog);
+
+            dupDelGroup = new GameObject("DupDelGroup", typeof(RectTransform));
+            dupDelGroup.transform.SetParent(propertyScrollContent, false);
+            duplicateButton = CreatePropertyButton(dupDelGroup.transform, "DuplicateButton", "DUPLICATE", new Color(0.2f, 0.55f, 0.85f), () => DuplicateNode(editingNodeData.id));
+            StretchToParent(duplicateButton.GetComponent<RectTransform>());
+            duplicateButton.GetComponent<RectTransform>().anchorMax = new Vector2(0.5f, 1f);
+            duplicateButton.GetComponent<RectTransform>().offsetMax = new Vector2(-15f, 0f);
+            deleteButton = CreatePropertyButton(dupDelGroup.transform, "DeleteButton", "DELETE", new Color(0.75f, 0.15f, 0.15f), () => DeleteNode(editingNodeData.id));
+            StretchToParent(deleteButton.GetComponent<RectTransform>());
+            deleteButton.GetComponent<RectTransform>().anchorMin = new Vector2(0.5f, 0f);
+            deleteButton.GetComponent<RectTransform>().offsetMin = new Vector2(15f, 0f);
+
+            // Help rows: the label alone, over the whole row.
+            keyboardHelpGroup = CreatePropertyRow(propertyScrollContent, "KeyboardHelpGroup", "A-Z, 0-9: those keys\n\\u \\d \\l \\r: arrows\n\\s: space  \\e: enter  \\\\: backslash");
+            arrayHelpGroup = CreatePropertyRow(propertyScrollContent, "ArrayHelpGroup", "Values separated by commas,\ne.g. 1,2,3");
+            StretchToParent(keyboardHelpGroup.transform.Find("Label").GetComponent<RectTransform>());
+            StretchToParent(arrayHelpGroup.transform.Find("Label").GetComponent<RectTransform>());
+            fontSizeDialog.SetActive(false);
+
+            // The palette: one swatch per RGB8 colour, shown over the dialog by OpenColorPalette.
+            colorPaletteDialog = new GameObject("ColorPaletteDialog", typeof(RectTransform), typeof(Image), typeof(GridLayoutGroup));
+            colorPaletteDialog.transform.SetParent(parent, false);
+            colorPaletteDialog.GetComponent<Image>().color = new Color(0.12f, 0.12f, 0.15f, 0.96f);
+            GridLayoutGroup paletteGrid = colorPaletteDialog.GetComponent<GridLayoutGroup>();
+            paletteGrid.cellSize = new Vector2(64f, 64f);
+            paletteGrid.spacing = new Vector2(8f, 8f);
+            paletteGrid.padding = new RectOffset(10, 10, 10, 10);
+            paletteGrid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
+            paletteGrid.constraintCount = 13;
+            // 13 columns of 72 (cell plus spacing) and as many rows as the colours need, plus the padding.
+            colorPaletteDialog.GetComponent<RectTransform>().sizeDelta = new Vector2(72f * 13 + 20f, 72f * Mathf.CeilToInt(NodeData.RGB8Colors.Length / 13f) + 20f);
+            colorSwatchGos = new GameObject[NodeData.RGB8Colors.Length];
+            for (int i = 0; i < colorSwatchGos.Length; i++)
+            {
+                int colorIndex = i;
+                colorSwatchGos[i] = new GameObject("Swatch" + i, typeof(RectTransform), typeof(Image), typeof(Button));
+                colorSwatchGos[i].transform.SetParent(colorPaletteDialog.transform, false);
+                colorSwatchGos[i].GetComponent<Image>().color = NodeData.RGB8Colors[i];
+                colorSwatchGos[i].GetComponent<Button>().onClick.AddListener(() => SelectPaletteColor(colorIndex));
+            }
+            // Four 4-unit lines along the frame's edges; UpdateColorCursor moves the frame onto
+            // the chosen swatch.
+            colorCursorFrame = new GameObject("ColorCursorFrame", typeof(RectTransform));
+            colorCursorFrame.transform.SetParent(colorSwatchGos[0].transform, false);
+            CreateColorCursorLine(colorCursorFrame.transform, new Vector2(0f, 1f), Vector2.one, new Vector2(0f, -4f), Vector2.zero);
+            CreateColorCursorLine(colorCursorFrame.transform, Vector2.zero, new Vector2(1f, 0f), Vector2.zero, new Vector2(0f, 4f));
+            CreateColorCursorLine(colorCursorFrame.transform, Vector2.zero, new Vector2(0f, 1f), Vector2.zero, new Vector2(4f, 0f));
+            CreateColorCursorLine(colorCursorFrame.transform, new Vector2(1f, 0f), Vector2.one, new Vector2(-4f, 0f), Vector2.zero);
+            colorCursorFrame.SetActive(false);
+            colorPaletteDialog.SetActive(false);
+        }
+
+        /// <summary>
+        /// Stacks the rows of currentActiveRows top to bottom in propertyScrollContent, each its
+        /// own height tall and its spacing above the next, and sizes the content to hold them; the
+        /// content is as wide as the screen, at most 1200.
+        /// </summary>
+        void UpdatePropertyDialogLayout()
+        {
+            if (propertyScrollContent == null) return;
+            float y = 20f;
+            foreach (UIRow row in currentActiveRows)
+            {
+                RectTransform rt = row.go.GetComponent<RectTransform>();
+                rt.anchorMin = new Vector2(0f, 1f);
+                rt.anchorMax = Vector2.one;
+                rt.pivot = new Vector2(0.5f, 1f);
+                rt.offsetMin = new Vector2(20f, -y - row.height);
+                rt.offsetMax = new Vector2(-20f, -y);
+                y += row.height + row.spacing;
+            }
+            float width = Mathf.Min(1200f, canvasRect != null ? canvasRect.rect.width : Screen.width);
+            ((RectTransform)propertyScrollContent).sizeDelta = new Vector2(width, y);
+        }
+
+        /// <summary>
+        /// Writes one user edit of a dialog control into the edited node and refreshes it, as the
+        /// change handlers of NodegramMain.6.cs do; nothing is written while ShowPropertyDialog
+        /// fills the controls. The undo snapshot comes before the change, as DuplicateNode and
+        /// OnRigidbodyModeDropdownChanged take theirs, so Undo after closing brings back the value
+        /// from before the edit.
+        /// </summary>
+        void ApplyPropertyEdit(Action write)
+        {
+            if (isInitializingDialog || editingNodeData == null) return;
+            RecordStateForUndo();
+            write();
+            UpdateVisualsForNode(editingNodeData.id);
+        }
+
+        // A dialog row with its label on the left; the control, if any, is added by the caller.
+        GameObject CreatePropertyRow(Transform parent, string name, string label)
+        {
+            GameObject row = new GameObject(name, typeof(RectTransform));
+            row.transform.SetParent(parent, false);
+            GameObject labelGo = CreateTextObject("Label", label, 48, Color.white, TextAnchor.MiddleLeft);
+            labelGo.transform.SetParent(row.transform, false);
+            RectTransform labelRt = labelGo.GetComponent<RectTransform>();
+            labelRt.anchorMin = new Vector2(0f, 1f);
+            labelRt.anchorMax = Vector2.one;
+            labelRt.offsetMin = new Vector2(0f, -120f);
+            labelRt.offsetMax = new Vector2(-PropertyControlWidth - 20f, 0f);
+            return row;
+        }
+
+        // Puts a control at the start of its row's control column, 100 high in the top 120 units.
+        void PlaceRowControl(RectTransform rt, float width)
+        {
+            rt.anchorMin = rt.anchorMax = Vector2.one;
+            rt.pivot = new Vector2(0f, 1f);
+            rt.anchoredPosition = new Vector2(-PropertyControlWidth, -10f);
+            rt.sizeDelta = new Vector2(width, 100f);
+        }
+
+        // An input row: its text is written back when the user ends the edit.
+        GameObject CreateInputRow(string name, string label, out InputField field, Action<string> write)
+        {
+            GameObject row = CreatePropertyRow(propertyScrollContent, name, label);
+            GameObject fieldGo = new GameObject("InputField", typeof(RectTransform), typeof(Image), typeof(InputField));
+            fieldGo.transform.SetParent(row.transform, false);
+            PlaceRowControl(fieldGo.GetComponent<RectTransform>(), PropertyControlWidth);
+            GameObject textGo = CreateTextObject("Text", "", 48, Color.black, TextAnchor.MiddleLeft);
+            textGo.transform.SetParent(fieldGo.transform, false);
+            StretchToParent(textGo.GetComponent<RectTransform>(), new RectOffset(16, 16, 0, 0));
+            field = fieldGo.GetComponent<InputField>();
+            field.textComponent = textGo.GetComponent<Text>();
+            ConfigureInputCaret(field);
+            field.onEndEdit.AddListener(text => ApplyPropertyEdit(() => write(text)));
+            return row;
+        }
+
+        /// <summary>
+        /// A dropdown row, from Unity's default dropdown, whose "Template" holds the ScrollRect and
+        /// "Scrollbar" that ResizeDropdownTemplate sizes. Null options are filled on each open by
+        /// the Populate* methods; a null write leaves the wiring to the caller.
+        /// </summary>
+        GameObject CreateDropdownRow(string name, string label, string[] options, out Dropdown dropdown, Action<int> write)
+        {
+            GameObject row = CreatePropertyRow(propertyScrollContent, name, label);
+            GameObject dropdownGo = DefaultControls.CreateDropdown(new DefaultControls.Resources());
+            dropdownGo.transform.SetParent(row.transform, false);
+            PlaceRowControl(dropdownGo.GetComponent<RectTransform>(), PropertyControlWidth);
+            dropdown = dropdownGo.GetComponent<Dropdown>();
+            dropdown.captionText.font = dropdown.itemText.font = BlackFont;
+            dropdown.captionText.fontSize = dropdown.itemText.fontSize = 48;
+            // Items 120 high, as ResizeDropdownTemplate counts them; the template hangs from the
+            // dropdown's bottom-left corner, so the sizeDelta it sets is its size.
+            RectTransform templateRt = dropdown.template;
+            templateRt.anchorMin = templateRt.anchorMax = Vector2.zero;
+            templateRt.pivot = new Vector2(0f, 1f);
+            ((RectTransform)templateRt.Find("Viewport/Content")).sizeDelta = new Vector2(0f, 120f);
+            ((RectTransform)templateRt.Find("Viewport/Content/Item")).sizeDelta = new Vector2(0f, 120f);
+            dropdown.ClearOptions();
+            if (options != null) dropdown.AddOptions(new List<string>(options));
+            ResizeDropdownTemplate(dropdown);
+            AddDropdownArrowAppender(dropdown);
+            if (write != null) dropdown.onValueChanged.AddListener(index => ApplyPropertyEdit(() => write(index)));
+            return row;
+        }
+
+        // A check row: a tap on the box runs onTap, which flips the bool and its check mark.
+        GameObject CreateCheckRow(Transform parent, string name, string label, out GameObject checkMark, Action onTap)
+        {
+            GameObject row = CreatePropertyRow(parent, name, label);
+            GameObject box = new GameObject("CheckBox", typeof(RectTransform), typeof(Image), typeof(Button));
+            box.transform.SetParent(row.transform, false);
+            PlaceRowControl(box.GetComponent<RectTransform>(), 100f);
+            box.GetComponent<Button>().onClick.AddListener(() => onTap());
+            checkMark = new GameObject("CheckMark", typeof(RectTransform), typeof(Image));
+            checkMark.transform.SetParent(box.transform, false);
+            StretchToParent(checkMark.GetComponent<RectTransform>(), new RectOffset(20, 20, 20, 20));
+            checkMark.GetComponent<Image>().color = new Color(0.2f, 0.55f, 0.85f);
+            return row;
+        }
+
+        // A button with a centred caption; the caller or the dialog layout places it.
+        GameObject CreatePropertyButton(Transform parent, string name, string caption, Color color, Action onTap)
+        {
+            GameObject buttonGo = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button));
+            buttonGo.transform.SetParent(parent, false);
+            buttonGo.GetComponent<Image>().color = color;
+            GameObject captionGo = CreateTextObject("Text", caption, 48, Color.white, TextAnchor.MiddleCenter);
+            captionGo.transform.SetParent(buttonGo.transform, false);
+            StretchToParent(captionGo.GetComponent<RectTransform>());
+            buttonGo.GetComponent<Button>().onClick.AddListener(() => onTap());
+            return buttonGo;
+        }
+
+        // The square in a colour button that shows the colour picked.
+        Image CreateColorPreview(GameObject button)
+        {
+            GameObject previewGo = new GameObject("Preview", typeof(RectTransform), typeof(Image));
+            previewGo.transform.SetParent(button.transform, false);
+            PlaceRowControl(previewGo.GetComponent<RectTransform>(), 100f);
+            return previewGo.GetComponent<Image>();
+        }
     }
 }

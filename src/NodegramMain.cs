@@ -1,4 +1,6 @@
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
 
 namespace Nodegram
@@ -58,9 +60,7 @@ namespace Nodegram
             }
         }
 
-        [Header("Runtime Document")]
         // 実行中のノード状態（シリアライズされた生状態）
-        [SerializeField] private NodegramDocument document;
         /// <summary>
         /// Exposes the same document object that Awake hands to the engine, so edits made through
         /// it are the state the engine runs on.
@@ -97,7 +97,7 @@ namespace Nodegram
         private Transform lineContainer;
         private Transform layoutObjectContainer;
         public Transform LayoutObjectContainer => layoutObjectContainer;
-        private Transform playObjectContainer;
+        private RectTransform playObjectContainer;
         public Transform PlayObjectContainer => playObjectContainer;
         private Transform playOverlayContainer;
         private Transform layoutLineContainer; // D&Dされたコネクションラインの親
@@ -497,6 +497,354 @@ namespace Nodegram
                 // 現在のモードを反映
                 HandleModeChanged(AppMode.Editor, NodegramStateManager.Instance.CurrentMode);
             }
+        }
+
+        /// <summary>
+        /// Builds the whole UI in code: canvas and event system, the three mode panels with their
+        /// view containers, the prefabs, and then every dialog builder. Later siblings draw and
+        /// receive the pointer on top, so the dialogs come after the panels and the toast last.
+        /// </summary>
+        private void SetupUIHierachy()
+        {
+            gameObject.AddComponent<iOSTouchFixInitializer>();
+
+            // Screen Space Overlay: world units are screen pixels, so the null cameras passed
+            // everywhere are right.
+            GameObject canvasObj = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
+            DontDestroyOnLoad(canvasObj);
+            mainCanvas = canvasObj.GetComponent<Canvas>();
+            mainCanvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            CanvasScaler scaler = canvasObj.GetComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1920f, 1080f);
+            // Half way between width and height, so portrait and landscape get the same scale.
+            scaler.matchWidthOrHeight = 0.5f;
+            canvasRect = canvasObj.GetComponent<RectTransform>();
+            Transform canvasTr = canvasObj.transform;
+
+            GameObject eventSystemObj = new GameObject("EventSystem", typeof(EventSystem), typeof(InputSystemUIInputModule));
+            eventSystemObj.transform.SetParent(transform, false);
+
+            // A zero-size container at its parent's centre, so anchoredPosition and parent-local
+            // points agree (pinch zoom and AddNodeFromMenu rely on it).
+            RectTransform CreateCenteredContainer(string name, Transform parent)
+            {
+                GameObject obj = new GameObject(name, typeof(RectTransform));
+                obj.transform.SetParent(parent, false);
+                RectTransform rt = obj.GetComponent<RectTransform>();
+                rt.sizeDelta = Vector2.zero;
+                return rt;
+            }
+            // The panel's own Image is the background; presses that no node or line takes reach
+            // this trigger.
+            void AddBackgroundTrigger(GameObject panel)
+            {
+                EventTrigger trigger = panel.AddComponent<EventTrigger>();
+                var down = new EventTrigger.Entry { eventID = EventTriggerType.PointerDown };
+                down.callback.AddListener(OnBackgroundPointerDown);
+                trigger.triggers.Add(down);
+                var up = new EventTrigger.Entry { eventID = EventTriggerType.PointerUp };
+                up.callback.AddListener(OnBackgroundPointerUp);
+                trigger.triggers.Add(up);
+            }
+            // Anchor and pivot at (0,0), as UpdateDragSelectionBox expects.
+            GameObject CreateSelectionBox(string name, Transform parent)
+            {
+                GameObject box = new GameObject(name, typeof(RectTransform), typeof(Image));
+                box.transform.SetParent(parent, false);
+                RectTransform rt = box.GetComponent<RectTransform>();
+                rt.anchorMin = rt.anchorMax = rt.pivot = Vector2.zero;
+                Image img = box.GetComponent<Image>();
+                img.color = new Color(0.3f, 0.6f, 1f, 0.25f);
+                img.raycastTarget = false;
+                box.SetActive(false);
+                return box;
+            }
+            // The line's rect is made huge because the raycaster only asks IsRaycastLocationValid
+            // for points inside the rect; its pivot stays at the container origin.
+            ConnectionLineUI CreateLine(string name, Transform parent)
+            {
+                GameObject obj = new GameObject(name, typeof(RectTransform), typeof(ConnectionLineUI));
+                obj.transform.SetParent(parent, false);
+                obj.GetComponent<RectTransform>().sizeDelta = new Vector2(100000f, 100000f);
+                return obj.GetComponent<ConnectionLineUI>();
+            }
+
+            // Editor: lines under nodes, both inside the panned and zoomed view container.
+            editorPanel = CreateFullScreenPanel("EditorPanel", canvasTr);
+            editorPanel.GetComponent<Image>().color = new Color(0.12f, 0.12f, 0.14f);
+            AddBackgroundTrigger(editorPanel);
+            viewContainer = CreateCenteredContainer("ViewContainer", editorPanel.transform);
+            lineContainer = CreateCenteredContainer("LineContainer", viewContainer);
+            nodeContainer = CreateCenteredContainer("NodeContainer", viewContainer);
+            previewLine = CreateLine("PreviewLine", viewContainer);
+            previewLine.raycastTarget = false;
+            previewLine.gameObject.SetActive(false);
+            editorSelectionBox = CreateSelectionBox("EditorSelectionBox", editorPanel.transform);
+
+            // Layout: the play area shows the screen the game will fill, behind the objects.
+            layoutPanel = CreateFullScreenPanel("LayoutPanel", canvasTr);
+            layoutPanel.GetComponent<Image>().color = new Color(0.2f, 0.2f, 0.23f);
+            AddBackgroundTrigger(layoutPanel);
+            layoutViewContainer = CreateCenteredContainer("LayoutViewContainer", layoutPanel.transform);
+            playAreaBg = new GameObject("PlayAreaBg", typeof(RectTransform), typeof(Image));
+            playAreaBg.transform.SetParent(layoutViewContainer, false);
+            playAreaBg.GetComponent<Image>().color = new Color(0.03f, 0.03f, 0.05f, 1f);
+            playAreaBg.GetComponent<Image>().raycastTarget = false;
+            layoutLineContainer = CreateCenteredContainer("LayoutLineContainer", layoutViewContainer);
+            layoutObjectContainer = CreateCenteredContainer("LayoutObjectContainer", layoutViewContainer);
+            layoutPreviewLine = CreateLine("LayoutPreviewLine", layoutViewContainer);
+            layoutPreviewLine.raycastTarget = false;
+            layoutPreviewLine.gameObject.SetActive(false);
+            layoutSelectionBox = CreateSelectionBox("LayoutSelectionBox", layoutPanel.transform);
+
+            // Play: Stick and Button objects go to the overlay, above the camera-moved objects.
+            playPanel = CreateFullScreenPanel("PlayPanel", canvasTr);
+            playPanel.GetComponent<Image>().color = new Color(0.03f, 0.03f, 0.05f, 1f);
+            playObjectContainer = CreateCenteredContainer("PlayObjectContainer", playPanel.transform);
+            playOverlayContainer = CreateCenteredContainer("PlayOverlayContainer", playPanel.transform);
+            GameObject delayObj = CreateTextObject("PlayDelayText", "", 64, Color.white, TextAnchor.MiddleCenter);
+            delayObj.transform.SetParent(playPanel.transform, false);
+            playDelayText = delayObj.GetComponent<Text>();
+            playDelayText.raycastTarget = false;
+            delayObj.SetActive(false);
+            orientationWarningOverlay = CreateFullScreenPanel("OrientationWarningOverlay", playPanel.transform);
+            orientationWarningOverlay.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0.9f);
+            GameObject warningObj = CreateTextObject("WarningText", "", 64, Color.white, TextAnchor.MiddleCenter);
+            warningObj.transform.SetParent(orientationWarningOverlay.transform, false);
+            StretchToParent(warningObj.GetComponent<RectTransform>());
+            orientationWarningText = warningObj.GetComponent<Text>();
+            orientationWarningOverlay.SetActive(false);
+
+            // Prefabs live under this object, inactive; RebuildUI and NodeUI activate each clone.
+            // Port: the circle, its highlight ring, and a wider hit area that NodeUI moves
+            // outward.
+            portPrefab = new GameObject("Port", typeof(RectTransform), typeof(PortUI));
+            portPrefab.transform.SetParent(transform, false);
+            portPrefab.GetComponent<RectTransform>().sizeDelta = new Vector2(50f, 50f);
+            PortUI portUI = portPrefab.GetComponent<PortUI>();
+            GameObject highlightObj = new GameObject("Highlight", typeof(RectTransform), typeof(Image));
+            highlightObj.transform.SetParent(portPrefab.transform, false);
+            highlightObj.GetComponent<RectTransform>().sizeDelta = new Vector2(80f, 80f);
+            highlightObj.GetComponent<Image>().sprite = GetRingSprite();
+            highlightObj.GetComponent<Image>().color = new Color(1f, 0.8f, 0f);
+            highlightObj.GetComponent<Image>().raycastTarget = false;
+            portUI.highlightCircle = highlightObj;
+            GameObject circleObj = new GameObject("Circle", typeof(RectTransform), typeof(Image));
+            circleObj.transform.SetParent(portPrefab.transform, false);
+            circleObj.GetComponent<RectTransform>().sizeDelta = new Vector2(40f, 40f);
+            portUI.visualCircle = circleObj.GetComponent<Image>();
+            portUI.visualCircle.sprite = GetCircleSprite();
+            portUI.visualCircle.raycastTarget = false;
+            GameObject hitObj = new GameObject("RaycastTarget", typeof(RectTransform), typeof(Image));
+            hitObj.transform.SetParent(portPrefab.transform, false);
+            hitObj.GetComponent<RectTransform>().sizeDelta = new Vector2(70f, 70f);
+            hitObj.GetComponent<Image>().color = Color.clear;
+            highlightObj.SetActive(false);
+            portPrefab.SetActive(false);
+
+            // Node: the background Image takes the presses; the header with the title sits above
+            // it, ports on the left and right edges, the parent-link ports at the top corners.
+            nodePrefab = new GameObject("Node", typeof(RectTransform), typeof(Image), typeof(NodeUI));
+            nodePrefab.transform.SetParent(transform, false);
+            nodePrefab.GetComponent<RectTransform>().sizeDelta = new Vector2(200f, 200f);
+            NodeUI nodeUI = nodePrefab.GetComponent<NodeUI>();
+            nodeUI.backgroundImage = nodePrefab.GetComponent<Image>();
+            GameObject headerObj = new GameObject("Header", typeof(RectTransform), typeof(Image));
+            headerObj.transform.SetParent(nodePrefab.transform, false);
+            RectTransform headerRt = headerObj.GetComponent<RectTransform>();
+            headerRt.anchorMin = new Vector2(0f, 1f);
+            headerRt.anchorMax = Vector2.one;
+            headerRt.pivot = new Vector2(0.5f, 0f);
+            headerRt.sizeDelta = new Vector2(0f, 56f);
+            nodeUI.headerImage = headerObj.GetComponent<Image>();
+            nodeUI.headerImage.color = Color.clear;
+            nodeUI.headerImage.raycastTarget = false;
+            GameObject titleObj = CreateTextObject("Title", "", 40, Color.white, TextAnchor.MiddleCenter);
+            titleObj.transform.SetParent(headerObj.transform, false);
+            StretchToParent(titleObj.GetComponent<RectTransform>());
+            nodeUI.titleText = titleObj.GetComponent<Text>();
+            nodeUI.titleText.raycastTarget = false;
+            GameObject valueObj = CreateTextObject("Value", "", 140, Color.white, TextAnchor.MiddleCenter);
+            valueObj.transform.SetParent(nodePrefab.transform, false);
+            StretchToParent(valueObj.GetComponent<RectTransform>());
+            nodeUI.valueText = valueObj.GetComponent<Text>();
+            nodeUI.valueText.raycastTarget = false;
+            for (int side = 0; side < 2; side++)
+            {
+                GameObject portsObj = new GameObject(side == 0 ? "Inputs" : "Outputs", typeof(RectTransform), typeof(VerticalLayoutGroup));
+                portsObj.transform.SetParent(nodePrefab.transform, false);
+                RectTransform portsRt = portsObj.GetComponent<RectTransform>();
+                portsRt.anchorMin = new Vector2(side, 0f);
+                portsRt.anchorMax = new Vector2(side, 1f);
+                portsRt.sizeDelta = new Vector2(50f, 0f);
+                VerticalLayoutGroup portsLayout = portsObj.GetComponent<VerticalLayoutGroup>();
+                portsLayout.childAlignment = TextAnchor.MiddleCenter;
+                portsLayout.spacing = 10f;
+                portsLayout.childControlWidth = portsLayout.childControlHeight = false;
+                portsLayout.childForceExpandWidth = portsLayout.childForceExpandHeight = false;
+                if (side == 0) nodeUI.inputContainer = portsRt; else nodeUI.outputContainer = portsRt;
+            }
+            for (int corner = 0; corner < 2; corner++)
+            {
+                GameObject linkObj = new GameObject(corner == 0 ? "ParentChildPort" : "ParentPort", typeof(RectTransform), typeof(Image));
+                linkObj.transform.SetParent(nodePrefab.transform, false);
+                RectTransform linkRt = linkObj.GetComponent<RectTransform>();
+                // The child end of a parent link is the top-right corner, the parent end the
+                // top-left one.
+                linkRt.anchorMin = linkRt.anchorMax = new Vector2(corner == 0 ? 1f : 0f, 1f);
+                linkRt.sizeDelta = new Vector2(44f, 44f);
+                linkObj.GetComponent<Image>().sprite = GetCircleSprite();
+                linkObj.GetComponent<Image>().color = new Color(0.75f, 0.15f, 0.15f);
+                if (corner == 0) nodeUI.parentChildPort = linkRt; else nodeUI.parentPort = linkRt;
+            }
+            nodePrefab.SetActive(false);
+
+            // Layout object: one child per kind of look, switched by UpdateVisuals; the outline
+            // is last so it draws over the shape.
+            layoutObjectPrefab = new GameObject("LayoutObject", typeof(RectTransform), typeof(LayoutObjectUI));
+            layoutObjectPrefab.transform.SetParent(transform, false);
+            LayoutObjectUI layoutUI = layoutObjectPrefab.GetComponent<LayoutObjectUI>();
+            GameObject shapeObj = new GameObject("Shape", typeof(RectTransform), typeof(Image));
+            shapeObj.transform.SetParent(layoutObjectPrefab.transform, false);
+            StretchToParent(shapeObj.GetComponent<RectTransform>());
+            layoutUI.shapeImage = shapeObj.GetComponent<Image>();
+            GameObject displayObj = CreateTextObject("Text", "", 100, Color.white, TextAnchor.MiddleCenter);
+            displayObj.transform.SetParent(layoutObjectPrefab.transform, false);
+            StretchToParent(displayObj.GetComponent<RectTransform>());
+            layoutUI.displayText = displayObj.GetComponent<Text>();
+            GameObject outerObj = new GameObject("StickOuter", typeof(RectTransform), typeof(Image));
+            outerObj.transform.SetParent(layoutObjectPrefab.transform, false);
+            layoutUI.stickOuter = outerObj.GetComponent<RectTransform>();
+            outerObj.GetComponent<Image>().sprite = GetOctagonWireSprite();
+            GameObject innerObj = new GameObject("StickInner", typeof(RectTransform), typeof(Image));
+            innerObj.transform.SetParent(outerObj.transform, false);
+            layoutUI.stickInner = innerObj.GetComponent<RectTransform>();
+            innerObj.GetComponent<Image>().raycastTarget = false;
+            for (int corner = 0; corner < 2; corner++)
+            {
+                GameObject linkObj = new GameObject(corner == 0 ? "ChildPort" : "ParentPort", typeof(RectTransform), typeof(Image));
+                linkObj.transform.SetParent(layoutObjectPrefab.transform, false);
+                RectTransform linkRt = linkObj.GetComponent<RectTransform>();
+                linkRt.anchorMin = linkRt.anchorMax = new Vector2(corner == 0 ? 1f : 0f, 1f);
+                linkRt.sizeDelta = new Vector2(30f, 30f);
+                linkObj.GetComponent<Image>().sprite = GetCircleSprite();
+                linkObj.GetComponent<Image>().color = new Color(1f, 0.4f, 0.3f);
+                if (corner == 0) layoutUI.childPort = linkRt; else layoutUI.parentPort = linkRt;
+            }
+            GameObject outlineObj = new GameObject("Outline", typeof(RectTransform), typeof(Image));
+            outlineObj.transform.SetParent(layoutObjectPrefab.transform, false);
+            StretchToParent(outlineObj.GetComponent<RectTransform>());
+            layoutUI.backgroundOutline = outlineObj.GetComponent<Image>();
+            layoutUI.backgroundOutline.sprite = LayoutObjectUI.GetSquareWireSprite();
+            layoutObjectPrefab.SetActive(false);
+
+            connectionLinePrefab = CreateLine("ConnectionLine", transform).gameObject;
+            connectionLinePrefab.SetActive(false);
+
+            // Builders: the top-right buttons first, so the full-screen panels and dialogs
+            // opened from them cover them.
+            SetupTopRightController(canvasTr);
+            SetupCreateNodePanelUI(canvasTr);
+            SetupMultiSelectMenuUI(canvasTr);
+            SetupEditDialogUI(canvasTr);
+            SetupPropertyDialogUI();
+            SetupTextureEditorUI(canvasTr);
+            SetupLoadDialogUI(canvasTr);
+            SetupSaveDialogUI();
+            SetupQuitDialogUI();
+            SetupDeleteConnectionDialogUI();
+
+            // The toast draws over everything but lets the pointer through.
+            toastOverlay = new GameObject("Toast", typeof(RectTransform), typeof(Image));
+            toastOverlay.transform.SetParent(canvasTr, false);
+            RectTransform toastRt = toastOverlay.GetComponent<RectTransform>();
+            toastRt.anchorMin = toastRt.anchorMax = toastRt.pivot = new Vector2(0.5f, 0f);
+            toastRt.anchoredPosition = new Vector2(0f, 120f);
+            toastRt.sizeDelta = new Vector2(1100f, 120f);
+            Image toastImg = toastOverlay.GetComponent<Image>();
+            toastImg.sprite = GetRoundedRectSprite();
+            toastImg.type = Image.Type.Sliced;
+            toastImg.color = new Color(0f, 0f, 0f, 0.8f);
+            toastImg.raycastTarget = false;
+            GameObject toastTextObj = CreateTextObject("Text", "", 44, Color.white, TextAnchor.MiddleCenter);
+            toastTextObj.transform.SetParent(toastOverlay.transform, false);
+            StretchToParent(toastTextObj.GetComponent<RectTransform>());
+            toastText = toastTextObj.GetComponent<Text>();
+            toastText.raycastTarget = false;
+            toastOverlay.SetActive(false);
+        }
+
+        private GameObject CreateTextObject(string name, string text, int fontSize, Color color, TextAnchor anchor)
+        {
+            GameObject obj = new GameObject(name, typeof(RectTransform), typeof(Text));
+            Text t = obj.GetComponent<Text>();
+            t.font = BlackFont;
+            t.text = text;
+            t.fontSize = fontSize;
+            t.color = color;
+            t.alignment = anchor;
+            // Many callers only position the label, so the text must not wrap inside the default size.
+            t.horizontalOverflow = HorizontalWrapMode.Overflow;
+            t.verticalOverflow = VerticalWrapMode.Overflow;
+            return obj;
+        }
+
+        private void StretchToParent(RectTransform rt, RectOffset padding = null)
+        {
+            rt.anchorMin = Vector2.zero;
+            rt.anchorMax = Vector2.one;
+            rt.pivot = new Vector2(0.5f, 0.5f);
+            rt.offsetMin = padding != null ? new Vector2(padding.left, padding.bottom) : Vector2.zero;
+            rt.offsetMax = padding != null ? new Vector2(-padding.right, -padding.top) : Vector2.zero;
+        }
+
+        private GameObject CreateFullScreenPanel(string name, Transform parent)
+        {
+            GameObject panel = new GameObject(name, typeof(RectTransform), typeof(Image));
+            panel.transform.SetParent(parent, false);
+            StretchToParent(panel.GetComponent<RectTransform>());
+            return panel;
+        }
+
+        private void ConfigureInputCaret(InputField input)
+        {
+            // The caret takes the text colour, so it shows on the white fields.
+            input.customCaretColor = true;
+            input.caretColor = input.textComponent != null ? input.textComponent.color : Color.black;
+            input.caretWidth = 3;
+        }
+
+        /// <summary>
+        /// Estimated width: half-width characters take 0.6 of the font size, others the full size.
+        /// </summary>
+        private float CalculateTextWidth(string text, int fontSize)
+        {
+            float width = 0f;
+            if (string.IsNullOrEmpty(text)) return width;
+            foreach (char c in text) width += c < 0x80 ? fontSize * 0.6f : fontSize;
+            return width;
+        }
+
+        public Sprite GetCircleSprite()
+        {
+            if (circleSprite != null) return circleSprite;
+            int size = 128;
+            Texture2D tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
+            float center = size / 2f;
+            float radius = size / 2f - 1f;
+            for (int y = 0; y < size; y++)
+            {
+                for (int x = 0; x < size; x++)
+                {
+                    // The edge fades over 1 px so the circle is smooth.
+                    float dist = Vector2.Distance(new Vector2(x + 0.5f, y + 0.5f), new Vector2(center, center));
+                    tex.SetPixel(x, y, new Color(1, 1, 1, Mathf.Clamp01(radius - dist + 0.5f)));
+                }
+            }
+            tex.Apply();
+            circleSprite = Sprite.Create(tex, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f));
+            return circleSprite;
         }
     }
 }

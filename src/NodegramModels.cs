@@ -401,6 +401,7 @@ namespace Nodegram
                 parentOffset = this.parentOffset,
                 orientationMode = this.orientationMode,
                 settingFps = this.settingFps,
+                stopButtonColorIndex = this.stopButtonColorIndex,
                 keyboardKeys = this.keyboardKeys,
                 characterMoveSpeed = this.characterMoveSpeed,
                 characterJumpPower = this.characterJumpPower,

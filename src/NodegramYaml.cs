@@ -445,6 +445,9 @@ namespace Nodegram
             for (int i = 0; i < s.Length; i++)
             {
                 char ch = s[i];
+                // Inside quotes a backslash escapes the next character (\" or \\) as Serialize wrote
+                // it, so the character is kept unescaped and a \" does not end the string.
+                if (ch == '\\' && inQuote && i + 1 < s.Length) { cur.Append(s[++i]); continue; }
                 // Commas inside double quotes don't split, so quoted strings may contain commas.
                 if (ch == '"') { inQuote = !inQuote; cur.Append(ch); continue; }
                 if (ch == ',' && !inQuote) { parts.Add(cur.ToString()); cur.Clear(); continue; }
