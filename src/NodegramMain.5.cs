@@ -942,14 +942,11 @@ namespace Nodegram
         /// <summary>
         /// Writes one user edit of a dialog control into the edited node and refreshes it, as the
         /// change handlers of NodegramMain.6.cs do; nothing is written while ShowPropertyDialog
-        /// fills the controls. The undo snapshot comes before the change, as DuplicateNode and
-        /// OnRigidbodyModeDropdownChanged take theirs, so Undo after closing brings back the value
-        /// from before the edit.
+        /// fills the controls. The undo snapshot is taken when the dialog closes (SubmitFontSizeDialog).
         /// </summary>
         void ApplyPropertyEdit(Action write)
         {
             if (isInitializingDialog || editingNodeData == null) return;
-            RecordStateForUndo();
             write();
             UpdateVisualsForNode(editingNodeData.id);
         }

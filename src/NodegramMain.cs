@@ -486,6 +486,7 @@ namespace Nodegram
             // Runs after every Awake, so the UI hierarchy and engine already exist; the UI is
             // rebuilt after the defaults are added so they appear on screen.
             CreateDefaultNodes();
+            RecordStateForUndo();
             RebuildUI();
 
             // モード変更イベントを購読

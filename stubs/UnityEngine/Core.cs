@@ -364,7 +364,15 @@ namespace UnityEngine
         }
 
         /// <summary>The root Screen Space Overlay canvas covers the screen; its scale is the canvas scale factor.</summary>
-        private Canvas RootCanvas => parent == null ? gameObject.GetComponent<Canvas>() : null;
+        private Canvas RootCanvas
+        {
+            get
+            {
+                if (parent is RectTransform) return null;
+                var c = gameObject.GetComponent<Canvas>();
+                return c != null && c.isRootCanvas ? c : null;
+            }
+        }
 
         private Rect ParentRect(out bool hasRect)
         {

@@ -332,8 +332,8 @@ namespace UnityEngine
             if (t.IsArray) return Serializable(t.GetElementType(), standIn);
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0], standIn);
             if (typeof(Delegate).IsAssignableFrom(t)) return false;
-            if (t.IsValueType) return standIn || IsStandIn(t) || t.IsSerializable;
-            return t.IsSerializable || standIn && IsStandIn(t) && !t.IsGenericType;
+            if (t.IsValueType) return standIn || IsStandIn(t) || (t.Attributes & TypeAttributes.Serializable) != 0;
+            return (t.Attributes & TypeAttributes.Serializable) != 0 || standIn && IsStandIn(t) && !t.IsGenericType;
         }
 
         private static object CopyValue(object v, Dictionary<Object, Object> map)

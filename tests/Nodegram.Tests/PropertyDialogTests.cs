@@ -1,0 +1,128 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Nodegram.Tests
+{
+    /// <summary>Issue 4: the property dialog and its palette, opened and used through the pointer.</summary>
+    public class PropertyDialogTests
+    {
+        static NodegramMain StartPastDoubleTapWindow()
+        {
+            var main = App.Start();
+            StandIn.Step(30);   // a first press within 0.3 s of the start already counts as a double tap
+            return main;
+        }
+
+        static Dictionary<string, NodeUI> Nodes(NodegramMain main) => App.Get<Dictionary<string, NodeUI>>(main, "activeNodes");
+
+        static void DoubleTap(Component target)
+        {
+            App.Tap(target.gameObject);
+            App.Tap(target.gameObject);
+        }
+
+        static void TapField(NodegramMain main, string field) => App.Tap(App.Get<GameObject>(main, field));
+
+        [Fact]
+        public void ConstValueTypedInTheDialogRunsThroughTheGraphAndUndoes()
+        {
+            var main = StartPastDoubleTapWindow();
+            DoubleTap(Nodes(main)["const_1"]);
+            Assert.True(App.Get<GameObject>(main, "propertyInputFieldGroup").activeInHierarchy);
+            var field = App.Get<InputField>(main, "propertyInputField");
+            Assert.Equal("10", field.text);
+
+            StandIn.Type(field, "42");
+            TapField(main, "closeButton");
+            Assert.False(App.Get<GameObject>(main, "fontSizeDialog").activeSelf);
+            Assert.Equal("42", Nodes(main)["const_1"].valueText.text);
+            StandIn.Step();
+            Assert.Equal("47", Nodes(main)["print_1"].valueText.text);
+
+            main.Undo();
+            Assert.Equal("10", Nodes(main)["const_1"].valueText.text);
+        }
+
+        [Fact]
+        public void PickedCompareModeDrivesTheOutput()
+        {
+            var main = StartPastDoubleTapWindow();
+            main.Document.nodes.Add(new NodeData { id = "cmp", type = NodeType.Compare, position = new Vector2(-140f, -350f) });
+            main.Document.connections.Add(new ConnectionData { outputNodeId = "const_1", inputNodeId = "cmp" });
+            main.Document.connections.Add(new ConnectionData { outputNodeId = "const_2", inputNodeId = "cmp", inputPortIndex = 1 });
+            main.Document.connections.Find(c => c.inputNodeId == "print_1").outputNodeId = "cmp";
+            App.Call(main, "RebuildUI");
+            StandIn.Step();
+            Assert.Equal("0", Nodes(main)["print_1"].valueText.text);   // 10 == 5
+
+            DoubleTap(Nodes(main)["cmp"]);
+            StandIn.PickOption(App.Get<Dropdown>(main, "compareModeDropdown"), 1);
+            StandIn.Step();
+            Assert.Equal("1", Nodes(main)["print_1"].valueText.text);   // 10 > 5
+        }
+
+        [Fact]
+        public void CounterTypeShowsItsMinAndMaxRows()
+        {
+            var main = StartPastDoubleTapWindow();
+            main.Document.nodes.Add(new NodeData { id = "cnt", type = NodeType.Counter, position = new Vector2(-140f, -350f) });
+            App.Call(main, "RebuildUI");
+            DoubleTap(Nodes(main)["cnt"]);
+            var min = App.Get<GameObject>(main, "counterMinGroup");
+            Assert.False(min.activeSelf);
+
+            StandIn.PickOption(App.Get<Dropdown>(main, "counterTypeDropdown"), 1);
+            Assert.True(min.activeSelf);
+            Assert.Equal(1, main.Document.nodes.Find(n => n.id == "cnt").counterType);
+        }
+
+        [Fact]
+        public void PaletteColourPickedForARectColoursItsLayoutObject()
+        {
+            var main = StartPastDoubleTapWindow();
+            main.Document.nodes.Add(new NodeData { id = "rect", type = NodeType.Rect, layoutPosition = new Vector2(-500f, 0f), layoutWidthRatio = 200f, fontSize = 200 });
+            NodegramStateManager.Instance.ChangeMode(AppMode.Layout);
+            StandIn.Step(30);
+            var rect = App.Get<Dictionary<string, LayoutObjectUI>>(main, "activeLayoutObjects")["rect"];
+            DoubleTap(rect);
+            TapField(main, "colorSettingButton");
+            Assert.True(App.Get<GameObject>(main, "colorPaletteDialog").activeSelf);
+
+            App.Tap(App.Get<GameObject[]>(main, "colorSwatchGos")[23]);
+            Assert.Equal(23, main.Document.nodes.Find(n => n.id == "rect").textColorIndex);
+            Assert.Equal(NodeData.RGB8Colors[23], rect.shapeImage.color);
+            Assert.False(App.Get<GameObject>(main, "colorPaletteDialog").activeSelf);
+        }
+
+        [Fact]
+        public void DeleteRemovesTheNodeWithItsWiresAndDuplicateAddsACopy()
+        {
+            var main = StartPastDoubleTapWindow();
+            DoubleTap(Nodes(main)["const_2"]);
+            TapField(main, "deleteButton");
+            Assert.DoesNotContain(main.Document.nodes, n => n.id == "const_2");
+            Assert.DoesNotContain(main.Document.connections, c => c.outputNodeId == "const_2");
+            Assert.False(Nodes(main).ContainsKey("const_2"));
+
+            DoubleTap(Nodes(main)["const_1"]);
+            TapField(main, "duplicateButton");
+            Assert.Equal(2, main.Document.nodes.Count(n => n.type == NodeType.Const && n.constValue == 10f));
+            Assert.Equal(4, Nodes(main).Count);
+        }
+
+        [Fact]
+        public void StopButtonTakesTheSettingColourWhenPlayStarts()
+        {
+            var main = App.Start();
+            main.Document.nodes.Add(new NodeData { id = "setting", type = NodeType.Setting, stopButtonColorIndex = 23 });
+            main.StartPlayback();
+            StandIn.Step();
+            var stop = App.Get<GameObject>(main, "stopButton");
+            Assert.True(stop.activeInHierarchy);
+            Assert.All(stop.GetComponentsInChildren<Image>().Where(i => i.gameObject != stop), i => Assert.Equal(NodeData.RGB8Colors[23], i.color));
+        }
+    }
+}

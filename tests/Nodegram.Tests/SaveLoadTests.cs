@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Nodegram.Tests
+{
+    /// <summary>Issue 5: save, load, import, quit and delete-connection dialogs, driven by the pointer.</summary>
+    public class SaveLoadTests
+    {
+        const string Yaml = "nodegram: 2\nnodes:\n  - {t: Const, cv: 7}\n  - {t: Text}\nconns:\n  - {o: 0, op: 0, i: 1, ip: 0}\n";
+
+        static Vector2 Center(Transform t)
+        {
+            var corners = new Vector3[4];
+            ((RectTransform)t).GetWorldCorners(corners);
+            return (corners[0] + corners[2]) / 2f;
+        }
+
+        /// <summary>The MENU gesture: press MENU, drag onto the item, release.</summary>
+        static void Menu(NodegramMain main, Func<GesturePlayButton, Image> item)
+        {
+            var menu = App.Get<GesturePlayButton>(main, "gestureMenuButton");
+            StandIn.PointerDown(Center(menu.transform));
+            StandIn.Step();
+            StandIn.PointerMove(Center(item(menu).transform));
+            StandIn.Step();
+            StandIn.PointerUp();
+            StandIn.Step();
+        }
+
+        static GameObject In(NodegramMain main, string dialog, string path) => App.Get<GameObject>(main, dialog).transform.Find(path)?.gameObject;
+
+        static void LongPress(Vector2 at)
+        {
+            StandIn.PointerDown(at);
+            StandIn.Step(60);   // 1 s, past the 0.8 s long press
+            StandIn.PointerUp();
+            StandIn.Step();
+        }
+
+        static void SaveAs(NodegramMain main, string name)
+        {
+            Menu(main, m => m.saveButton);
+            StandIn.Type(App.Get<InputField>(main, "saveNameInput"), name);
+            App.Tap(In(main, "saveDialog", "Panel/SAVEBtn"));
+        }
+
+        static void OpenImport(NodegramMain main)
+        {
+            Menu(main, m => m.loadButton);
+            App.Tap(In(main, "loadDialog", "Panel/ActionButtons/ImportBtn"));
+        }
+
+        /// <summary>Steps frames, up to about three seconds, until the download has been taken in.</summary>
+        static void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 300 && !done(); i++) { Thread.Sleep(10); StandIn.Step(); }
+        }
+
+        static void AssertImported(NodegramMain main)
+        {
+            WaitFor(() => main.Document.nodes.Count == 2);
+            Assert.Equal(new[] { NodeType.Const, NodeType.Text }, main.Document.nodes.Select(n => n.type));
+            Assert.Equal(7f, main.Document.nodes[0].constValue);
+            Assert.Single(main.Document.connections);
+        }
+
+        [Fact]
+        public void SavedGraphComesBackThroughLoad()
+        {
+            var main = App.Start();
+            SaveAs(main, "demo");
+            Assert.False(App.Get<GameObject>(main, "saveDialog").activeSelf);
+            main.Document.nodes.Add(new NodeData { id = "extra", type = NodeType.Const });
+            main.RebuildUI();
+
+            Menu(main, m => m.loadButton);
+            App.Tap(App.Get<Transform>(main, "loadListContent").Find("Item_demo").gameObject);
+            App.Tap(In(main, "loadDialog", "Panel/ActionButtons/LoadBtn"));
+
+            Assert.Equal(new[] { "const_1", "const_2", "plus_1", "print_1" }, main.Document.nodes.Select(n => n.id));
+            Assert.Equal(4, App.Get<Dictionary<string, NodeUI>>(main, "activeNodes").Count);
+        }
+
+        [Fact]
+        public void SlotOutlivesARestartAndTwoYesDeleteIt()
+        {
+            SaveAs(App.Start(), "demo");
+            var main = App.Start(keepPrefs: true);
+            Menu(main, m => m.loadButton);
+            var list = App.Get<Transform>(main, "loadListContent");
+            App.Tap(list.Find("Item_demo").gameObject);
+
+            App.Tap(In(main, "loadDialog", "Panel/ActionButtons/DeleteBtn"));
+            App.Tap(In(main, "loadDialog", "Panel/DeleteConfirm/YesBtn"));
+            Assert.NotNull(list.Find("Item_demo"));
+            App.Tap(In(main, "loadDialog", "Panel/DeleteConfirm/YesBtn"));
+
+            Assert.Null(list.Find("Item_demo"));
+            Assert.False(PlayerPrefs.HasKey("NodegramSave_demo"));
+        }
+
+        [Fact]
+        public void EmptyNameSavesNothing()
+        {
+            var main = App.Start();
+            SaveAs(main, "");
+            Assert.Empty((List<string>)App.Call(main, "GetSaveSlots"));
+            Assert.True(App.Get<GameObject>(main, "saveDialog").activeSelf);
+        }
+
+        [Fact]
+        public void ImportFromAUrlLoadsTheYamlNodes()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var server = new HttpListener();
+            server.Prefixes.Add($"http://127.0.0.1:{port}/");
+            server.Start();
+            server.BeginGetContext(result =>
+            {
+                var context = server.EndGetContext(result);
+                context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(Yaml));
+                context.Response.Close();
+            }, null);
+
+            var main = App.Start();
+            OpenImport(main);
+            StandIn.Type(App.Get<InputField>(main, "importUrlInput"), $"http://127.0.0.1:{port}/game.nodegram");
+            App.Tap(In(main, "importUrlDialog", "Panel/OK"));
+
+            AssertImported(main);
+        }
+
+        [Fact]
+        public void ImportFromAFileGoesThroughThePicker()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "nodegram-import-test.nodegram");
+            File.WriteAllText(path, Yaml);
+            Environment.SetEnvironmentVariable("NODEGRAM_PICK_FILE", path);
+            try
+            {
+                var main = App.Start();
+                OpenImport(main);
+                App.Tap(In(main, "importUrlDialog", "Panel/File"));
+                AssertImported(main);
+                Assert.False(App.Get<GameObject>(main, "importUrlDialog").activeSelf);
+            }
+            finally { Environment.SetEnvironmentVariable("NODEGRAM_PICK_FILE", null); }
+        }
+
+        [Fact]
+        public void ABadUrlLeavesTheDocumentAndSaysSo()
+        {
+            var main = App.Start();
+            var before = main.Document;
+            OpenImport(main);
+            StandIn.Type(App.Get<InputField>(main, "importUrlInput"), "http://127.0.0.1:1/missing.nodegram");
+            App.Tap(In(main, "importUrlDialog", "Panel/OK"));
+
+            var toast = App.Get<GameObject>(main, "toastOverlay");
+            WaitFor(() => toast.activeSelf);
+            Assert.StartsWith("読み込みに失敗しました", App.Get<Text>(main, "toastText").text);
+            Assert.Same(before, main.Document);
+            Assert.Equal(4, main.Document.nodes.Count);
+        }
+
+        [Fact]
+        public void LongPressOnAWiredInputPortThenYesRemovesTheWire()
+        {
+            var main = App.Start();
+            StandIn.Step();
+            var port = UnityEngine.Object.FindObjectsByType<PortUI>().Single(p => p.isInput && p.nodeId == "print_1" && p.portIndex == 0);
+            LongPress(Center(port.transform));
+            App.Tap(In(main, "deleteConnectionDialog", "Panel/YESBtn"));
+
+            Assert.DoesNotContain(main.Document.connections, c => c.inputNodeId == "print_1");
+            Assert.Equal(2, App.Get<List<ConnectionLineUI>>(main, "activeLines").Count);
+            Assert.False(App.Get<GameObject>(main, "deleteConnectionDialog").activeSelf);
+        }
+
+        [Fact]
+        public void LongPressOnAParentLineThenYesUnlinksTheChild()
+        {
+            var main = App.Start();
+            main.Document.nodes.Find(n => n.id == "const_2").parentNodeId = "const_1";
+            main.RebuildUI();
+            var line = App.Get<List<ConnectionLineUI>>(main, "activeLines").Single(l => l.isParentChildLine);
+            // A fifth of the way from the child's port, in the gap between the two nodes.
+            LongPress(line.transform.TransformPoint(Vector2.Lerp(line.StartPoint, line.EndPoint, 0.2f)));
+            App.Tap(In(main, "deleteConnectionDialog", "Panel/YESBtn"));
+
+            Assert.Equal("", main.Document.nodes.Find(n => n.id == "const_2").parentNodeId);
+            Assert.Equal(3, main.Document.connections.Count);
+        }
+
+        [Fact]
+        public void RefreshFromMenuRebuildsTheView()
+        {
+            var main = App.Start();
+            main.Document.nodes.Add(new NodeData { id = "extra", type = NodeType.Const });
+            Menu(main, m => m.refreshButton);
+            Assert.True(App.Get<Dictionary<string, NodeUI>>(main, "activeNodes").ContainsKey("extra"));
+        }
+
+        [Fact]
+        public void QuitThenYesEndsThePlayer()
+        {
+            var main = App.Start();
+            Menu(main, m => m.quitButton);
+            App.Tap(In(main, "quitDialog", "Panel/YESBtn"));
+            Assert.True(StandIn.QuitRequested);
+        }
+    }
+}

@@ -1,0 +1,111 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Nodegram.Tests
+{
+    /// <summary>Issue 7: each slip that gave a wrong result, one test each.</summary>
+    public class SlipTests
+    {
+        static Vector2 Centre(Component c)
+        {
+            var corners = new Vector3[4];
+            c.GetComponent<RectTransform>().GetWorldCorners(corners);
+            return (corners[0] + corners[2]) / 2f;
+        }
+
+        static void Drag(Vector2 from, Vector2 by)
+        {
+            StandIn.PointerDown(from);
+            StandIn.Step();
+            StandIn.PointerMove(from + by / 2f);
+            StandIn.Step();
+            StandIn.PointerMove(from + by);
+            StandIn.Step();
+            StandIn.PointerUp();
+            StandIn.Step();
+        }
+
+        [Fact]
+        public void ABackgroundDragPansTheLayoutView()
+        {
+            var main = App.Start();
+            NodegramStateManager.Instance.ChangeMode(AppMode.Layout);
+            StandIn.Step(30);   // past the background's double-press window
+            var view = App.Get<RectTransform>(main, "layoutViewContainer");
+            Vector2 before = view.anchoredPosition;
+
+            var corners = new Vector3[4];
+            App.Get<GameObject>(main, "layoutPanel").GetComponent<RectTransform>().GetWorldCorners(corners);
+            Drag((Vector2)corners[0] + new Vector2(40f, 40f), new Vector2(100f, 50f));
+
+            Assert.Equal(before + new Vector2(100f, 50f), view.anchoredPosition);
+        }
+
+        [Fact]
+        public void FitViewZoomsOutToTheEditorFloorOf02()
+        {
+            var main = App.Start();
+            main.Document.nodes[0].position = new Vector2(-20000f, 0f);
+            main.Document.nodes[1].position = new Vector2(20000f, 0f);
+            main.FitViewToAllNodes();
+            Assert.Equal(0.2f, App.Get<RectTransform>(main, "viewContainer").localScale.x, 4);
+        }
+
+        [Fact]
+        public void LongPressOnARedParentLineOffersToUnlinkTheChild()
+        {
+            var main = App.Start();
+            var child = main.Document.nodes.Find(n => n.id == "const_2");
+            child.parentNodeId = "const_1";
+            child.position = new Vector2(-560f, -700f);   // the line's middle clear of the nodes
+            main.RebuildUI();
+            var red = App.Get<List<ConnectionLineUI>>(main, "activeLines").Last();
+            StandIn.Step(30);
+
+            StandIn.PointerDown(red.rectTransform.TransformPoint((red.StartPoint + red.EndPoint) / 2f));
+            StandIn.Step(60);   // past the line's 0.8 s long press
+            StandIn.PointerUp();
+            StandIn.Step();
+
+            Assert.Equal("const_2", App.Get<string>(main, "pendingDeleteParentChildNodeId"));
+            Assert.True(App.Get<GameObject>(main, "deleteConnectionDialog").activeSelf);
+        }
+
+        [Fact]
+        public void DraggingASelectedParentWithItsSelectedChildMovesTheChildOnce()
+        {
+            var main = App.Start();
+            var parent = new NodeData { id = "p", type = NodeType.Rect, layoutPosition = new Vector2(-200f, 0f), layoutWidthRatio = 100f, fontSize = 100 };
+            var child = new NodeData { id = "c", type = NodeType.Rect, layoutPosition = new Vector2(200f, 0f), layoutWidthRatio = 100f, fontSize = 100, parentNodeId = "p" };
+            main.Document.nodes.AddRange(new[] { parent, child });
+            main.selectedNodeIds.UnionWith(new[] { "p", "c" });
+            NodegramStateManager.Instance.ChangeMode(AppMode.Layout);
+
+            var objects = App.Get<Dictionary<string, LayoutObjectUI>>(main, "activeLayoutObjects");
+            Drag(Centre(objects["p"]), new Vector2(80f, 0f));
+
+            Assert.NotEqual(-200f, parent.layoutPosition.x);
+            Assert.Equal(parent.layoutPosition.x + 400f, child.layoutPosition.x, 3);
+        }
+
+        [Fact]
+        public void CloneKeepsTheStopButtonColour()
+        {
+            Assert.Equal(5, new NodeData { stopButtonColorIndex = 5 }.Clone().stopButtonColorIndex);
+        }
+
+        [Fact]
+        public void YamlUnescapesQuotesAndBackslashesAndKeepsTheKeysAfterThem()
+        {
+            var doc = new NodegramDocument();
+            doc.nodes.Add(new NodeData { type = NodeType.Text, textValue = "He said \"hi\", ok \\o/", coordMode = 0, layer = 7 });
+
+            var back = NodegramYaml.Deserialize(NodegramYaml.Serialize(doc)).nodes[0];
+
+            Assert.Equal("He said \"hi\", ok \\o/", back.textValue);
+            Assert.Equal((0, 7), (back.coordMode, back.layer));
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Nodegram.Tests
+{
+    /// <summary>Issue 3: the UI that SetupUIHierachy builds, seen through the boot and the pointer.</summary>
+    public class StartupTests
+    {
+        [Fact]
+        public void BootShowsTheExampleGraphRunningInTheEditor()
+        {
+            var main = App.Start();
+
+            Assert.Equal(AppMode.Editor, NodegramStateManager.Instance.CurrentMode);
+            var nodes = App.Get<Dictionary<string, NodeUI>>(main, "activeNodes");
+            Assert.Equal(new[] { "const_1", "const_2", "plus_1", "print_1" }, nodes.Keys);
+            Assert.All(nodes.Values, n => Assert.True(n.gameObject.activeInHierarchy));
+            Assert.Equal(3, App.Get<List<ConnectionLineUI>>(main, "activeLines").Count);
+            StandIn.Step();
+            Assert.Equal("15", nodes["print_1"].valueText.text);
+            Assert.True(App.Get<GameObject>(main, "playButton").activeInHierarchy);
+            var menu = App.Get<GameObject>(main, "menuButton");
+            Assert.True(menu.activeInHierarchy);
+            Assert.Equal("MENU", menu.GetComponentInChildren<Text>().text);
+        }
+
+        [Fact]
+        public void LongPressOnBackgroundOpensCreateNodeAndPlusAddsANode()
+        {
+            var main = App.Start();
+            StandIn.Step(30);   // past the background's double-press window after startup
+
+            var corners = new Vector3[4];
+            App.Get<GameObject>(main, "editorPanel").GetComponent<RectTransform>().GetWorldCorners(corners);
+            StandIn.PointerDown((Vector2)corners[0] + new Vector2(40f, 40f));
+            StandIn.Step(60);   // 1 s, past the 0.8 s long press
+            StandIn.PointerUp();
+            StandIn.Step();
+            Assert.Equal(AppMode.CreateNode, NodegramStateManager.Instance.CurrentMode);
+
+            var plus = App.Get<GameObject>(main, "createNodePanel").GetComponentsInChildren<Button>().Single(b => b.name == "PlusBtn");
+            App.Tap(plus.gameObject);
+
+            Assert.Equal(AppMode.Editor, NodegramStateManager.Instance.CurrentMode);
+            Assert.Equal(2, main.Document.nodes.Count(n => n.type == NodeType.Plus));
+            Assert.Equal(5, App.Get<Dictionary<string, NodeUI>>(main, "activeNodes").Count);
+        }
+    }
+}
