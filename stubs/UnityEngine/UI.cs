@@ -1,6 +1,7 @@
 // Stand-in for Unity's UnityEngine.UI graphics (Graphic, Image, Text, Shadow/Outline, RectMask2D/Mask, CanvasScaler,
 // GraphicRaycaster, VertexHelper), the canvas update, RectTransformUtility and the text enums: not Unity; only the
 // members src/ and the other stand-in files call. No renderer: meshes are built (OnPopulateMesh) but not drawn.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -9,7 +10,6 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     public struct UIVertex
     {
@@ -70,16 +70,12 @@ namespace UnityEngine.UI
             }
             finally { running = false; }
         }
-
-        /// <summary>Called by StandIn.Reset: forgets the graphics of the old world.</summary>
-        internal static void ResetState() => dirty.Clear();
     }
 
     public class VertexHelper
     {
         internal readonly List<UIVertex> Vertices = new List<UIVertex>();
         internal readonly List<int> Indices = new List<int>();
-        public int currentVertCount => Vertices.Count;
         public void Clear() { Vertices.Clear(); Indices.Clear(); }
         public void AddVert(UIVertex v) => Vertices.Add(v);
         public void AddTriangle(int idx0, int idx1, int idx2) { Indices.Add(idx0); Indices.Add(idx1); Indices.Add(idx2); }
@@ -94,12 +90,11 @@ namespace UnityEngine.UI
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public RectTransform rectTransform => transform as RectTransform;
 
-        public virtual void SetAllDirty() => SetVerticesDirty();
         /// <summary>OnPopulateMesh runs before the frame ends (or at the next Canvas.ForceUpdateCanvases).</summary>
         public virtual void SetVerticesDirty() => CanvasUpdate.MarkDirty(this);
 
         protected virtual void Awake() { }
-        protected virtual void OnEnable() => SetAllDirty();
+        protected virtual void OnEnable() => SetVerticesDirty();
 
         internal void Rebuild() => OnPopulateMesh(new VertexHelper());
 
@@ -150,79 +145,35 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
 
-        [SerializeField] private Sprite m_Sprite;
-        [SerializeField] private Type m_Type = Type.Simple;
-        [SerializeField] private bool m_PreserveAspect;
-
-        public Sprite sprite { get => m_Sprite; set { if (m_Sprite == value) return; m_Sprite = value; SetAllDirty(); } }
-        public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
-        public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }
+        public Sprite sprite { get; set; }
+        public Type type { get; set; }
+        public bool preserveAspect { get; set; }
 
         /// <summary>Layout input: the sprite's size in canvas units (100 reference pixels per unit); 0 without a sprite.</summary>
         internal float PreferredSize(int axis) =>
-            m_Sprite == null ? 0f : (axis == 0 ? m_Sprite.rect.width : m_Sprite.rect.height) * 100f / m_Sprite.pixelsPerUnit;
+            sprite == null ? 0f : (axis == 0 ? sprite.rect.width : sprite.rect.height) * 100f / sprite.pixelsPerUnit;
     }
 
-    /// <summary>
-    /// Measures without a font: each character below U+0080 advances 0.6 of the font size, any other the full size;
-    /// a line is 1.15 font sizes high. Wrapped text breaks at spaces, or anywhere in a word wider than the rect.
-    /// </summary>
+    /// <summary>Holds its values; no font metrics, so it gives layout no preferred size (none of the app's layouts asks).</summary>
     public class Text : MaskableGraphic
     {
-        [SerializeField] private string m_Text = "";
-        [SerializeField] private Font m_Font;
-        [SerializeField] private int m_FontSize = 14;
-        [SerializeField] private FontStyle m_FontStyle = FontStyle.Normal;
-        [SerializeField] private TextAnchor m_Alignment = TextAnchor.UpperLeft;
-        [SerializeField] private HorizontalWrapMode m_HorizontalOverflow = HorizontalWrapMode.Wrap;
-        [SerializeField] private VerticalWrapMode m_VerticalOverflow = VerticalWrapMode.Truncate;
-
-        public virtual string text
-        {
-            get => m_Text;
-            set { value ??= ""; if (m_Text == value) return; m_Text = value; SetVerticesDirty(); }
-        }
-        public Font font { get => m_Font; set { m_Font = value; SetAllDirty(); } }
-        public int fontSize { get => m_FontSize; set { m_FontSize = value; SetVerticesDirty(); } }
-        public FontStyle fontStyle { get => m_FontStyle; set { m_FontStyle = value; SetVerticesDirty(); } }
-        public TextAnchor alignment { get => m_Alignment; set { m_Alignment = value; SetVerticesDirty(); } }
-        public HorizontalWrapMode horizontalOverflow { get => m_HorizontalOverflow; set { m_HorizontalOverflow = value; SetVerticesDirty(); } }
-        public VerticalWrapMode verticalOverflow { get => m_VerticalOverflow; set { m_VerticalOverflow = value; SetVerticesDirty(); } }
-
-        public virtual float preferredWidth => m_Text.Split('\n').Max(Advance);
-        public virtual float preferredHeight => Lines(m_HorizontalOverflow == HorizontalWrapMode.Wrap ? rectTransform.rect.width : float.MaxValue) * m_FontSize * 1.15f;
-
-        private float Advance(string s) { float w = 0; foreach (char c in s) w += c < 0x80 ? m_FontSize * 0.6f : m_FontSize; return w; }
-
-        private int Lines(float maxWidth)
-        {
-            int lines = 0;
-            foreach (string para in m_Text.Split('\n'))
-            {
-                lines++;
-                float x = 0;
-                foreach (string word in para.Split(' '))
-                {
-                    float w = Advance(word), space = x > 0 ? Advance(" ") : 0;
-                    if (x > 0 && x + space + w > maxWidth) { lines++; x = 0; space = 0; }
-                    // A word wider than the line breaks inside itself.
-                    while (w > maxWidth && maxWidth > 0) { lines++; w -= maxWidth; }
-                    x += space + w;
-                }
-            }
-            return lines;
-        }
+        private string m_Text = "";
+        /// <summary>null reads back as "", as in Unity.</summary>
+        public virtual string text { get => m_Text; set => m_Text = value ?? ""; }
+        public Font font { get; set; }
+        public int fontSize { get; set; } = 14;
+        public TextAnchor alignment { get; set; }
+        public HorizontalWrapMode horizontalOverflow { get; set; }
+        public VerticalWrapMode verticalOverflow { get; set; }
     }
 
     /// <summary>Holds its values; the effect itself would be drawn by the renderer.</summary>
     public class Shadow : MonoBehaviour
     {
-        [SerializeField] private Color m_EffectColor = new Color(0f, 0f, 0f, 0.5f);
-        [SerializeField] private Vector2 m_EffectDistance = new Vector2(1f, -1f);
-        public Color effectColor { get => m_EffectColor; set => m_EffectColor = value; }
-        public Vector2 effectDistance { get => m_EffectDistance; set => m_EffectDistance = value; }
+        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
+        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
     }
 
     public class Outline : Shadow { }
@@ -234,12 +185,9 @@ namespace UnityEngine.UI
             !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint((RectTransform)transform, sp, eventCamera);
     }
 
-    public class Mask : MonoBehaviour, ICanvasRaycastFilter
+    public class Mask : RectMask2D
     {
-        [SerializeField] private bool m_ShowMaskGraphic = true;
-        public bool showMaskGraphic { get => m_ShowMaskGraphic; set => m_ShowMaskGraphic = value; }
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) =>
-            !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint((RectTransform)transform, sp, eventCamera);
+        public bool showMaskGraphic { get; set; } = true;
     }
 
     /// <summary>Marks a canvas whose graphics the event system raycasts (see Graphic.ActiveRaycastGraphics).</summary>
@@ -250,20 +198,11 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
 
-        [SerializeField] private ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
-        [SerializeField] private float m_ScaleFactor = 1f;
-        [SerializeField] private Vector2 m_ReferenceResolution = new Vector2(800, 600);
-        [SerializeField] private ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
-        [SerializeField] private float m_MatchWidthOrHeight;
-
-        public ScaleMode uiScaleMode { get => m_UiScaleMode; set => m_UiScaleMode = value; }
-        public float scaleFactor { get => m_ScaleFactor; set => m_ScaleFactor = Mathf.Max(0.01f, value); }
-        public Vector2 referenceResolution { get => m_ReferenceResolution; set => m_ReferenceResolution = value; }
-        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set => m_ScreenMatchMode = value; }
-        public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set => m_MatchWidthOrHeight = value; }
+        public ScaleMode uiScaleMode { get; set; }
+        public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
+        public float matchWidthOrHeight { get; set; }
 
         protected virtual void OnEnable() => Handle();
         protected virtual void Update() => Handle();
@@ -271,15 +210,11 @@ namespace UnityEngine.UI
         private void Handle()
         {
             var canvas = GetComponent<Canvas>();
-            if (canvas == null || !canvas.isRootCanvas || m_UiScaleMode == ScaleMode.ConstantPhysicalSize) return;
-            if (m_UiScaleMode == ScaleMode.ConstantPixelSize) { canvas.scaleFactor = m_ScaleFactor; return; }
-            float w = Screen.width / m_ReferenceResolution.x, h = Screen.height / m_ReferenceResolution.y;
-            canvas.scaleFactor = m_ScreenMatchMode == ScreenMatchMode.Expand ? Mathf.Min(w, h)
-                : m_ScreenMatchMode == ScreenMatchMode.Shrink ? Mathf.Max(w, h)
-                // Weighted in log2 space, so doubling one side counts as much as halving the other.
-                : Mathf.Pow(2f, Mathf.Lerp(Log2(w), Log2(h), m_MatchWidthOrHeight));
+            if (canvas == null || !canvas.isRootCanvas) return;
+            if (uiScaleMode == ScaleMode.ConstantPixelSize) { canvas.scaleFactor = 1f; return; }
+            // Width and height ratios weighted in log2 space, so doubling one side counts as much as halving the other.
+            double w = Math.Log(Screen.width / referenceResolution.x, 2), h = Math.Log(Screen.height / referenceResolution.y, 2);
+            canvas.scaleFactor = (float)Math.Pow(2, w + (h - w) * Mathf.Clamp01(matchWidthOrHeight));
         }
-
-        private static float Log2(float v) => (float)System.Math.Log(v, 2);
     }
 }

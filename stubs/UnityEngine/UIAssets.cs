@@ -4,9 +4,9 @@ using System;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect, Tight }
 
     /// <summary>No glyphs: Text measures with fixed per-character advances (see Text).</summary>
@@ -23,14 +23,11 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private readonly Color[] pixels;
-        public TextureFormat format { get; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             pixels = new Color[width * height];
             // A new texture's content is undefined in Unity; this one starts as Unity's usual grey (205/255).
             Array.Fill(pixels, new Color(0.804f, 0.804f, 0.804f, 0.804f));
@@ -53,7 +50,6 @@ namespace UnityEngine
                 throw new ArgumentException("SetPixels called with invalid number of pixels in the array");
             Array.Copy(colors, pixels, pixels.Length);
         }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         /// <summary>Nothing to upload: the pixels already are what GetPixel reads.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
@@ -62,19 +58,12 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        /// <summary>In pixels from the rect's bottom-left, as Unity reports it.</summary>
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f,
             uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
         {
-            return new Sprite
-            {
-                texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit, border = border,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-            };
+            return new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit };
         }
     }
 }

@@ -11,7 +11,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.RemoveAll(c => c == call);
         /// <summary>Listeners added while it runs are called from the next Invoke on.</summary>
         public void Invoke() { foreach (var c in calls.ToArray()) c(); }
     }

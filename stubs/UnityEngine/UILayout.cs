@@ -46,7 +46,6 @@ namespace UnityEngine.UI
                     case LayoutElement e: v = e.Get(axis, kind); priority = 1; break;
                     case LayoutGroup g: v = g.Input(axis, kind); break;
                     case Image img: v = kind == 1 ? img.PreferredSize(axis) : kind == 2 ? -1 : 0; break;
-                    case Text txt: v = kind == 1 ? (axis == 0 ? txt.preferredWidth : txt.preferredHeight) : kind == 2 ? -1 : 0; break;
                     default: continue;
                 }
                 if (priority < best || v < 0) continue;
@@ -57,62 +56,42 @@ namespace UnityEngine.UI
         }
     }
 
+    /// <summary>Negative values (the default) leave the size to the other components.</summary>
     public class LayoutElement : MonoBehaviour
     {
-        [SerializeField] private bool m_IgnoreLayout;
-        [SerializeField] private float m_MinWidth = -1, m_MinHeight = -1, m_PreferredWidth = -1, m_PreferredHeight = -1;
-        [SerializeField] private float m_FlexibleWidth = -1, m_FlexibleHeight = -1;
+        public float minHeight { get; set; } = -1;
+        public float preferredWidth { get; set; } = -1;
+        public float preferredHeight { get; set; } = -1;
 
-        public bool ignoreLayout { get => m_IgnoreLayout; set => m_IgnoreLayout = value; }
-        public float minWidth { get => m_MinWidth; set => m_MinWidth = value; }
-        public float minHeight { get => m_MinHeight; set => m_MinHeight = value; }
-        public float preferredWidth { get => m_PreferredWidth; set => m_PreferredWidth = value; }
-        public float preferredHeight { get => m_PreferredHeight; set => m_PreferredHeight = value; }
-        public float flexibleWidth { get => m_FlexibleWidth; set => m_FlexibleWidth = value; }
-        public float flexibleHeight { get => m_FlexibleHeight; set => m_FlexibleHeight = value; }
-
-        internal float Get(int axis, int kind) => kind == 0 ? (axis == 0 ? m_MinWidth : m_MinHeight)
-            : kind == 1 ? (axis == 0 ? m_PreferredWidth : m_PreferredHeight) : (axis == 0 ? m_FlexibleWidth : m_FlexibleHeight);
+        internal float Get(int axis, int kind) => kind == 0 && axis == 1 ? minHeight : kind == 1 ? (axis == 0 ? preferredWidth : preferredHeight) : -1;
     }
 
+    /// <summary>Sets its own height to its preferred height (the app fits heights only).</summary>
     public class ContentSizeFitter : MonoBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-
-        [SerializeField] private FitMode m_HorizontalFit = FitMode.Unconstrained;
-        [SerializeField] private FitMode m_VerticalFit = FitMode.Unconstrained;
-        public FitMode horizontalFit { get => m_HorizontalFit; set => m_HorizontalFit = value; }
-        public FitMode verticalFit { get => m_VerticalFit; set => m_VerticalFit = value; }
+        public enum FitMode { Unconstrained, PreferredSize = 2 }
+        public FitMode verticalFit { get; set; }
 
         internal void SetLayout(int axis)
         {
-            var fit = axis == 0 ? m_HorizontalFit : m_VerticalFit;
-            if (fit == FitMode.Unconstrained) return;
-            var rt = (RectTransform)transform;
-            float size = fit == FitMode.MinSize ? LayoutRebuilder.MinSize(rt, axis) : LayoutRebuilder.PreferredSize(rt, axis);
-            rt.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, size);
+            if (axis == 1 && verticalFit == FitMode.PreferredSize)
+                ((RectTransform)transform).SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, LayoutRebuilder.PreferredSize((RectTransform)transform, 1));
         }
     }
 
     public abstract class LayoutGroup : MonoBehaviour
     {
-        [SerializeField] protected RectOffset m_Padding = new RectOffset();
-        [SerializeField] protected TextAnchor m_ChildAlignment = TextAnchor.UpperLeft;
-        public RectOffset padding { get => m_Padding; set => m_Padding = value; }
-        public TextAnchor childAlignment { get => m_ChildAlignment; set => m_ChildAlignment = value; }
+        public RectOffset padding { get; set; } = new RectOffset();
+        public TextAnchor childAlignment { get; set; }
 
         protected RectTransform rectTransform => (RectTransform)transform;
 
-        /// <summary>The children that take part: active, with a RectTransform, not ignoring layout.</summary>
+        /// <summary>The children that take part: the active ones.</summary>
         protected List<RectTransform> RectChildren()
         {
             var list = new List<RectTransform>();
             for (int i = 0; i < transform.childCount; i++)
-            {
-                if (!(transform.GetChild(i) is RectTransform rt) || !rt.gameObject.activeInHierarchy) continue;
-                var le = rt.GetComponent<LayoutElement>();
-                if (le == null || !le.isActiveAndEnabled || !le.ignoreLayout) list.Add(rt);
-            }
+                if (transform.GetChild(i) is RectTransform rt && rt.gameObject.activeInHierarchy) list.Add(rt);
             return list;
         }
 
@@ -120,13 +99,13 @@ namespace UnityEngine.UI
         internal abstract float Input(int axis, int kind);
         internal abstract void SetChildrenAlongAxis(int axis);
 
-        protected float Padding(int axis) => axis == 0 ? m_Padding.horizontal : m_Padding.vertical;
-        protected float AlignmentOnAxis(int axis) => axis == 0 ? (int)m_ChildAlignment % 3 * 0.5f : (int)m_ChildAlignment / 3 * 0.5f;
+        protected float Padding(int axis) => axis == 0 ? padding.horizontal : padding.vertical;
+        protected float AlignmentOnAxis(int axis) => axis == 0 ? (int)childAlignment % 3 * 0.5f : (int)childAlignment / 3 * 0.5f;
 
         protected float StartOffset(int axis, float requiredSpaceWithoutPadding)
         {
             float surplus = rectTransform.rect.size[axis] - (requiredSpaceWithoutPadding + Padding(axis));
-            return (axis == 0 ? m_Padding.left : m_Padding.top) + surplus * AlignmentOnAxis(axis);
+            return (axis == 0 ? padding.left : padding.top) + surplus * AlignmentOnAxis(axis);
         }
 
         /// <summary>Anchors the child to the top-left and places it pos from that edge (down for axis 1).</summary>
@@ -142,23 +121,18 @@ namespace UnityEngine.UI
         }
     }
 
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    /// <summary>Children stacked from the top; across (axis 0) each is sized and aligned on its own.</summary>
+    public class VerticalLayoutGroup : LayoutGroup
     {
-        [SerializeField] private float m_Spacing;
-        [SerializeField] private bool m_ChildForceExpandWidth = true, m_ChildForceExpandHeight = true;
-        [SerializeField] private bool m_ChildControlWidth = true, m_ChildControlHeight = true;
-
-        public float spacing { get => m_Spacing; set => m_Spacing = value; }
-        public bool childForceExpandWidth { get => m_ChildForceExpandWidth; set => m_ChildForceExpandWidth = value; }
-        public bool childForceExpandHeight { get => m_ChildForceExpandHeight; set => m_ChildForceExpandHeight = value; }
-        public bool childControlWidth { get => m_ChildControlWidth; set => m_ChildControlWidth = value; }
-        public bool childControlHeight { get => m_ChildControlHeight; set => m_ChildControlHeight = value; }
-
-        private bool IsVertical => this is VerticalLayoutGroup;
+        public float spacing { get; set; }
+        public bool childForceExpandWidth { get; set; } = true;
+        public bool childForceExpandHeight { get; set; } = true;
+        public bool childControlWidth { get; set; } = true;
+        public bool childControlHeight { get; set; } = true;
 
         private void ChildSizes(RectTransform child, int axis, out float min, out float preferred, out float flexible)
         {
-            bool control = axis == 0 ? m_ChildControlWidth : m_ChildControlHeight;
+            bool control = axis == 0 ? childControlWidth : childControlHeight;
             if (control)
             {
                 min = LayoutRebuilder.MinSize(child, axis);
@@ -166,13 +140,13 @@ namespace UnityEngine.UI
                 flexible = LayoutRebuilder.FlexibleSize(child, axis);
             }
             else { min = preferred = child.sizeDelta[axis]; flexible = 0; }
-            if (axis == 0 ? m_ChildForceExpandWidth : m_ChildForceExpandHeight) flexible = Mathf.Max(flexible, 1);
+            if (axis == 0 ? childForceExpandWidth : childForceExpandHeight) flexible = Mathf.Max(flexible, 1);
         }
 
         internal override float Input(int axis, int kind)
         {
             float pad = Padding(axis), totalMin = pad, totalPreferred = pad, totalFlexible = 0;
-            bool alongOtherAxis = IsVertical ^ (axis == 1);
+            bool alongOtherAxis = axis == 0;
             var children = RectChildren();
             foreach (var child in children)
             {
@@ -185,22 +159,22 @@ namespace UnityEngine.UI
                 }
                 else
                 {
-                    totalMin += min + m_Spacing;
-                    totalPreferred += preferred + m_Spacing;
+                    totalMin += min + spacing;
+                    totalPreferred += preferred + spacing;
                     totalFlexible += flexible;
                 }
             }
-            if (!alongOtherAxis && children.Count > 0) { totalMin -= m_Spacing; totalPreferred -= m_Spacing; }
+            if (!alongOtherAxis && children.Count > 0) { totalMin -= spacing; totalPreferred -= spacing; }
             return kind == 0 ? totalMin : kind == 1 ? Mathf.Max(totalMin, totalPreferred) : totalFlexible;
         }
 
         internal override void SetChildrenAlongAxis(int axis)
         {
             float size = rectTransform.rect.size[axis];
-            bool control = axis == 0 ? m_ChildControlWidth : m_ChildControlHeight;
+            bool control = axis == 0 ? childControlWidth : childControlHeight;
             float alignment = AlignmentOnAxis(axis);
             var children = RectChildren();
-            if (IsVertical ^ (axis == 1))
+            if (axis == 0)
             {
                 float innerSize = size - Padding(axis);
                 foreach (var child in children)
@@ -214,7 +188,7 @@ namespace UnityEngine.UI
                 return;
             }
             float totalMin = Input(axis, 0), totalPreferred = Input(axis, 1), totalFlexible = Input(axis, 2);
-            float pos = axis == 0 ? m_Padding.left : m_Padding.top;
+            float pos = axis == 0 ? padding.left : padding.top;
             float flexMultiplier = 0;
             float surplus = size - totalPreferred;
             if (surplus > 0)
@@ -229,63 +203,46 @@ namespace UnityEngine.UI
                 float childSize = Mathf.Lerp(min, preferred, minMaxLerp) + flexible * flexMultiplier;
                 if (control) SetChildAlongAxis(child, axis, pos, childSize);
                 else SetChildAlongAxis(child, axis, pos + (childSize - child.sizeDelta[axis]) * alignment);
-                pos += childSize + m_Spacing;
+                pos += childSize + spacing;
             }
         }
     }
-
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
     public class GridLayoutGroup : LayoutGroup
     {
         public enum Corner { UpperLeft, UpperRight, LowerLeft, LowerRight }
         public enum Axis { Horizontal, Vertical }
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+        public enum Constraint { Flexible, FixedColumnCount }
 
-        [SerializeField] private Corner m_StartCorner = Corner.UpperLeft;
-        [SerializeField] private Axis m_StartAxis = Axis.Horizontal;
-        [SerializeField] private Vector2 m_CellSize = new Vector2(100, 100);
-        [SerializeField] private Vector2 m_Spacing = Vector2.zero;
-        [SerializeField] private Constraint m_Constraint = Constraint.Flexible;
-        [SerializeField] private int m_ConstraintCount = 2;
-
-        public Corner startCorner { get => m_StartCorner; set => m_StartCorner = value; }
-        public Axis startAxis { get => m_StartAxis; set => m_StartAxis = value; }
-        public Vector2 cellSize { get => m_CellSize; set => m_CellSize = value; }
-        public Vector2 spacing { get => m_Spacing; set => m_Spacing = value; }
-        public Constraint constraint { get => m_Constraint; set => m_Constraint = value; }
-        public int constraintCount { get => m_ConstraintCount; set => m_ConstraintCount = Mathf.Max(1, value); }
-
-        private int CeilDiv(int count, int by) => Mathf.CeilToInt(count / (float)by - 0.001f);
+        private int columns = 2;
+        public Corner startCorner { get; set; }
+        public Axis startAxis { get; set; }
+        public Vector2 cellSize { get; set; } = new Vector2(100, 100);
+        public Vector2 spacing { get; set; }
+        public Constraint constraint { get; set; }
+        public int constraintCount { get => columns; set => columns = Mathf.Max(1, value); }
 
         /// <summary>How many cells fit along axis in this group's rect (at least one).</summary>
         private int CellsThatFit(int axis)
         {
-            float step = m_CellSize[axis] + m_Spacing[axis];
+            float step = cellSize[axis] + spacing[axis];
             if (step <= 0) return int.MaxValue;
-            return Mathf.Max(1, Mathf.FloorToInt((rectTransform.rect.size[axis] - Padding(axis) + m_Spacing[axis] + 0.001f) / step));
+            return Mathf.Max(1, Mathf.FloorToInt((rectTransform.rect.size[axis] - Padding(axis) + spacing[axis] + 0.001f) / step));
         }
 
         internal override float Input(int axis, int kind)
         {
             if (kind == 2) return -1;
             int count = RectChildren().Count, min, preferred;
+            bool fixedColumns = constraint == Constraint.FixedColumnCount;
             if (axis == 0)
             {
-                if (m_Constraint == Constraint.FixedColumnCount) min = preferred = m_ConstraintCount;
-                else if (m_Constraint == Constraint.FixedRowCount) min = preferred = CeilDiv(count, m_ConstraintCount);
-                else { min = 1; preferred = Mathf.CeilToInt(Mathf.Sqrt(count)); }
+                min = fixedColumns ? constraintCount : 1;
+                preferred = fixedColumns ? constraintCount : Mathf.CeilToInt(Mathf.Sqrt(count));
             }
-            else
-            {
-                if (m_Constraint == Constraint.FixedColumnCount) min = CeilDiv(count, m_ConstraintCount);
-                else if (m_Constraint == Constraint.FixedRowCount) min = m_ConstraintCount;
-                else min = Mathf.CeilToInt(count / (float)CellsThatFit(0));
-                preferred = min;
-            }
+            else preferred = min = fixedColumns ? Mathf.CeilToInt(count / (float)constraintCount - 0.001f) : Mathf.CeilToInt(count / (float)CellsThatFit(0));
             float cells = kind == 0 ? min : preferred;
-            return Padding(axis) + (m_CellSize[axis] + m_Spacing[axis]) * cells - m_Spacing[axis];
+            return Padding(axis) + (cellSize[axis] + spacing[axis]) * cells - spacing[axis];
         }
 
         internal override void SetChildrenAlongAxis(int axis)
@@ -297,26 +254,21 @@ namespace UnityEngine.UI
                 foreach (var child in children)
                 {
                     child.anchorMin = child.anchorMax = Vector2.up;
-                    child.sizeDelta = m_CellSize;
+                    child.sizeDelta = cellSize;
                 }
                 return;
             }
             int count = children.Count, cellsX = 1, cellsY = 1;
-            if (m_Constraint == Constraint.FixedColumnCount)
+            if (constraint == Constraint.FixedColumnCount)
             {
-                cellsX = m_ConstraintCount;
+                cellsX = constraintCount;
                 if (count > cellsX) cellsY = count / cellsX + (count % cellsX > 0 ? 1 : 0);
-            }
-            else if (m_Constraint == Constraint.FixedRowCount)
-            {
-                cellsY = m_ConstraintCount;
-                if (count > cellsY) cellsX = count / cellsY + (count % cellsY > 0 ? 1 : 0);
             }
             else { cellsX = CellsThatFit(0); cellsY = CellsThatFit(1); }
 
-            int cornerX = (int)m_StartCorner % 2, cornerY = (int)m_StartCorner / 2;
+            int cornerX = (int)startCorner % 2, cornerY = (int)startCorner / 2;
             int perMainAxis, actualX, actualY;
-            if (m_StartAxis == Axis.Horizontal)
+            if (startAxis == Axis.Horizontal)
             {
                 perMainAxis = cellsX;
                 actualX = Mathf.Clamp(cellsX, 1, count);
@@ -328,16 +280,16 @@ namespace UnityEngine.UI
                 actualY = Mathf.Clamp(cellsY, 1, count);
                 actualX = Mathf.Clamp(cellsX, 1, Mathf.CeilToInt(count / (float)perMainAxis));
             }
-            float startX = StartOffset(0, actualX * m_CellSize.x + (actualX - 1) * m_Spacing.x);
-            float startY = StartOffset(1, actualY * m_CellSize.y + (actualY - 1) * m_Spacing.y);
+            float startX = StartOffset(0, actualX * cellSize.x + (actualX - 1) * spacing.x);
+            float startY = StartOffset(1, actualY * cellSize.y + (actualY - 1) * spacing.y);
             for (int i = 0; i < count; i++)
             {
-                int x = m_StartAxis == Axis.Horizontal ? i % perMainAxis : i / perMainAxis;
-                int y = m_StartAxis == Axis.Horizontal ? i / perMainAxis : i % perMainAxis;
+                int x = startAxis == Axis.Horizontal ? i % perMainAxis : i / perMainAxis;
+                int y = startAxis == Axis.Horizontal ? i / perMainAxis : i % perMainAxis;
                 if (cornerX == 1) x = actualX - 1 - x;
                 if (cornerY == 1) y = actualY - 1 - y;
-                SetChildAlongAxis(children[i], 0, startX + (m_CellSize.x + m_Spacing.x) * x, m_CellSize.x);
-                SetChildAlongAxis(children[i], 1, startY + (m_CellSize.y + m_Spacing.y) * y, m_CellSize.y);
+                SetChildAlongAxis(children[i], 0, startX + (cellSize.x + spacing.x) * x, cellSize.x);
+                SetChildAlongAxis(children[i], 1, startY + (cellSize.y + spacing.y) * y, cellSize.y);
             }
         }
     }

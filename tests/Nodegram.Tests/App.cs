@@ -15,7 +15,7 @@ namespace Nodegram.Tests
         {
             if (!keepPrefs)
             {
-                string prefs = Path.Combine(Path.GetTempPath(), "nodegram-tests-prefs.json");
+                string prefs = Path.Combine(Path.GetTempPath(), "nodegram-tests-prefs-" + System.Environment.ProcessId + ".json");
                 File.Delete(prefs);
                 System.Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", prefs);
             }
