@@ -4,66 +4,52 @@
 // No keyboard focus, caret, colour transitions or dropdown list popup.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    /// <summary>Takes pointer down/up/enter/exit like Unity's, so those stop at it instead of reaching its parents.</summary>
-    public class Selectable : MonoBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler
+    /// <summary>Takes pointer down and up like Unity's, so those stop at it instead of reaching its parents.</summary>
+    public class Selectable : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
     {
-        [SerializeField] private bool m_Interactable = true;
-        public bool interactable { get => m_Interactable; set => m_Interactable = value; }
-
         public virtual void OnPointerDown(PointerEventData eventData) { }
         public virtual void OnPointerUp(PointerEventData eventData) { }
-        public virtual void OnPointerEnter(PointerEventData eventData) { }
-        public virtual void OnPointerExit(PointerEventData eventData) { }
-
-        internal bool UsableByUser => isActiveAndEnabled && m_Interactable;
     }
 
     public class Button : Selectable, IPointerClickHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
-        private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
-        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button == PointerEventData.InputButton.Left && UsableByUser) m_OnClick.Invoke();
+            if (eventData.button == PointerEventData.InputButton.Left && isActiveAndEnabled) onClick.Invoke();
         }
     }
 
-    /// <summary>Takes clicks and drags (text selection in Unity), so those stop at it.</summary>
+    /// <summary>Takes clicks and drags (text selection in Unity), so those stop at it. No focus or caret.</summary>
     public class InputField : Selectable, IPointerClickHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
-        public enum ContentType { Standard, IntegerNumber, DecimalNumber }
+        public enum ContentType { Standard, DecimalNumber = 3 }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
 
-        [SerializeField] private string m_Text = "";
-        [SerializeField] private Text m_TextComponent;
-        [SerializeField] private Graphic m_Placeholder;
-        [SerializeField] private ContentType m_ContentType = ContentType.Standard;
-        [SerializeField] private int m_CharacterLimit;
-        [SerializeField] private bool m_CustomCaretColor;
-        [SerializeField] private Color m_CaretColor = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
-        [SerializeField] private int m_CaretWidth = 1;
-        private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        private SubmitEvent m_OnEndEdit = new SubmitEvent();
+        private string m_Text = "";
+        private Text m_TextComponent;
+        private Graphic m_Placeholder;
 
         /// <summary>Setting it validates by contentType, cuts at characterLimit and fires onValueChanged if it changed.</summary>
         public string text { get => m_Text; set => SetText(value); }
         public Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
-        public ContentType contentType { get => m_ContentType; set => m_ContentType = value; }
-        public int characterLimit { get => m_CharacterLimit; set => m_CharacterLimit = Math.Max(0, value); }
-        public bool customCaretColor { get => m_CustomCaretColor; set => m_CustomCaretColor = value; }
-        public Color caretColor { get => m_CaretColor; set => m_CaretColor = value; }
-        public int caretWidth { get => m_CaretWidth; set => m_CaretWidth = value; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
+        public ContentType contentType { get; set; }
+        public int characterLimit { get; set; }
+        public bool customCaretColor { get; set; }
+        public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
+        public int caretWidth { get; set; } = 1;
+        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
+        public SubmitEvent onEndEdit { get; } = new SubmitEvent();
 
         protected virtual void OnEnable() => UpdateLabel();
         public virtual void OnPointerClick(PointerEventData eventData) { }
@@ -76,25 +62,18 @@ namespace UnityEngine.UI
             value ??= "";
             if (m_Text == value) return;
             string result = "";
-            int n = m_CharacterLimit > 0 ? Math.Min(m_CharacterLimit, value.Length) : value.Length;
+            int n = characterLimit > 0 ? Math.Min(characterLimit, value.Length) : value.Length;
             for (int i = 0; i < n; i++)
-            {
-                char c = Validate(result, value[i]);
-                if (c != 0) result += c;
-            }
-            m_Text = result;
-            UpdateLabel();
-            m_OnValueChanged.Invoke(m_Text);
+                if (Accepts(result, value[i])) result += value[i];
+            Changed(result);
         }
 
-        /// <summary>The character as typed at the end of text, or 0 where the content type refuses it.</summary>
-        private char Validate(string text, char ch)
+        private void Changed(string value)
         {
-            if (m_ContentType == ContentType.Standard) return ch;
-            if (ch >= '0' && ch <= '9') return ch;
-            if (ch == '-' && text.Length == 0) return ch;
-            if (ch == '.' && m_ContentType == ContentType.DecimalNumber && !text.Contains('.')) return ch;
-            return (char)0;
+            m_Text = value;
+            if (m_TextComponent != null) m_TextComponent.text = m_Text;
+            if (m_Placeholder != null) m_Placeholder.enabled = m_Text.Length == 0;
+            onValueChanged.Invoke(m_Text);
         }
 
         private void UpdateLabel()
@@ -103,27 +82,28 @@ namespace UnityEngine.UI
             if (m_Placeholder != null) m_Placeholder.enabled = m_Text.Length == 0;
         }
 
+        /// <summary>Whether ch may follow text: a decimal number takes digits, a leading '-' and one '.'.</summary>
+        private bool Accepts(string text, char ch) => contentType == ContentType.Standard
+            || ch >= '0' && ch <= '9' || ch == '-' && text.Length == 0 || ch == '.' && !text.Contains('.');
+
         /// <summary>
         /// As a user: selects all, types the characters one by one (the first accepted one replaces the old text; each
         /// accepted one fires onValueChanged), then ends the edit (onEndEdit).
         /// </summary>
         internal void TypeAsUser(string typed)
         {
-            if (!UsableByUser) throw new InvalidOperationException($"InputField '{name}' is not active and interactable");
+            if (!isActiveAndEnabled) throw new InvalidOperationException($"InputField '{name}' is not active");
             if (typed.Length == 0) SetText("");
             string current = null;
             foreach (char ch in typed)
             {
-                string before = current ?? "";
-                if (m_CharacterLimit > 0 && before.Length >= m_CharacterLimit) break;
-                char c = Validate(before, ch);
-                if (c == 0) continue;
-                current = before + c;
-                m_Text = current;
-                UpdateLabel();
-                m_OnValueChanged.Invoke(m_Text);
+                current ??= "";
+                if (characterLimit > 0 && current.Length >= characterLimit) break;
+                if (!Accepts(current, ch)) continue;
+                current += ch;
+                Changed(current);
             }
-            m_OnEndEdit.Invoke(m_Text);
+            onEndEdit.Invoke(m_Text);
         }
     }
 
@@ -133,24 +113,19 @@ namespace UnityEngine.UI
         [Serializable]
         public class OptionData
         {
-            [SerializeField] private string m_Text;
             public OptionData() { }
-            public OptionData(string text) { m_Text = text; }
-            public string text { get => m_Text; set => m_Text = value; }
+            public OptionData(string text) { this.text = text; }
+            public string text { get; set; }
         }
         public class DropdownEvent : UnityEvent<int> { }
 
-        [SerializeField] private RectTransform m_Template;
-        [SerializeField] private Text m_CaptionText, m_ItemText;
-        [SerializeField] private int m_Value;
-        [SerializeField] private List<OptionData> m_Options = new List<OptionData>();
-        private DropdownEvent m_OnValueChanged = new DropdownEvent();
+        private int m_Value;
 
-        public RectTransform template { get => m_Template; set { m_Template = value; RefreshShownValue(); } }
-        public Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
-        public Text itemText { get => m_ItemText; set { m_ItemText = value; RefreshShownValue(); } }
-        public List<OptionData> options { get => m_Options; set { m_Options = value; RefreshShownValue(); } }
-        public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public RectTransform template { get; set; }
+        public Text captionText { get; set; }
+        public Text itemText { get; set; }
+        public List<OptionData> options { get; private set; } = new List<OptionData>();
+        public DropdownEvent onValueChanged { get; } = new DropdownEvent();
 
         /// <summary>Unless it equals the value or there are no options: clamped to the options, fires onValueChanged.</summary>
         public int value
@@ -158,39 +133,29 @@ namespace UnityEngine.UI
             get => m_Value;
             set
             {
-                if (m_Options.Count == 0 || value == m_Value) return;
-                m_Value = Mathf.Clamp(value, 0, m_Options.Count - 1);
+                if (options.Count == 0 || value == m_Value) return;
+                m_Value = Mathf.Clamp(value, 0, options.Count - 1);
                 RefreshShownValue();
-                m_OnValueChanged.Invoke(m_Value);
+                onValueChanged.Invoke(m_Value);
             }
         }
 
-        /// <summary>The list shown on a click is built from the template, which stays hidden until then.</summary>
-        protected virtual void Awake() { if (m_Template != null) m_Template.gameObject.SetActive(false); }
-
         public virtual void OnPointerClick(PointerEventData eventData) { }
 
-        public void RefreshShownValue()
+        private void RefreshShownValue()
         {
-            if (m_CaptionText != null)
-                m_CaptionText.text = m_Value >= 0 && m_Value < m_Options.Count ? m_Options[m_Value].text ?? "" : "";
+            if (captionText != null) captionText.text = m_Value < options.Count ? options[m_Value].text ?? "" : "";
         }
 
         public void AddOptions(List<string> options)
         {
-            foreach (var s in options) m_Options.Add(new OptionData(s));
-            RefreshShownValue();
-        }
-
-        public void AddOptions(List<OptionData> options)
-        {
-            m_Options.AddRange(options);
+            foreach (var s in options) this.options.Add(new OptionData(s));
             RefreshShownValue();
         }
 
         public void ClearOptions()
         {
-            m_Options.Clear();
+            options.Clear();
             m_Value = 0;
             RefreshShownValue();
         }
@@ -198,111 +163,27 @@ namespace UnityEngine.UI
         /// <summary>As a user opening the list and picking item index (picking the current one fires nothing).</summary>
         internal void PickAsUser(int index)
         {
-            if (!UsableByUser) throw new InvalidOperationException($"Dropdown '{name}' is not active and interactable");
-            if (index < 0 || index >= m_Options.Count)
-                throw new ArgumentOutOfRangeException(nameof(index), $"Dropdown '{name}' has {m_Options.Count} options");
+            if (!isActiveAndEnabled) throw new InvalidOperationException($"Dropdown '{name}' is not active");
+            if (index < 0 || index >= options.Count)
+                throw new ArgumentOutOfRangeException(nameof(index), $"Dropdown '{name}' has {options.Count} options");
             value = index;
         }
     }
 
-    public class Slider : Selectable, IDragHandler
-    {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
-        public class SliderEvent : UnityEvent<float> { }
-
-        [SerializeField] private RectTransform m_FillRect, m_HandleRect;
-        [SerializeField] private Direction m_Direction = Direction.LeftToRight;
-        [SerializeField] private float m_MinValue, m_MaxValue = 1, m_Value;
-        [SerializeField] private bool m_WholeNumbers;
-        [NonSerialized] private Vector2 dragOffset;
-        private SliderEvent m_OnValueChanged = new SliderEvent();
-
-        public RectTransform fillRect { get => m_FillRect; set { m_FillRect = value; UpdateVisuals(); } }
-        public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
-        public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
-        public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value); UpdateVisuals(); } }
-        public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value); UpdateVisuals(); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value); UpdateVisuals(); } }
-        public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        /// <summary>Clamped to min..max (rounded with wholeNumbers); a change fires onValueChanged.</summary>
-        public float value { get => m_Value; set => Set(value); }
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(m_MinValue, m_MaxValue) ? 0 : Mathf.Clamp01((m_Value - m_MinValue) / (m_MaxValue - m_MinValue));
-            set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value);
-        }
-
-        private int Axis => m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft ? 0 : 1;
-        private bool Reversed => m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom;
-
-        protected virtual void OnEnable() { Set(m_Value); UpdateVisuals(); }
-
-        private void Set(float input)
-        {
-            float v = Mathf.Clamp(input, m_MinValue, m_MaxValue);
-            if (m_WholeNumbers) v = Mathf.Round(v);
-            if (m_Value == v) return;
-            m_Value = v;
-            UpdateVisuals();
-            m_OnValueChanged.Invoke(v);
-        }
-
-        /// <summary>The fill stretches from the start edge to the value, the handle sits at the value.</summary>
-        private void UpdateVisuals()
-        {
-            float n = Reversed ? 1 - normalizedValue : normalizedValue;
-            if (m_FillRect != null)
-            {
-                Vector2 min = Vector2.zero, max = Vector2.one;
-                if (Reversed) min[Axis] = n; else max[Axis] = n;
-                m_FillRect.anchorMin = min; m_FillRect.anchorMax = max;
-            }
-            if (m_HandleRect != null)
-            {
-                Vector2 min = Vector2.zero, max = Vector2.one;
-                min[Axis] = max[Axis] = n;
-                m_HandleRect.anchorMin = min; m_HandleRect.anchorMax = max;
-            }
-        }
-
-        /// <summary>The value follows the pointer along the area the handle (or fill) moves in.</summary>
-        private void UpdateDrag(PointerEventData eventData)
-        {
-            var area = (m_HandleRect != null ? m_HandleRect.parent : m_FillRect != null ? m_FillRect.parent : null) as RectTransform;
-            if (area == null || area.rect.size[Axis] <= 0) return;
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(area, eventData.position, eventData.pressEventCamera, out Vector2 local);
-            float n = Mathf.Clamp01((local - area.rect.position - dragOffset)[Axis] / area.rect.size[Axis]);
-            normalizedValue = Reversed ? 1 - n : n;
-        }
-
-        /// <summary>A press on the handle grabs it where pressed; elsewhere the value jumps to the pointer.</summary>
-        public override void OnPointerDown(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left || !UsableByUser) return;
-            dragOffset = Vector2.zero;
-            if (m_HandleRect != null && RectTransformUtility.RectangleContainsScreenPoint(m_HandleRect, eventData.position, eventData.pressEventCamera))
-                RectTransformUtility.ScreenPointToLocalPointInRectangle(m_HandleRect, eventData.position, eventData.pressEventCamera, out dragOffset);
-            else UpdateDrag(eventData);
-        }
-        public virtual void OnDrag(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left && UsableByUser) UpdateDrag(eventData);
-        }
-    }
+    /// <summary>The app only holds (unassigned) references to sliders.</summary>
+    public class Slider : Selectable { }
 
     public class Scrollbar : Selectable, IBeginDragHandler, IDragHandler
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         public class ScrollEvent : UnityEvent<float> { }
 
-        [SerializeField] private RectTransform m_HandleRect;
-        [SerializeField] private Direction m_Direction = Direction.LeftToRight;
-        [SerializeField] private float m_Value, m_Size = 0.2f;
+        private RectTransform m_HandleRect;
+        private Direction direction = Direction.LeftToRight;
+        private float m_Value, m_Size = 0.2f;
         [NonSerialized] private Vector2 dragOffset;
-        private ScrollEvent m_OnValueChanged = new ScrollEvent();
 
         public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
-        public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
         /// <summary>0..1; a change fires onValueChanged.</summary>
         public float value
         {
@@ -313,14 +194,14 @@ namespace UnityEngine.UI
                 if (m_Value == value) return;
                 m_Value = value;
                 UpdateVisuals();
-                m_OnValueChanged.Invoke(value);
+                onValueChanged.Invoke(value);
             }
         }
         public float size { get => m_Size; set { m_Size = Mathf.Clamp01(value); UpdateVisuals(); } }
-        public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public ScrollEvent onValueChanged { get; } = new ScrollEvent();
 
-        private int Axis => m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft ? 0 : 1;
-        private bool Reversed => m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom;
+        private int Axis => direction == Direction.LeftToRight || direction == Direction.RightToLeft ? 0 : 1;
+        private bool Reversed => direction == Direction.RightToLeft || direction == Direction.TopToBottom;
 
         protected virtual void OnEnable() => UpdateVisuals();
 
@@ -332,7 +213,7 @@ namespace UnityEngine.UI
         {
             int oldAxis = Axis;
             bool oldReversed = Reversed;
-            m_Direction = direction;
+            this.direction = direction;
             if (includeRectLayouts)
             {
                 if (Axis != oldAxis) Flip((RectTransform)transform, -1);
@@ -381,7 +262,7 @@ namespace UnityEngine.UI
         /// <summary>The handle follows the pointer (keeping where it was grabbed) within its track.</summary>
         public virtual void OnDrag(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left || !UsableByUser || !(m_HandleRect?.parent is RectTransform track)) return;
+            if (eventData.button != PointerEventData.InputButton.Left || !isActiveAndEnabled || !(m_HandleRect?.parent is RectTransform track)) return;
             RectTransformUtility.ScreenPointToLocalPointInRectangle(track, eventData.position, eventData.pressEventCamera, out Vector2 local);
             Vector2 handleCorner = local - dragOffset - track.rect.position - (m_HandleRect.rect.size - m_HandleRect.sizeDelta) * 0.5f;
             float remaining = track.rect.size[Axis] * (1 - m_Size);
@@ -391,62 +272,43 @@ namespace UnityEngine.UI
         }
     }
 
+    /// <summary>Elastic (Unity's default; the app sets Clamped everywhere) is held in like Clamped.</summary>
     public class ScrollRect : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
         public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
 
-        [SerializeField] private RectTransform m_Content, m_Viewport;
-        [SerializeField] private bool m_Horizontal = true, m_Vertical = true;
-        [SerializeField] private MovementType m_MovementType = MovementType.Elastic;
-        [SerializeField] private float m_Elasticity = 0.1f;
-        [SerializeField] private bool m_Inertia = true;
-        [SerializeField] private float m_DecelerationRate = 0.135f;
-        [SerializeField] private float m_ScrollSensitivity = 1f;
-        [SerializeField] private Scrollbar m_HorizontalScrollbar, m_VerticalScrollbar;
-        [SerializeField] private ScrollbarVisibility m_HorizontalScrollbarVisibility, m_VerticalScrollbarVisibility;
+        private const float DecelerationRate = 0.135f;
+        private Scrollbar m_VerticalScrollbar;
         [NonSerialized] private Vector2 velocity, prevPosition, dragStartCursor, contentStartPosition, viewMin, viewMax, contentMin, contentMax;
         [NonSerialized] private bool dragging, hasRebuiltLayout;
 
-        public RectTransform content { get => m_Content; set => m_Content = value; }
-        public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
-        public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
-        public bool vertical { get => m_Vertical; set => m_Vertical = value; }
-        public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
-        public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get => m_HorizontalScrollbarVisibility; set => m_HorizontalScrollbarVisibility = value; }
-        public ScrollbarVisibility verticalScrollbarVisibility { get => m_VerticalScrollbarVisibility; set => m_VerticalScrollbarVisibility = value; }
-        public Scrollbar horizontalScrollbar
-        {
-            get => m_HorizontalScrollbar;
-            set { Listen(m_HorizontalScrollbar, 0, false); m_HorizontalScrollbar = value; Listen(value, 0, m_Horizontal); }
-        }
+        public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
+        public bool horizontal { get; set; } = true;
+        public bool vertical { get; set; } = true;
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public float scrollSensitivity { get; set; } = 1f;
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public Scrollbar verticalScrollbar
         {
             get => m_VerticalScrollbar;
-            set { Listen(m_VerticalScrollbar, 1, false); m_VerticalScrollbar = value; Listen(value, 1, m_Vertical); }
+            set { Listen(false); m_VerticalScrollbar = value; Listen(vertical); }
         }
-        /// <summary>0 = content's left (bottom) edge at the view's, 1 = its right (top) edge at the view's.</summary>
-        public float horizontalNormalizedPosition { get { UpdateBounds(); return NormalizedPosition(0); } set => SetNormalizedPosition(value, 0); }
+        /// <summary>0 = content's bottom edge at the view's, 1 = its top edge at the view's.</summary>
         public float verticalNormalizedPosition { get { UpdateBounds(); return NormalizedPosition(1); } set => SetNormalizedPosition(value, 1); }
 
-        private RectTransform ViewRect => m_Viewport != null ? m_Viewport : (RectTransform)transform;
+        private RectTransform ViewRect => viewport != null ? viewport : (RectTransform)transform;
 
-        private void Listen(Scrollbar bar, int axis, bool on)
+        private void Listen(bool on)
         {
-            if (bar == null) return;
-            UnityAction<float> call = axis == 0 ? SetHorizontalNormalizedPosition : SetVerticalNormalizedPosition;
-            bar.onValueChanged.RemoveListener(call);
-            if (on) bar.onValueChanged.AddListener(call);
+            if (m_VerticalScrollbar == null) return;
+            m_VerticalScrollbar.onValueChanged.RemoveListener(SetVerticalNormalizedPosition);
+            if (on) m_VerticalScrollbar.onValueChanged.AddListener(SetVerticalNormalizedPosition);
         }
-        private void SetHorizontalNormalizedPosition(float v) => SetNormalizedPosition(v, 0);
         private void SetVerticalNormalizedPosition(float v) => SetNormalizedPosition(v, 1);
 
-        protected virtual void OnEnable()
-        {
-            Listen(m_HorizontalScrollbar, 0, m_Horizontal);
-            Listen(m_VerticalScrollbar, 1, m_Vertical);
-        }
+        protected virtual void OnEnable() => Listen(vertical);
         protected virtual void OnDisable() => hasRebuiltLayout = false;
 
         /// <summary>The view's rect and the content's corners in the view's space; content smaller than the view is
@@ -455,9 +317,9 @@ namespace UnityEngine.UI
         {
             Rect view = ViewRect.rect;
             viewMin = view.min; viewMax = view.max;
-            if (m_Content == null) { contentMin = contentMax = Vector2.zero; return; }
+            if (content == null) { contentMin = contentMax = Vector2.zero; return; }
             var corners = new Vector3[4];
-            m_Content.GetWorldCorners(corners);
+            content.GetWorldCorners(corners);
             contentMin = new Vector2(float.MaxValue, float.MaxValue); contentMax = new Vector2(float.MinValue, float.MinValue);
             foreach (var c in corners)
             {
@@ -468,7 +330,7 @@ namespace UnityEngine.UI
             {
                 float excess = (viewMax[axis] - viewMin[axis]) - (contentMax[axis] - contentMin[axis]);
                 if (excess <= 0) continue;
-                float center = (contentMin[axis] + contentMax[axis]) / 2 - excess * (m_Content.pivot[axis] - 0.5f);
+                float center = (contentMin[axis] + contentMax[axis]) / 2 - excess * (content.pivot[axis] - 0.5f);
                 float half = (viewMax[axis] - viewMin[axis]) / 2;
                 contentMin[axis] = center - half; contentMax[axis] = center + half;
             }
@@ -483,17 +345,17 @@ namespace UnityEngine.UI
 
         private void SetNormalizedPosition(float value, int axis)
         {
-            if (m_Content == null) return;
+            if (content == null) return;
             // Content built since this was enabled is laid out first, as Unity does.
             if (!hasRebuiltLayout) Canvas.ForceUpdateCanvases();
             UpdateBounds();
             float hidden = (contentMax[axis] - contentMin[axis]) - (viewMax[axis] - viewMin[axis]);
             float target = viewMin[axis] - value * hidden;
-            Vector3 local = m_Content.localPosition;
+            Vector3 local = content.localPosition;
             float old = axis == 0 ? local.x : local.y, newLocal = old + target - contentMin[axis];
             if (Mathf.Abs(old - newLocal) <= 0.01f) return;
             if (axis == 0) local.x = newLocal; else local.y = newLocal;
-            m_Content.localPosition = local;
+            content.localPosition = local;
             velocity[axis] = 0;
             UpdateBounds();
         }
@@ -502,13 +364,13 @@ namespace UnityEngine.UI
         private Vector2 CalculateOffset(Vector2 delta)
         {
             Vector2 offset = Vector2.zero;
-            if (m_MovementType == MovementType.Unrestricted) return offset;
-            if (m_Horizontal)
+            if (movementType == MovementType.Unrestricted) return offset;
+            if (horizontal)
             {
                 float minOffset = viewMin.x - (contentMin.x + delta.x), maxOffset = viewMax.x - (contentMax.x + delta.x);
                 if (minOffset < -0.001f) offset.x = minOffset; else if (maxOffset > 0.001f) offset.x = maxOffset;
             }
-            if (m_Vertical)
+            if (vertical)
             {
                 float minOffset = viewMin.y - (contentMin.y + delta.y), maxOffset = viewMax.y - (contentMax.y + delta.y);
                 if (maxOffset > 0.001f) offset.y = maxOffset; else if (minOffset < -0.001f) offset.y = minOffset;
@@ -518,38 +380,30 @@ namespace UnityEngine.UI
 
         private void SetContentAnchoredPosition(Vector2 position)
         {
-            if (!m_Horizontal) position.x = m_Content.anchoredPosition.x;
-            if (!m_Vertical) position.y = m_Content.anchoredPosition.y;
-            if (position == m_Content.anchoredPosition) return;
-            m_Content.anchoredPosition = position;
+            if (!horizontal) position.x = content.anchoredPosition.x;
+            if (!vertical) position.y = content.anchoredPosition.y;
+            if (position == content.anchoredPosition) return;
+            content.anchoredPosition = position;
             UpdateBounds();
         }
-
-        private static float RubberDelta(float overStretching, float viewSize) =>
-            (1 - 1 / (Mathf.Abs(overStretching) * 0.55f / viewSize + 1)) * viewSize * Mathf.Sign(overStretching);
 
         public virtual void OnBeginDrag(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left || !isActiveAndEnabled || m_Content == null) return;
+            if (eventData.button != PointerEventData.InputButton.Left || !isActiveAndEnabled || content == null) return;
             UpdateBounds();
             RectTransformUtility.ScreenPointToLocalPointInRectangle(ViewRect, eventData.position, eventData.pressEventCamera, out dragStartCursor);
-            contentStartPosition = m_Content.anchoredPosition;
+            contentStartPosition = content.anchoredPosition;
             dragging = true;
         }
 
-        /// <summary>The content follows the pointer, held inside the view (Clamped) or stretched past it (Elastic).</summary>
+        /// <summary>The content follows the pointer, held inside the view unless unrestricted.</summary>
         public virtual void OnDrag(PointerEventData eventData)
         {
             if (!dragging || eventData.button != PointerEventData.InputButton.Left || !isActiveAndEnabled) return;
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(ViewRect, eventData.position, eventData.pressEventCamera, out Vector2 cursor)) return;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(ViewRect, eventData.position, eventData.pressEventCamera, out Vector2 cursor);
             UpdateBounds();
             Vector2 position = contentStartPosition + (cursor - dragStartCursor);
-            Vector2 offset = CalculateOffset(position - m_Content.anchoredPosition);
-            position += offset;
-            if (m_MovementType == MovementType.Elastic)
-                for (int axis = 0; axis < 2; axis++)
-                    if (offset[axis] != 0) position[axis] -= RubberDelta(offset[axis], viewMax[axis] - viewMin[axis]);
-            SetContentAnchoredPosition(position);
+            SetContentAnchoredPosition(position + CalculateOffset(position - content.anchoredPosition));
         }
 
         public virtual void OnEndDrag(PointerEventData eventData)
@@ -557,10 +411,10 @@ namespace UnityEngine.UI
             if (eventData.button == PointerEventData.InputButton.Left) dragging = false;
         }
 
-        /// <summary>After a drag the content coasts (inertia), springs back (Elastic) or is held in (Clamped).</summary>
+        /// <summary>After a drag the content coasts on, slowing down (inertia), and is held inside the view.</summary>
         protected virtual void LateUpdate()
         {
-            if (m_Content == null) return;
+            if (content == null) return;
             UpdateBounds();
             float dt = Time.unscaledDeltaTime;
             Vector2 offset = CalculateOffset(Vector2.zero);
@@ -568,92 +422,54 @@ namespace UnityEngine.UI
             {
                 if (!dragging && (offset != Vector2.zero || velocity != Vector2.zero))
                 {
-                    Vector2 position = m_Content.anchoredPosition;
+                    Vector2 position = content.anchoredPosition;
                     for (int axis = 0; axis < 2; axis++)
                     {
-                        if (m_MovementType == MovementType.Elastic && offset[axis] != 0)
-                        {
-                            float speed = velocity[axis];
-                            position[axis] = SmoothDamp(position[axis], position[axis] + offset[axis], ref speed, m_Elasticity, dt);
-                            velocity[axis] = Mathf.Abs(speed) < 1 ? 0 : speed;
-                        }
-                        else if (m_Inertia)
-                        {
-                            velocity[axis] *= Mathf.Pow(m_DecelerationRate, dt);
-                            if (Mathf.Abs(velocity[axis]) < 1) velocity[axis] = 0;
-                            position[axis] += velocity[axis] * dt;
-                        }
-                        else velocity[axis] = 0;
+                        velocity[axis] *= Mathf.Pow(DecelerationRate, dt);
+                        if (Mathf.Abs(velocity[axis]) < 1) velocity[axis] = 0;
+                        position[axis] += velocity[axis] * dt;
                     }
-                    if (m_MovementType == MovementType.Clamped) position += CalculateOffset(position - m_Content.anchoredPosition);
-                    SetContentAnchoredPosition(position);
+                    SetContentAnchoredPosition(position + CalculateOffset(position - content.anchoredPosition));
                 }
-                if (dragging && m_Inertia)
-                    velocity = Vector2.Lerp(velocity, (m_Content.anchoredPosition - prevPosition) / dt, dt * 10);
+                if (dragging) velocity = Vector2.Lerp(velocity, (content.anchoredPosition - prevPosition) / dt, dt * 10);
             }
-            prevPosition = m_Content.anchoredPosition;
-            UpdateScrollbars(offset);
-            UpdateScrollbarVisibility(m_HorizontalScrollbar, m_Horizontal, m_HorizontalScrollbarVisibility, 0);
-            UpdateScrollbarVisibility(m_VerticalScrollbar, m_Vertical, m_VerticalScrollbarVisibility, 1);
+            prevPosition = content.anchoredPosition;
+            UpdateScrollbar(offset);
+            if (m_VerticalScrollbar != null)
+            {
+                // Permanent shows the bar while vertical scrolling is on; the AutoHide kinds while the content is taller than the view.
+                bool show = verticalScrollbarVisibility == ScrollbarVisibility.Permanent ? vertical
+                    : contentMax.y - contentMin.y > viewMax.y - viewMin.y + 0.01f;
+                if (m_VerticalScrollbar.gameObject.activeSelf != show) m_VerticalScrollbar.gameObject.SetActive(show);
+            }
         }
 
-        /// <summary>Called by the canvas update after layout: scrollbars follow the laid-out content.</summary>
+        /// <summary>Called by the canvas update after layout: the scrollbar follows the laid-out content.</summary>
         internal void PostLayout()
         {
             hasRebuiltLayout = true;
-            if (m_Content == null) return;
+            if (content == null) return;
             UpdateBounds();
-            UpdateScrollbars(Vector2.zero);
+            UpdateScrollbar(Vector2.zero);
         }
 
-        private void UpdateScrollbars(Vector2 offset)
+        private void UpdateScrollbar(Vector2 offset)
         {
-            for (int axis = 0; axis < 2; axis++)
-            {
-                var bar = axis == 0 ? m_HorizontalScrollbar : m_VerticalScrollbar;
-                if (bar == null) continue;
-                float contentSize = contentMax[axis] - contentMin[axis];
-                bar.size = contentSize > 0 ? Mathf.Clamp01((viewMax[axis] - viewMin[axis] - Mathf.Abs(offset[axis])) / contentSize) : 1;
-                bar.value = NormalizedPosition(axis);
-            }
-        }
-
-        /// <summary>Permanent bars show when their axis scrolls; AutoHide ones only while the content is larger than the view.</summary>
-        private void UpdateScrollbarVisibility(Scrollbar bar, bool axisEnabled, ScrollbarVisibility visibility, int axis)
-        {
-            if (bar == null) return;
-            bool show = visibility == ScrollbarVisibility.Permanent ? axisEnabled
-                : contentMax[axis] - contentMin[axis] > viewMax[axis] - viewMin[axis] + 0.01f;
-            if (bar.gameObject.activeSelf != show) bar.gameObject.SetActive(show);
-        }
-
-        /// <summary>Critically damped spring towards target over about smoothTime seconds (Unity's Mathf.SmoothDamp).</summary>
-        private static float SmoothDamp(float current, float target, ref float velocity, float smoothTime, float dt)
-        {
-            smoothTime = Mathf.Max(0.0001f, smoothTime);
-            float omega = 2f / smoothTime, x = omega * dt;
-            float exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-            float change = current - target;
-            float temp = (velocity + omega * change) * dt;
-            velocity = (velocity - omega * temp) * exp;
-            float output = target + (change + temp) * exp;
-            if (target - current > 0 == output > target) { output = target; velocity = (output - target) / dt; }
-            return output;
+            if (m_VerticalScrollbar == null) return;
+            float contentSize = contentMax.y - contentMin.y;
+            m_VerticalScrollbar.size = contentSize > 0 ? Mathf.Clamp01((viewMax.y - viewMin.y - Mathf.Abs(offset.y)) / contentSize) : 1;
+            m_VerticalScrollbar.value = NormalizedPosition(1);
         }
     }
 
     public static class DefaultControls
     {
-        public struct Resources
-        {
-            public Sprite standard, background, dropdown, mask;
-        }
+        /// <summary>The sprites Unity's controls would use; the app passes none.</summary>
+        public struct Resources { }
 
-        private static GameObject Child(string name, GameObject parent, params System.Type[] components)
+        private static GameObject Child(string name, GameObject parent, params Type[] components)
         {
-            var types = new List<System.Type> { typeof(RectTransform) };
-            types.AddRange(components);
-            var go = new GameObject(name, types.ToArray());
+            var go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
             go.transform.SetParent(parent.transform, false);
             return go;
         }
@@ -663,6 +479,19 @@ namespace UnityEngine.UI
             var rt = go.GetComponent<RectTransform>();
             rt.anchorMin = anchorMin; rt.anchorMax = anchorMax; rt.sizeDelta = sizeDelta;
             return rt;
+        }
+
+        /// <summary>Unity's hierarchy: "Scrollbar" (Image, Scrollbar; 160 x 20, left to right) / "Sliding Area" / "Handle" (Image).</summary>
+        public static GameObject CreateScrollbar(Resources resources)
+        {
+            var root = new GameObject("Scrollbar", typeof(RectTransform), typeof(Image), typeof(Scrollbar));
+            root.GetComponent<RectTransform>().sizeDelta = new Vector2(160, 20);
+            var area = Child("Sliding Area", root);
+            Place(area, Vector2.zero, Vector2.one, new Vector2(-20, -20));
+            var handle = Child("Handle", area, typeof(Image));
+            handle.GetComponent<RectTransform>().sizeDelta = new Vector2(20, 20);
+            root.GetComponent<Scrollbar>().handleRect = handle.GetComponent<RectTransform>();
+            return root;
         }
 
         /// <summary>
@@ -689,18 +518,14 @@ namespace UnityEngine.UI
             scrollbar.transform.SetParent(template.transform, false);
             var bar = scrollbar.GetComponent<Scrollbar>();
             bar.SetDirection(Scrollbar.Direction.BottomToTop, true);
-            var barRt = Place(scrollbar, Vector2.right, Vector2.one, new Vector2(scrollbar.GetComponent<RectTransform>().sizeDelta.x, 0));
-            barRt.pivot = Vector2.one;
+            Place(scrollbar, Vector2.right, Vector2.one, new Vector2(scrollbar.GetComponent<RectTransform>().sizeDelta.x, 0)).pivot = Vector2.one;
 
-            var textColor = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
             foreach (var t in new[] { label.GetComponent<Text>(), itemLabel.GetComponent<Text>() })
             {
-                t.color = textColor;
+                t.color = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
                 t.alignment = TextAnchor.MiddleLeft;
             }
             itemBackground.GetComponent<Image>().color = new Color(245f / 255f, 245f / 255f, 245f / 255f, 1f);
-            template.GetComponent<Image>().sprite = resources.standard;
-            template.GetComponent<Image>().type = Image.Type.Sliced;
             var scroll = template.GetComponent<ScrollRect>();
             scroll.content = content.GetComponent<RectTransform>();
             scroll.viewport = viewport.GetComponent<RectTransform>();
@@ -709,11 +534,6 @@ namespace UnityEngine.UI
             scroll.verticalScrollbar = bar;
             scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHideAndExpandViewport;
             viewport.GetComponent<Mask>().showMaskGraphic = false;
-            viewport.GetComponent<Image>().sprite = resources.mask;
-            arrow.GetComponent<Image>().sprite = resources.dropdown;
-            var background = root.GetComponent<Image>();
-            background.sprite = resources.standard;
-            background.type = Image.Type.Sliced;
 
             var dropdown = root.GetComponent<Dropdown>();
             dropdown.template = template.GetComponent<RectTransform>();
@@ -736,30 +556,6 @@ namespace UnityEngine.UI
             var itemLabelRt = Place(itemLabel, Vector2.zero, Vector2.one, Vector2.zero);
             itemLabelRt.offsetMin = new Vector2(20, 1); itemLabelRt.offsetMax = new Vector2(-10, -2);
             template.SetActive(false);
-            return root;
-        }
-
-        /// <summary>Unity's hierarchy: "Scrollbar" (Image, Scrollbar; 160 x 20, left to right) / "Sliding Area" / "Handle" (Image).</summary>
-        public static GameObject CreateScrollbar(Resources resources)
-        {
-            var root = new GameObject("Scrollbar", typeof(RectTransform), typeof(Image), typeof(Scrollbar));
-            root.GetComponent<RectTransform>().sizeDelta = new Vector2(160, 20);
-            var area = new GameObject("Sliding Area", typeof(RectTransform));
-            area.transform.SetParent(root.transform, false);
-            var areaRt = area.GetComponent<RectTransform>();
-            areaRt.sizeDelta = new Vector2(-20, -20);
-            areaRt.anchorMin = Vector2.zero;
-            areaRt.anchorMax = Vector2.one;
-            var handle = new GameObject("Handle", typeof(RectTransform), typeof(Image));
-            handle.transform.SetParent(area.transform, false);
-            handle.GetComponent<RectTransform>().sizeDelta = new Vector2(20, 20);
-            var bg = root.GetComponent<Image>();
-            bg.sprite = resources.background;
-            bg.type = Image.Type.Sliced;
-            var handleImage = handle.GetComponent<Image>();
-            handleImage.sprite = resources.standard;
-            handleImage.type = Image.Type.Sliced;
-            root.GetComponent<Scrollbar>().handleRect = handle.GetComponent<RectTransform>();
             return root;
         }
     }

@@ -25,12 +25,48 @@ namespace Nodegram.Tests
             return NodegramMain.Instance;
         }
 
-        /// <summary>Presses and releases the pointer at the centre of the object's rect, a frame each.</summary>
-        public static void Tap(GameObject target)
+        /// <summary>The centre of the object's rect on the screen.</summary>
+        public static Vector2 Center(Component target)
         {
             var corners = new Vector3[4];
             target.GetComponent<RectTransform>().GetWorldCorners(corners);
-            StandIn.PointerDown((corners[0] + corners[2]) / 2f);
+            return (corners[0] + corners[2]) / 2f;
+        }
+
+        /// <summary>The bottom-left corner of the object's rect on the screen.</summary>
+        public static Vector2 Corner(GameObject target)
+        {
+            var corners = new Vector3[4];
+            target.GetComponent<RectTransform>().GetWorldCorners(corners);
+            return corners[0];
+        }
+
+        /// <summary>Presses and releases the pointer at the centre of the object's rect, a frame each.</summary>
+        public static void Tap(GameObject target)
+        {
+            StandIn.PointerDown(Center(target.transform));
+            StandIn.Step();
+            StandIn.PointerUp();
+            StandIn.Step();
+        }
+
+        /// <summary>Holds the pointer for a second, past the app's 0.8 s long press.</summary>
+        public static void LongPress(Vector2 at)
+        {
+            StandIn.PointerDown(at);
+            StandIn.Step(60);
+            StandIn.PointerUp();
+            StandIn.Step();
+        }
+
+        /// <summary>Drags the pointer by the given amount in two moves, a frame each.</summary>
+        public static void Drag(Vector2 from, Vector2 by)
+        {
+            StandIn.PointerDown(from);
+            StandIn.Step();
+            StandIn.PointerMove(from + by / 2f);
+            StandIn.Step();
+            StandIn.PointerMove(from + by);
             StandIn.Step();
             StandIn.PointerUp();
             StandIn.Step();

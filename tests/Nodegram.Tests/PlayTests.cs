@@ -153,9 +153,7 @@ namespace Nodegram.Tests
             var objects = App.Get<Dictionary<string, LayoutObjectUI>>(main, "activeLayoutObjects");
             Assert.Equal(1, objects[rect.id].transform.GetSiblingIndex() - objects[rotate.id].transform.GetSiblingIndex());
 
-            var corners = new Vector3[4];
-            objects[rect.id].GetComponent<RectTransform>().GetWorldCorners(corners);
-            Vector2 at = (corners[0] + corners[2]) / 2f;
+            Vector2 at = App.Center(objects[rect.id]);
             StandIn.PointerDown(at);
             StandIn.Step();
             StandIn.PointerMove(at + new Vector2(60f, 0f));

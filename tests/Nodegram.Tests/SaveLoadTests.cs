@@ -17,34 +17,19 @@ namespace Nodegram.Tests
     {
         const string Yaml = "nodegram: 2\nnodes:\n  - {t: Const, cv: 7}\n  - {t: Text}\nconns:\n  - {o: 0, op: 0, i: 1, ip: 0}\n";
 
-        static Vector2 Center(Transform t)
-        {
-            var corners = new Vector3[4];
-            ((RectTransform)t).GetWorldCorners(corners);
-            return (corners[0] + corners[2]) / 2f;
-        }
-
         /// <summary>The MENU gesture: press MENU, drag onto the item, release.</summary>
         static void Menu(NodegramMain main, Func<GesturePlayButton, Image> item)
         {
             var menu = App.Get<GesturePlayButton>(main, "gestureMenuButton");
-            StandIn.PointerDown(Center(menu.transform));
+            StandIn.PointerDown(App.Center(menu.transform));
             StandIn.Step();
-            StandIn.PointerMove(Center(item(menu).transform));
+            StandIn.PointerMove(App.Center(item(menu).transform));
             StandIn.Step();
             StandIn.PointerUp();
             StandIn.Step();
         }
 
         static GameObject In(NodegramMain main, string dialog, string path) => App.Get<GameObject>(main, dialog).transform.Find(path)?.gameObject;
-
-        static void LongPress(Vector2 at)
-        {
-            StandIn.PointerDown(at);
-            StandIn.Step(60);   // 1 s, past the 0.8 s long press
-            StandIn.PointerUp();
-            StandIn.Step();
-        }
 
         static void SaveAs(NodegramMain main, string name)
         {
@@ -181,7 +166,7 @@ namespace Nodegram.Tests
             var main = App.Start();
             StandIn.Step();
             var port = UnityEngine.Object.FindObjectsByType<PortUI>().Single(p => p.isInput && p.nodeId == "print_1" && p.portIndex == 0);
-            LongPress(Center(port.transform));
+            App.LongPress(App.Center(port.transform));
             App.Tap(In(main, "deleteConnectionDialog", "Panel/YESBtn"));
 
             Assert.DoesNotContain(main.Document.connections, c => c.inputNodeId == "print_1");
@@ -189,6 +174,7 @@ namespace Nodegram.Tests
             Assert.False(App.Get<GameObject>(main, "deleteConnectionDialog").activeSelf);
         }
 
+        /// <summary>Also slip 7.3: the red line must know it is a parent line and its child.</summary>
         [Fact]
         public void LongPressOnAParentLineThenYesUnlinksTheChild()
         {
@@ -197,7 +183,7 @@ namespace Nodegram.Tests
             main.RebuildUI();
             var line = App.Get<List<ConnectionLineUI>>(main, "activeLines").Single(l => l.isParentChildLine);
             // A fifth of the way from the child's port, in the gap between the two nodes.
-            LongPress(line.transform.TransformPoint(Vector2.Lerp(line.StartPoint, line.EndPoint, 0.2f)));
+            App.LongPress(line.transform.TransformPoint(Vector2.Lerp(line.StartPoint, line.EndPoint, 0.2f)));
             App.Tap(In(main, "deleteConnectionDialog", "Panel/YESBtn"));
 
             Assert.Equal("", main.Document.nodes.Find(n => n.id == "const_2").parentNodeId);

@@ -8,25 +8,6 @@ namespace Nodegram.Tests
     /// <summary>Issue 7: each slip that gave a wrong result, one test each.</summary>
     public class SlipTests
     {
-        static Vector2 Centre(Component c)
-        {
-            var corners = new Vector3[4];
-            c.GetComponent<RectTransform>().GetWorldCorners(corners);
-            return (corners[0] + corners[2]) / 2f;
-        }
-
-        static void Drag(Vector2 from, Vector2 by)
-        {
-            StandIn.PointerDown(from);
-            StandIn.Step();
-            StandIn.PointerMove(from + by / 2f);
-            StandIn.Step();
-            StandIn.PointerMove(from + by);
-            StandIn.Step();
-            StandIn.PointerUp();
-            StandIn.Step();
-        }
-
         [Fact]
         public void ABackgroundDragPansTheLayoutView()
         {
@@ -36,9 +17,7 @@ namespace Nodegram.Tests
             var view = App.Get<RectTransform>(main, "layoutViewContainer");
             Vector2 before = view.anchoredPosition;
 
-            var corners = new Vector3[4];
-            App.Get<GameObject>(main, "layoutPanel").GetComponent<RectTransform>().GetWorldCorners(corners);
-            Drag((Vector2)corners[0] + new Vector2(40f, 40f), new Vector2(100f, 50f));
+            App.Drag(App.Corner(App.Get<GameObject>(main, "layoutPanel")) + new Vector2(40f, 40f), new Vector2(100f, 50f));
 
             Assert.Equal(before + new Vector2(100f, 50f), view.anchoredPosition);
         }
@@ -54,26 +33,6 @@ namespace Nodegram.Tests
         }
 
         [Fact]
-        public void LongPressOnARedParentLineOffersToUnlinkTheChild()
-        {
-            var main = App.Start();
-            var child = main.Document.nodes.Find(n => n.id == "const_2");
-            child.parentNodeId = "const_1";
-            child.position = new Vector2(-560f, -700f);   // the line's middle clear of the nodes
-            main.RebuildUI();
-            var red = App.Get<List<ConnectionLineUI>>(main, "activeLines").Last();
-            StandIn.Step(30);
-
-            StandIn.PointerDown(red.rectTransform.TransformPoint((red.StartPoint + red.EndPoint) / 2f));
-            StandIn.Step(60);   // past the line's 0.8 s long press
-            StandIn.PointerUp();
-            StandIn.Step();
-
-            Assert.Equal("const_2", App.Get<string>(main, "pendingDeleteParentChildNodeId"));
-            Assert.True(App.Get<GameObject>(main, "deleteConnectionDialog").activeSelf);
-        }
-
-        [Fact]
         public void DraggingASelectedParentWithItsSelectedChildMovesTheChildOnce()
         {
             var main = App.Start();
@@ -84,7 +43,7 @@ namespace Nodegram.Tests
             NodegramStateManager.Instance.ChangeMode(AppMode.Layout);
 
             var objects = App.Get<Dictionary<string, LayoutObjectUI>>(main, "activeLayoutObjects");
-            Drag(Centre(objects["p"]), new Vector2(80f, 0f));
+            App.Drag(App.Center(objects["p"]), new Vector2(80f, 0f));
 
             Assert.NotEqual(-200f, parent.layoutPosition.x);
             Assert.Equal(parent.layoutPosition.x + 400f, child.layoutPosition.x, 3);

@@ -33,12 +33,7 @@ namespace Nodegram.Tests
             var main = App.Start();
             StandIn.Step(30);   // past the background's double-press window after startup
 
-            var corners = new Vector3[4];
-            App.Get<GameObject>(main, "editorPanel").GetComponent<RectTransform>().GetWorldCorners(corners);
-            StandIn.PointerDown((Vector2)corners[0] + new Vector2(40f, 40f));
-            StandIn.Step(60);   // 1 s, past the 0.8 s long press
-            StandIn.PointerUp();
-            StandIn.Step();
+            App.LongPress(App.Corner(App.Get<GameObject>(main, "editorPanel")) + new Vector2(40f, 40f));
             Assert.Equal(AppMode.CreateNode, NodegramStateManager.Instance.CurrentMode);
 
             var plus = App.Get<GameObject>(main, "createNodePanel").GetComponentsInChildren<Button>().Single(b => b.name == "PlusBtn");
