@@ -98,20 +98,8 @@ namespace UnityEngine.UI
 
         internal void Rebuild() => OnPopulateMesh(new VertexHelper());
 
-        /// <summary>Unity's default mesh: one quad over the rect in the graphic's color.</summary>
-        protected virtual void OnPopulateMesh(VertexHelper vh)
-        {
-            Rect r = rectTransform != null ? rectTransform.rect : default;
-            vh.Clear();
-            var v = UIVertex.simpleVert;
-            v.color = color;
-            v.position = new Vector3(r.xMin, r.yMin); vh.AddVert(v);
-            v.position = new Vector3(r.xMin, r.yMax); vh.AddVert(v);
-            v.position = new Vector3(r.xMax, r.yMax); vh.AddVert(v);
-            v.position = new Vector3(r.xMax, r.yMin); vh.AddVert(v);
-            vh.AddTriangle(0, 1, 2);
-            vh.AddTriangle(2, 3, 0);
-        }
+        /// <summary>Unity's Image and Text build their quads here; nothing reads those, so only overrides do work.</summary>
+        protected virtual void OnPopulateMesh(VertexHelper vh) { }
 
         /// <summary>
         /// For the events helper: the active, enabled graphics with raycastTarget set, under root canvases that have an
@@ -185,9 +173,11 @@ namespace UnityEngine.UI
             !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint((RectTransform)transform, sp, eventCamera);
     }
 
-    public class Mask : RectMask2D
+    public class Mask : MonoBehaviour, ICanvasRaycastFilter
     {
         public bool showMaskGraphic { get; set; } = true;
+        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) =>
+            !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint((RectTransform)transform, sp, eventCamera);
     }
 
     /// <summary>Marks a canvas whose graphics the event system raycasts (see Graphic.ActiveRaycastGraphics).</summary>

@@ -9,13 +9,13 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect, Tight }
 
-    /// <summary>No glyphs: Text measures with fixed per-character advances (see Text).</summary>
+    /// <summary>Only a name (Resources.GetBuiltinResource makes them): there are no glyphs.</summary>
     public class Font : Object { }
 
     public class Texture : Object
     {
-        public virtual int width { get; protected set; }
-        public virtual int height { get; protected set; }
+        public int width { get; protected set; }
+        public int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
     }

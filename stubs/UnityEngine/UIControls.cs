@@ -71,8 +71,7 @@ namespace UnityEngine.UI
         private void Changed(string value)
         {
             m_Text = value;
-            if (m_TextComponent != null) m_TextComponent.text = m_Text;
-            if (m_Placeholder != null) m_Placeholder.enabled = m_Text.Length == 0;
+            UpdateLabel();
             onValueChanged.Invoke(m_Text);
         }
 
@@ -206,38 +205,23 @@ namespace UnityEngine.UI
         protected virtual void OnEnable() => UpdateVisuals();
 
         /// <summary>
-        /// With includeRectLayouts, a change of axis swaps x and y of this rect and those below it, and a change of
-        /// reversal mirrors them along the axis, as Unity's RectTransformUtility.FlipLayoutAxes/FlipLayoutOnAxis do.
+        /// With includeRectLayouts, a change of axis swaps x and y of this rect and those below it, as Unity's
+        /// RectTransformUtility.FlipLayoutAxes does (a change of reversal alone, which the app never makes, mirrors nothing).
         /// </summary>
         public void SetDirection(Direction direction, bool includeRectLayouts)
         {
             int oldAxis = Axis;
-            bool oldReversed = Reversed;
             this.direction = direction;
-            if (includeRectLayouts)
-            {
-                if (Axis != oldAxis) Flip((RectTransform)transform, -1);
-                if (Reversed != oldReversed) Flip((RectTransform)transform, Axis);
-            }
+            if (includeRectLayouts && Axis != oldAxis) SwapAxes((RectTransform)transform);
             UpdateVisuals();
         }
 
-        /// <summary>axis -1: swap x and y; otherwise mirror on that axis. Children first, then the rect itself.</summary>
-        private static void Flip(RectTransform rt, int axis)
+        private static void SwapAxes(RectTransform rt)
         {
-            for (int i = 0; i < rt.childCount; i++) if (rt.GetChild(i) is RectTransform child) Flip(child, axis);
-            if (axis < 0)
-            {
-                static Vector2 Swap(Vector2 v) => new Vector2(v.y, v.x);
-                rt.anchorMin = Swap(rt.anchorMin); rt.anchorMax = Swap(rt.anchorMax); rt.pivot = Swap(rt.pivot);
-                rt.sizeDelta = Swap(rt.sizeDelta); rt.anchoredPosition = Swap(rt.anchoredPosition);
-                return;
-            }
-            Vector2 pivot = rt.pivot, pos = rt.anchoredPosition, aMin = rt.anchorMin, aMax = rt.anchorMax;
-            pivot[axis] = 1 - pivot[axis];
-            pos[axis] = -pos[axis];
-            float t = aMin[axis]; aMin[axis] = 1 - aMax[axis]; aMax[axis] = 1 - t;
-            rt.pivot = pivot; rt.anchoredPosition = pos; rt.anchorMin = aMin; rt.anchorMax = aMax;
+            for (int i = 0; i < rt.childCount; i++) if (rt.GetChild(i) is RectTransform child) SwapAxes(child);
+            static Vector2 Swap(Vector2 v) => new Vector2(v.y, v.x);
+            rt.anchorMin = Swap(rt.anchorMin); rt.anchorMax = Swap(rt.anchorMax); rt.pivot = Swap(rt.pivot);
+            rt.sizeDelta = Swap(rt.sizeDelta); rt.anchoredPosition = Swap(rt.anchoredPosition);
         }
 
         /// <summary>The handle covers size of the track, at value along it.</summary>

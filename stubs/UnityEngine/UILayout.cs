@@ -1,7 +1,7 @@
-// Stand-in for Unity's UI auto layout (LayoutGroup, Horizontal/Vertical/GridLayoutGroup, ContentSizeFitter,
+// Stand-in for Unity's UI auto layout (LayoutGroup, VerticalLayoutGroup, GridLayoutGroup, ContentSizeFitter,
 // LayoutElement, LayoutRebuilder): not Unity; only the members src/ calls. The placing and sizing follow Unity's
-// rules: min/preferred/flexible sizes from LayoutElement (which wins), layout groups, Image and Text; widths are laid
-// out top-down first, then heights, so that heights may depend on the widths just set.
+// rules: min/preferred/flexible sizes from LayoutElement (which wins), layout groups and Image (Text has no metrics
+// here); widths are laid out top-down first, then heights, so that heights may depend on the widths just set.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -143,6 +143,7 @@ namespace UnityEngine.UI
             if (axis == 0 ? childForceExpandWidth : childForceExpandHeight) flexible = Mathf.Max(flexible, 1);
         }
 
+        /// <summary>Across: the widest child; down: the children and spacings summed.</summary>
         internal override float Input(int axis, int kind)
         {
             float pad = Padding(axis), totalMin = pad, totalPreferred = pad, totalFlexible = 0;
@@ -188,7 +189,7 @@ namespace UnityEngine.UI
                 return;
             }
             float totalMin = Input(axis, 0), totalPreferred = Input(axis, 1), totalFlexible = Input(axis, 2);
-            float pos = axis == 0 ? padding.left : padding.top;
+            float pos = padding.top;
             float flexMultiplier = 0;
             float surplus = size - totalPreferred;
             if (surplus > 0)
