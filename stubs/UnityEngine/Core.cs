@@ -27,7 +27,6 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Object other ? this == other : o == null && IsDestroyed;
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         public override string ToString() => name + " (" + GetType().Name + ")";
-        public int GetInstanceID() => GetHashCode();
 
         /// <summary>Takes effect at the end of the frame (or after t seconds), as in Unity.</summary>
         public static void Destroy(Object obj, float t = 0f)
@@ -119,7 +118,6 @@ namespace UnityEngine
             foreach (var c in Components) if (!c.IsDestroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => Components.Where(c => !c.IsDestroyed).OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -145,13 +143,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (var t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents<T>());
-            return list.ToArray();
-        }
 
         public void SetActive(bool value)
         {
@@ -160,7 +151,6 @@ namespace UnityEngine
             active = value;
             if (before != activeInHierarchy) PlayerLoop.HierarchyActiveChanged(this, !before);
         }
-        public bool CompareTag(string t) => tag == t;
     }
 
     public class Component : Object
@@ -174,13 +164,10 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
-        public bool CompareTag(string t) => gameObject.CompareTag(t);
     }
 
     public class Behaviour : Component
@@ -204,7 +191,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stopped = true; }
         public void StopAllCoroutines() => PlayerLoop.StopCoroutines(this);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -227,7 +213,6 @@ namespace UnityEngine
         internal virtual void CopyValues(Transform o) { localPos = o.localPos; localRot = o.localRot; scale = o.scale; }
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
 
@@ -304,8 +289,6 @@ namespace UnityEngine
             get => parentTransform == null ? localPosition : parentTransform.TransformPoint(localPosition);
             set => localPosition = parentTransform == null ? value : parentTransform.InverseTransformPoint(value);
         }
-        public Vector3 right => rotation * new Vector3(1, 0, 0);
-        public Vector3 up => rotation * new Vector3(0, 1, 0);
 
         /// <summary>Local point to world: scale, z rotation, translation, then the parent's.</summary>
         public Vector3 TransformPoint(Vector3 p)
@@ -321,16 +304,11 @@ namespace UnityEngine
             Vector3 q = Quaternion.Inverse(localRot) * (p - localPosition);
             return new Vector3(s.x == 0 ? 0 : q.x / s.x, s.y == 0 ? 0 : q.y / s.y, s.z == 0 ? 0 : q.z / s.z);
         }
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
-        public void Translate(Vector3 v) => position += v;
-        public void Rotate(float x, float y, float z) => localRot = localRot * Quaternion.Euler(x, y, z);
     }
 
     public sealed class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
 
         private Vector2 aMin = new Vector2(0.5f, 0.5f), aMax = new Vector2(0.5f, 0.5f), piv = new Vector2(0.5f, 0.5f);
         private Vector2 size = new Vector2(100, 100), anchoredPos;
@@ -347,11 +325,6 @@ namespace UnityEngine
         public Vector2 pivot { get => piv; set => piv = value; }
         public Vector2 sizeDelta { get => size; set => size = value; }
         public Vector2 anchoredPosition { get => anchoredPos; set => anchoredPos = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(anchoredPos.x, anchoredPos.y, localPos.z);
-            set { anchoredPos = value; localPos.z = value.z; }
-        }
         public Vector2 offsetMin
         {
             get => anchoredPos - Vector2.Scale(size, piv);
@@ -444,16 +417,6 @@ namespace UnityEngine
             s[i] = value - pr.size[i] * (aMax[i] - aMin[i]);
             size = s;
         }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float value)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            Vector2 mn = aMin, mx = aMax, s = size, ap = anchoredPos;
-            mn[axis] = end ? 1 : 0; mx[axis] = end ? 1 : 0;
-            s[axis] = value;
-            ap[axis] = end ? -inset - value * (1 - piv[axis]) : inset + value * piv[axis];
-            aMin = mn; aMax = mx; size = s; anchoredPos = ap;
-        }
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -462,39 +425,15 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
-        public Camera worldCamera { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas top = this;
-                for (var t = transform.parent; t != null; t = t.parent)
-                {
-                    var c = t.gameObject.GetComponent<Canvas>();
-                    if (c != null) top = c;
-                }
-                return top;
-            }
-        }
         /// <summary>Runs layout and mesh updates of all canvases now.</summary>
         public static void ForceUpdateCanvases() => UI.CanvasUpdate.Run();
     }
 
-    public sealed class CanvasRenderer : Component
-    {
-        public bool cull { get; set; }
-        public void SetAlpha(float a) { }
-    }
+    public sealed class CanvasRenderer : Component { }
 
     /// <summary>No camera is ever created: the app passes null cameras (Screen Space Overlay).</summary>
-    public sealed class Camera : Behaviour
-    {
-        public static Camera main => null;
-    }
+    public sealed class Camera : Behaviour { }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
@@ -536,11 +475,9 @@ namespace UnityEngine
         internal readonly float Seconds;
         public WaitForSecondsRealtime(float time) { Seconds = time; }
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
     public class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone => true;
-        public virtual float progress => isDone ? 1f : 0f;
     }
 
     public static class Time
@@ -559,7 +496,6 @@ namespace UnityEngine
     {
         public static int width { get; internal set; } = StandIn.DefaultScreenWidth;
         public static int height { get; internal set; } = StandIn.DefaultScreenHeight;
-        public static float dpi => 96f;
     }
 
     public enum RuntimePlatform
@@ -573,9 +509,7 @@ namespace UnityEngine
         /// <summary>The stand-in runs as a desktop player.</summary>
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static bool isMobilePlatform => false;
-        public static bool isEditor => false;
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isPlaying => true;
         /// <summary>Ends the player loop (StandIn.QuitRequested).</summary>
         public static void Quit() => StandIn.QuitRequested = true;
     }

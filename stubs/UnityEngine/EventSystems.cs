@@ -167,15 +167,8 @@ namespace UnityEngine.EventSystems
         private static bool PassesFilters(Transform t, Vector2 sp)
         {
             for (; t != null; t = t.parent)
-            {
-                bool stop = false;
-                foreach (var c in t.gameObject.GetComponents<Component>())
-                {
-                    if (c is Canvas cv && cv.overrideSorting) stop = true;
-                    if (c is ICanvasRaycastFilter f && !f.IsRaycastLocationValid(sp, null)) return false;
-                }
-                if (stop) break;
-            }
+                foreach (var f in t.gameObject.GetComponents<ICanvasRaycastFilter>())
+                    if (!f.IsRaycastLocationValid(sp, null)) return false;
             return true;
         }
     }

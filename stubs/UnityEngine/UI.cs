@@ -103,13 +103,13 @@ namespace UnityEngine.UI
 
         /// <summary>
         /// For the events helper: the active, enabled graphics with raycastTarget set, under root canvases that have an
-        /// active GraphicRaycaster, in draw order (canvases by sortingOrder, then hierarchy order: later siblings and
+        /// active GraphicRaycaster, in draw order (hierarchy order: later siblings and
         /// children are drawn on top, so the topmost hit is the last one that contains the point).
         /// </summary>
         internal static List<Graphic> ActiveRaycastGraphics()
         {
             var result = new List<Graphic>();
-            var roots = Object.FindObjectsByType<Canvas>().Where(c => c.isActiveAndEnabled && c.isRootCanvas).OrderBy(c => c.sortingOrder);
+            var roots = Object.FindObjectsByType<Canvas>().Where(c => c.isActiveAndEnabled && c.isRootCanvas);
             foreach (var canvas in roots)
             {
                 var raycaster = canvas.GetComponent<GraphicRaycaster>();
