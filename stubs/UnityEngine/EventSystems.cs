@@ -25,7 +25,7 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left = 0 }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
@@ -33,14 +33,11 @@ namespace UnityEngine.EventSystems
         public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
-        public int pointerId { get; set; }
         public bool dragging { get; set; }
         /// <summary>Overlay canvases only: there is never a camera.</summary>
         public Camera pressEventCamera => null;
-        public Camera enterEventCamera => null;
         public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
-        public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
         internal GameObject pointerClick;
         internal bool eligibleForClick, hasPosition;
@@ -124,7 +121,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current
         {
             get => systems.Count > 0 ? systems[0] : null;
-            set { if (systems.Remove(value)) systems.Insert(0, value); }
         }
 
         public int pixelDragThreshold { get; set; } = 10;
@@ -190,7 +186,7 @@ namespace UnityEngine.InputSystem.UI
         private PointerEventData Pointer(int id)
         {
             if (!pointers.TryGetValue(id, out var data))
-                pointers[id] = data = new PointerEventData(EventSystem.current) { pointerId = id };
+                pointers[id] = data = new PointerEventData(EventSystem.current);
             return data;
         }
 
@@ -239,7 +235,6 @@ namespace UnityEngine.InputSystem.UI
             var click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
             data.pointerPress = pressed ?? click;
             data.pointerClick = click;
-            data.rawPointerPress = over;
             data.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(over);
         }
 
@@ -258,7 +253,7 @@ namespace UnityEngine.InputSystem.UI
                 // Dragging away from a pressed object that doesn't drag releases it, without a click.
                 ExecuteEvents.Execute<IPointerUpHandler>(data.pointerPress, h => h.OnPointerUp(data));
                 data.eligibleForClick = false;
-                data.pointerPress = data.rawPointerPress = null;
+                data.pointerPress = null;
             }
             ExecuteEvents.Execute<IDragHandler>(data.pointerDrag, h => h.OnDrag(data));
         }
@@ -270,7 +265,7 @@ namespace UnityEngine.InputSystem.UI
             if (click != null && data.pointerClick == click && data.eligibleForClick)
                 ExecuteEvents.Execute<IPointerClickHandler>(click, h => h.OnPointerClick(data));
             data.eligibleForClick = false;
-            data.pointerPress = data.rawPointerPress = data.pointerClick = null;
+            data.pointerPress = data.pointerClick = null;
             if (data.pointerDrag != null && data.dragging)
                 ExecuteEvents.Execute<IEndDragHandler>(data.pointerDrag, h => h.OnEndDrag(data));
             data.dragging = false;

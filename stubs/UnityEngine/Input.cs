@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
+    public enum TouchPhase { Began, Stationary = 2, Ended, Canceled }
 
     public struct Touch
     {
@@ -16,32 +16,30 @@ namespace UnityEngine
         public TouchPhase phase { get; set; }
     }
 
-    /// <summary>Unity's key codes (same numbers), the members src/ uses plus the whole letter, digit and keypad runs.</summary>
+    /// <summary>Unity's key codes (same numbers), the members src/ uses plus the whole letter and digit runs (src/ counts from A and Alpha0).</summary>
     public enum KeyCode
     {
         None = 0, Return = 13, Space = 32, Backslash = 92,
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        Keypad2 = 258, Keypad4 = 260, Keypad6 = 262, Keypad8 = 264,
         KeypadEnter = 271, UpArrow = 273, DownArrow, RightArrow, LeftArrow,
         JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4,
         JoystickButton5, JoystickButton6, JoystickButton7,
     }
 
     /// <summary>
-    /// Per-frame device state: what StandIn set between frames shows from the next frame on; Down/Up edges last
+    /// Per-frame device state: what StandIn set between frames shows from the next frame on; mouse Down/Up edges last
     /// one frame. Touches simulate the mouse with the first touch, as Unity does by default.
     /// </summary>
     public static class Input
     {
         // Axes set up in a default project's Input Manager that the code reads; StandIn.SetAxis defines others.
-        private static readonly string[] defaultAxes = { "Horizontal", "Vertical", "Mouse X", "Mouse Y", "Mouse ScrollWheel" };
-        private static readonly string[] deltaAxes = { "Mouse X", "Mouse Y", "Mouse ScrollWheel" };
+        private static readonly string[] defaultAxes = { "Horizontal", "Vertical", "Mouse ScrollWheel" };
+        private static readonly string[] deltaAxes = { "Mouse ScrollWheel" };
         private static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
         private static readonly HashSet<string> freshAxes = new HashSet<string>();
         private static readonly HashSet<KeyCode> keys = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> keysDownQueued = new HashSet<KeyCode>(), keysUpQueued = new HashSet<KeyCode>();
-        private static HashSet<KeyCode> keysDown = new HashSet<KeyCode>(), keysUp = new HashSet<KeyCode>();
         private static List<Touch> touches = new List<Touch>();
         private static List<Touch> pendingTouches;
         private static Vector2 mousePos;
@@ -54,8 +52,6 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => button == 0 && mouseDown;
         public static bool GetMouseButtonUp(int button) => button == 0 && mouseUp;
         public static bool GetKey(KeyCode key) => keys.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => keysDown.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => keysUp.Contains(key);
         public static bool touchSupported => false;
         public static int touchCount => touches.Count;
         public static Touch GetTouch(int index) => touches[index];
@@ -71,8 +67,6 @@ namespace UnityEngine
         {
             mouseDown = mouseDownQueued; mouseUp = mouseUpQueued;
             mouseDownQueued = mouseUpQueued = false;
-            keysDown = new HashSet<KeyCode>(keysDownQueued); keysUp = new HashSet<KeyCode>(keysUpQueued);
-            keysDownQueued.Clear(); keysUpQueued.Clear();
             foreach (var name in deltaAxes)
                 if (!freshAxes.Contains(name) && axes.ContainsKey(name)) axes[name] = 0f;
             freshAxes.Clear();
@@ -115,8 +109,8 @@ namespace UnityEngine
 
         internal static void SetKey(KeyCode key, bool down)
         {
-            if (down && keys.Add(key)) keysDownQueued.Add(key);
-            if (!down && keys.Remove(key)) keysUpQueued.Add(key);
+            if (down) keys.Add(key);
+            else keys.Remove(key);
         }
 
         internal static void SetAxis(string name, float value)
@@ -130,7 +124,7 @@ namespace UnityEngine
             axes.Clear();
             foreach (var name in defaultAxes) axes[name] = 0f;
             freshAxes.Clear();
-            keys.Clear(); keysDownQueued.Clear(); keysUpQueued.Clear(); keysDown.Clear(); keysUp.Clear();
+            keys.Clear();
             touches = new List<Touch>();
             pendingTouches = null;
             mousePos = Vector2.zero;
@@ -150,7 +144,7 @@ namespace UnityEngine
         /// <summary>The touches of the next frame; each lives on as Stationary until one with phase Ended/Canceled is set.</summary>
         public static void SetTouches(params Touch[] touches) => Input.SetTouches(touches);
         public static void SetKey(KeyCode key, bool down) => Input.SetKey(key, down);
-        /// <summary>Sets an axis (defining it, as the project's Input Manager would); mouse axes last one frame.</summary>
+        /// <summary>Sets an axis (defining it, as the project's Input Manager would); the scroll wheel lasts one frame.</summary>
         public static void SetAxis(string name, float value) => Input.SetAxis(name, value);
         /// <summary>Connects a gamepad (Gamepad.current) if none is, and sets its right stick and d-pad.</summary>
         public static void SetGamepad(Vector2 rightStick, Vector2 dpad)

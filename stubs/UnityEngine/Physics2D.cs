@@ -35,9 +35,8 @@ namespace UnityEngine
     public struct RaycastHit2D
     {
         public Collider2D collider;
-        public Vector2 point, normal;
-        public float distance, fraction;
-        public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
+        public Vector2 normal;
+        public float distance;
     }
 
     public class Rigidbody2D : Component
@@ -68,7 +67,6 @@ namespace UnityEngine
         /// <summary>Degrees; a value set here reaches the Transform at the next fixed step.</summary>
         public float rotation
         {
-            get => hasRotation ? pendingRotation : transform.eulerAngles.z;
             set { pendingRotation = value; hasRotation = true; }
         }
         public void AddForce(Vector2 f) { if (type == RigidbodyType2D.Dynamic) force += f; }
@@ -331,8 +329,7 @@ namespace UnityEngine
                 if (!c.WorldShape().Raycast(origin, d, distance, out float t, out Vector2 n)) continue;
                 hits.Add(new RaycastHit2D
                 {
-                    collider = c, point = origin + d * t, normal = n, distance = t,
-                    fraction = float.IsInfinity(distance) ? 0f : (distance > 0f ? t / distance : 0f)
+                    collider = c, normal = n, distance = t
                 });
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));

@@ -42,7 +42,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
-        public Color GetPixel(int x, int y) => pixels[Index(x, y)];
         /// <summary>Rows from the bottom, left to right; the array must cover the whole texture.</summary>
         public void SetPixels(Color[] colors)
         {
@@ -50,7 +49,7 @@ namespace UnityEngine
                 throw new ArgumentException("SetPixels called with invalid number of pixels in the array");
             Array.Copy(colors, pixels, pixels.Length);
         }
-        /// <summary>Nothing to upload: the pixels already are what GetPixel reads.</summary>
+        /// <summary>Nothing to upload: the pixels are kept as set.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 

@@ -174,7 +174,7 @@ namespace UnityEngine.UI
 
     public class Scrollbar : Selectable, IBeginDragHandler, IDragHandler
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { LeftToRight, BottomToTop = 2 }
         public class ScrollEvent : UnityEvent<float> { }
 
         private RectTransform m_HandleRect;
@@ -199,14 +199,13 @@ namespace UnityEngine.UI
         public float size { get => m_Size; set { m_Size = Mathf.Clamp01(value); UpdateVisuals(); } }
         public ScrollEvent onValueChanged { get; } = new ScrollEvent();
 
-        private int Axis => direction == Direction.LeftToRight || direction == Direction.RightToLeft ? 0 : 1;
-        private bool Reversed => direction == Direction.RightToLeft || direction == Direction.TopToBottom;
+        private int Axis => direction == Direction.LeftToRight ? 0 : 1;
 
         protected virtual void OnEnable() => UpdateVisuals();
 
         /// <summary>
         /// With includeRectLayouts, a change of axis swaps x and y of this rect and those below it, as Unity's
-        /// RectTransformUtility.FlipLayoutAxes does (a change of reversal alone, which the app never makes, mirrors nothing).
+        /// RectTransformUtility.FlipLayoutAxes does.
         /// </summary>
         public void SetDirection(Direction direction, bool includeRectLayouts)
         {
@@ -230,8 +229,7 @@ namespace UnityEngine.UI
             if (m_HandleRect == null) return;
             Vector2 min = Vector2.zero, max = Vector2.one;
             float movement = Mathf.Clamp01(m_Value) * (1 - m_Size);
-            if (Reversed) { min[Axis] = 1 - movement - m_Size; max[Axis] = 1 - movement; }
-            else { min[Axis] = movement; max[Axis] = movement + m_Size; }
+            min[Axis] = movement; max[Axis] = movement + m_Size;
             m_HandleRect.anchorMin = min; m_HandleRect.anchorMax = max;
         }
 
@@ -251,15 +249,14 @@ namespace UnityEngine.UI
             Vector2 handleCorner = local - dragOffset - track.rect.position - (m_HandleRect.rect.size - m_HandleRect.sizeDelta) * 0.5f;
             float remaining = track.rect.size[Axis] * (1 - m_Size);
             if (remaining <= 0) return;
-            float n = Mathf.Clamp01(handleCorner[Axis] / remaining);
-            value = Reversed ? 1 - n : n;
+            value = Mathf.Clamp01(handleCorner[Axis] / remaining);
         }
     }
 
     /// <summary>Elastic (Unity's default; the app sets Clamped everywhere) is held in like Clamped.</summary>
     public class ScrollRect : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Elastic = 1, Clamped }
         public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
 
         private const float DecelerationRate = 0.135f;
@@ -280,7 +277,7 @@ namespace UnityEngine.UI
             set { Listen(false); m_VerticalScrollbar = value; Listen(vertical); }
         }
         /// <summary>0 = content's bottom edge at the view's, 1 = its top edge at the view's.</summary>
-        public float verticalNormalizedPosition { get { UpdateBounds(); return NormalizedPosition(1); } set => SetNormalizedPosition(value, 1); }
+        public float verticalNormalizedPosition { set => SetNormalizedPosition(value, 1); }
 
         private RectTransform ViewRect => viewport != null ? viewport : (RectTransform)transform;
 
@@ -344,11 +341,10 @@ namespace UnityEngine.UI
             UpdateBounds();
         }
 
-        /// <summary>How far the content must move back to stay within the view (zero when unrestricted).</summary>
+        /// <summary>How far the content must move back to stay within the view.</summary>
         private Vector2 CalculateOffset(Vector2 delta)
         {
             Vector2 offset = Vector2.zero;
-            if (movementType == MovementType.Unrestricted) return offset;
             if (horizontal)
             {
                 float minOffset = viewMin.x - (contentMin.x + delta.x), maxOffset = viewMax.x - (contentMax.x + delta.x);
@@ -380,7 +376,7 @@ namespace UnityEngine.UI
             dragging = true;
         }
 
-        /// <summary>The content follows the pointer, held inside the view unless unrestricted.</summary>
+        /// <summary>The content follows the pointer, held inside the view.</summary>
         public virtual void OnDrag(PointerEventData eventData)
         {
             if (!dragging || eventData.button != PointerEventData.InputButton.Left || !isActiveAndEnabled) return;

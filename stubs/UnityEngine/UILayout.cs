@@ -211,8 +211,8 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Corner { UpperLeft, UpperRight, LowerLeft, LowerRight }
-        public enum Axis { Horizontal, Vertical }
+        public enum Corner { UpperLeft }
+        public enum Axis { Horizontal }
         public enum Constraint { Flexible, FixedColumnCount }
 
         private int columns = 2;
@@ -267,28 +267,16 @@ namespace UnityEngine.UI
             }
             else { cellsX = CellsThatFit(0); cellsY = CellsThatFit(1); }
 
-            int cornerX = (int)startCorner % 2, cornerY = (int)startCorner / 2;
-            int perMainAxis, actualX, actualY;
-            if (startAxis == Axis.Horizontal)
-            {
-                perMainAxis = cellsX;
-                actualX = Mathf.Clamp(cellsX, 1, count);
-                actualY = Mathf.Clamp(cellsY, 1, Mathf.CeilToInt(count / (float)perMainAxis));
-            }
-            else
-            {
-                perMainAxis = cellsY;
-                actualY = Mathf.Clamp(cellsY, 1, count);
-                actualX = Mathf.Clamp(cellsX, 1, Mathf.CeilToInt(count / (float)perMainAxis));
-            }
+            // From the upper left corner, rows first (the only start corner and axis).
+            int perMainAxis = cellsX;
+            int actualX = Mathf.Clamp(cellsX, 1, count);
+            int actualY = Mathf.Clamp(cellsY, 1, Mathf.CeilToInt(count / (float)perMainAxis));
             float startX = StartOffset(0, actualX * cellSize.x + (actualX - 1) * spacing.x);
             float startY = StartOffset(1, actualY * cellSize.y + (actualY - 1) * spacing.y);
             for (int i = 0; i < count; i++)
             {
-                int x = startAxis == Axis.Horizontal ? i % perMainAxis : i / perMainAxis;
-                int y = startAxis == Axis.Horizontal ? i / perMainAxis : i % perMainAxis;
-                if (cornerX == 1) x = actualX - 1 - x;
-                if (cornerY == 1) y = actualY - 1 - y;
+                int x = i % perMainAxis;
+                int y = i / perMainAxis;
                 SetChildAlongAxis(children[i], 0, startX + (cellSize.x + spacing.x) * x, cellSize.x);
                 SetChildAlongAxis(children[i], 1, startY + (cellSize.y + spacing.y) * y, cellSize.y);
             }
