@@ -559,18 +559,10 @@ namespace Nodegram
             var panel = CreateDialogPanel("SaveDialog", "SAVE", new Vector2(700f, 480f));
             saveDialog = panel.parent.gameObject;
 
-            var inputGo = new GameObject("NameField", typeof(RectTransform), typeof(Image), typeof(InputField));
-            inputGo.transform.SetParent(panel, false);
-            var inputRect = inputGo.GetComponent<RectTransform>();
+            saveNameInput = CreateInputField(panel, "NameField", 30);
+            var inputRect = saveNameInput.GetComponent<RectTransform>();
             inputRect.anchoredPosition = new Vector2(0f, 70f);
             inputRect.sizeDelta = new Vector2(620f, 80f);
-            inputGo.GetComponent<Image>().color = Color.white;
-            var textObj = CreateTextObject("Text", "", 30, Color.black, TextAnchor.MiddleLeft);
-            textObj.transform.SetParent(inputGo.transform, false);
-            StretchToParent(textObj.GetComponent<RectTransform>(), new RectOffset(16, 16, 0, 0));
-            saveNameInput = inputGo.GetComponent<InputField>();
-            saveNameInput.textComponent = textObj.GetComponent<Text>();
-            ConfigureInputCaret(saveNameInput);
 
             // Auto-save check: the box toggles saveAutoSaveOn, and its fill shows the value.
             var autoSaveBox = new GameObject("AutoSaveCheck", typeof(RectTransform), typeof(Image), typeof(Button));

@@ -979,15 +979,8 @@ namespace Nodegram
         GameObject CreateInputRow(string name, string label, out InputField field, Action<string> write)
         {
             GameObject row = CreatePropertyRow(propertyScrollContent, name, label);
-            GameObject fieldGo = new GameObject("InputField", typeof(RectTransform), typeof(Image), typeof(InputField));
-            fieldGo.transform.SetParent(row.transform, false);
-            PlaceRowControl(fieldGo.GetComponent<RectTransform>(), PropertyControlWidth);
-            GameObject textGo = CreateTextObject("Text", "", 48, Color.black, TextAnchor.MiddleLeft);
-            textGo.transform.SetParent(fieldGo.transform, false);
-            StretchToParent(textGo.GetComponent<RectTransform>(), new RectOffset(16, 16, 0, 0));
-            field = fieldGo.GetComponent<InputField>();
-            field.textComponent = textGo.GetComponent<Text>();
-            ConfigureInputCaret(field);
+            field = CreateInputField(row.transform, "InputField", 48);
+            PlaceRowControl(field.GetComponent<RectTransform>(), PropertyControlWidth);
             field.onEndEdit.AddListener(text => ApplyPropertyEdit(() => write(text)));
             return row;
         }

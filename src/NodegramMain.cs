@@ -561,6 +561,18 @@ namespace Nodegram
                 box.SetActive(false);
                 return box;
             }
+            // A round parent-link port at a top corner (anchorX 0 left, 1 right).
+            RectTransform CreateLinkPort(string name, Transform parent, float anchorX, float size, Color color)
+            {
+                GameObject linkObj = new GameObject(name, typeof(RectTransform), typeof(Image));
+                linkObj.transform.SetParent(parent, false);
+                RectTransform linkRt = linkObj.GetComponent<RectTransform>();
+                linkRt.anchorMin = linkRt.anchorMax = new Vector2(anchorX, 1f);
+                linkRt.sizeDelta = new Vector2(size, size);
+                linkObj.GetComponent<Image>().sprite = GetCircleSprite();
+                linkObj.GetComponent<Image>().color = color;
+                return linkRt;
+            }
             // The line's rect is made huge because the raycaster only asks IsRaycastLocationValid
             // for points inside the rect; its pivot stays at the container origin.
             ConnectionLineUI CreateLine(string name, Transform parent)
@@ -686,19 +698,9 @@ namespace Nodegram
                 portsLayout.childForceExpandWidth = portsLayout.childForceExpandHeight = false;
                 if (side == 0) nodeUI.inputContainer = portsRt; else nodeUI.outputContainer = portsRt;
             }
-            for (int corner = 0; corner < 2; corner++)
-            {
-                GameObject linkObj = new GameObject(corner == 0 ? "ParentChildPort" : "ParentPort", typeof(RectTransform), typeof(Image));
-                linkObj.transform.SetParent(nodePrefab.transform, false);
-                RectTransform linkRt = linkObj.GetComponent<RectTransform>();
-                // The child end of a parent link is the top-right corner, the parent end the
-                // top-left one.
-                linkRt.anchorMin = linkRt.anchorMax = new Vector2(corner == 0 ? 1f : 0f, 1f);
-                linkRt.sizeDelta = new Vector2(44f, 44f);
-                linkObj.GetComponent<Image>().sprite = GetCircleSprite();
-                linkObj.GetComponent<Image>().color = new Color(0.75f, 0.15f, 0.15f);
-                if (corner == 0) nodeUI.parentChildPort = linkRt; else nodeUI.parentPort = linkRt;
-            }
+            // The child end of a parent link is the top-right corner, the parent end the top-left one.
+            nodeUI.parentChildPort = CreateLinkPort("ParentChildPort", nodePrefab.transform, 1f, 44f, new Color(0.75f, 0.15f, 0.15f));
+            nodeUI.parentPort = CreateLinkPort("ParentPort", nodePrefab.transform, 0f, 44f, new Color(0.75f, 0.15f, 0.15f));
             nodePrefab.SetActive(false);
 
             // Layout object: one child per kind of look, switched by UpdateVisuals; the outline
@@ -722,17 +724,8 @@ namespace Nodegram
             innerObj.transform.SetParent(outerObj.transform, false);
             layoutUI.stickInner = innerObj.GetComponent<RectTransform>();
             innerObj.GetComponent<Image>().raycastTarget = false;
-            for (int corner = 0; corner < 2; corner++)
-            {
-                GameObject linkObj = new GameObject(corner == 0 ? "ChildPort" : "ParentPort", typeof(RectTransform), typeof(Image));
-                linkObj.transform.SetParent(layoutObjectPrefab.transform, false);
-                RectTransform linkRt = linkObj.GetComponent<RectTransform>();
-                linkRt.anchorMin = linkRt.anchorMax = new Vector2(corner == 0 ? 1f : 0f, 1f);
-                linkRt.sizeDelta = new Vector2(30f, 30f);
-                linkObj.GetComponent<Image>().sprite = GetCircleSprite();
-                linkObj.GetComponent<Image>().color = new Color(1f, 0.4f, 0.3f);
-                if (corner == 0) layoutUI.childPort = linkRt; else layoutUI.parentPort = linkRt;
-            }
+            layoutUI.childPort = CreateLinkPort("ChildPort", layoutObjectPrefab.transform, 1f, 30f, new Color(1f, 0.4f, 0.3f));
+            layoutUI.parentPort = CreateLinkPort("ParentPort", layoutObjectPrefab.transform, 0f, 30f, new Color(1f, 0.4f, 0.3f));
             GameObject outlineObj = new GameObject("Outline", typeof(RectTransform), typeof(Image));
             outlineObj.transform.SetParent(layoutObjectPrefab.transform, false);
             StretchToParent(outlineObj.GetComponent<RectTransform>());
@@ -814,6 +807,23 @@ namespace Nodegram
             input.customCaretColor = true;
             input.caretColor = input.textComponent != null ? input.textComponent.color : Color.black;
             input.caretWidth = 3;
+        }
+
+        /// <summary>
+        /// A white input field with black left-aligned text, inset 16 on each side, and its caret.
+        /// </summary>
+        private InputField CreateInputField(Transform parent, string name, int fontSize)
+        {
+            GameObject fieldGo = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(InputField));
+            fieldGo.transform.SetParent(parent, false);
+            fieldGo.GetComponent<Image>().color = Color.white;
+            GameObject textGo = CreateTextObject("Text", "", fontSize, Color.black, TextAnchor.MiddleLeft);
+            textGo.transform.SetParent(fieldGo.transform, false);
+            StretchToParent(textGo.GetComponent<RectTransform>(), new RectOffset(16, 16, 0, 0));
+            InputField field = fieldGo.GetComponent<InputField>();
+            field.textComponent = textGo.GetComponent<Text>();
+            ConfigureInputCaret(field);
+            return field;
         }
 
         /// <summary>
