@@ -596,7 +596,12 @@ namespace Nodegram
                 {
                     // KinematicはFixedUpdate内でMovePosition()を使って移動する。
                     // 上に乗っているDynamicオブジェクトがプラットフォームに追従できる。
-                    kinematicMoveTarget = new Vector2(sx, sy);
+                    // The target is worked out as without a body, in the parent's units, and handed
+                    // on in world space, which MovePosition takes.
+                    Vector2 target = this.rectTransform.anchoredPosition;
+                    if (hasX) target.x = nodeData.coordMode == 1 ? startLayoutPosition.x + sx : sx;
+                    if (hasY) target.y = nodeData.coordMode == 1 ? startLayoutPosition.y + sy : sy;
+                    kinematicMoveTarget = this.rectTransform.parent.TransformPoint(target);
                     // Kinematic bodies move through MovePosition in FixedUpdate instead of setting
                     // the position here, so Dynamic bodies resting on them are carried along.
                     hasKinematicMoveTarget = true;

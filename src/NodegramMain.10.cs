@@ -213,6 +213,8 @@ namespace Nodegram
             }
             // editingNodeData is cleared on close, but currentTextureNode is kept.
             editingNodeData = null;
+            // One drawing session is one undo step, recorded when the editor closes.
+            RecordStateForUndo();
         }
 
         public void OpenTextureEditor(NodeData texNode)

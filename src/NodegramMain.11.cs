@@ -723,7 +723,9 @@ namespace Nodegram
                 }
             }
             // The document is put in place as LoadFromPlayerPrefs does, with a fresh undo history.
+            // It starts unnamed, as at start, so auto-save does not write it over the last slot.
             document = doc;
+            currentFileName = "untitled";
             engine = new NodegramEngine(document);
             undoStack.Clear();
             redoStack.Clear();
@@ -750,6 +752,8 @@ namespace Nodegram
             if (pendingDeleteConnection != null) document.connections.Remove(pendingDeleteConnection);
             var child = document.nodes.Find(n => n.id == pendingDeleteParentChildNodeId);
             if (child != null) child.parentNodeId = "";
+            // A Texture's links are its textureParentIds; its line is removed with all of them.
+            if (child != null && child.textureParentIds != null) child.textureParentIds.Clear();
             RecordStateForUndo();
             RebuildUI();
             CloseDeleteConnectionDialog();

@@ -64,6 +64,8 @@ namespace Nodegram
                 }
             }
 
+            // Pointer deltas are screen pixels; the view offsets are canvas units.
+            float canvasScale = (mainCanvas != null && mainCanvas.scaleFactor > 0f) ? mainCanvas.scaleFactor : 1f;
             if (NodegramStateManager.Instance == null || NodegramStateManager.Instance.CurrentMode == AppMode.Editor)
             {
                 if (viewContainer != null && !isTemporarilyOffsettingView)
@@ -82,7 +84,7 @@ namespace Nodegram
                             {
                                 isPointerDownOnBackground = false;
                             }
-                            viewOffset += delta;
+                            viewOffset += delta / canvasScale;
                             lastMousePos = currentMousePos;
                         }
                         else
@@ -129,9 +131,8 @@ namespace Nodegram
                             viewOffset = localCenter - (localCenter - viewOffset) * (newScale / oldScale);
                         }
                         viewScale = newScale;
-                        // Applied after the rescale so the two-finger drag also pans the view; the
-                        // centre delta is in screen pixels and is added unchanged.
-                        viewOffset += currentCenter - prevCenter;
+                        // Applied after the rescale so the two-finger drag also pans the view.
+                        viewOffset += (currentCenter - prevCenter) / canvasScale;
                         // Resyncs the pan anchor so that lifting one finger does not make
                         // single-pointer panning jump by the distance moved during the pinch.
                         lastMousePos = Input.mousePosition;
@@ -150,7 +151,7 @@ namespace Nodegram
                     {
                         Vector2 currentMousePos = Input.mousePosition;
                         Vector2 delta = currentMousePos - layoutLastMousePos;
-                        layoutViewOffset += delta;
+                        layoutViewOffset += delta / canvasScale;
                         layoutLastMousePos = currentMousePos;
                     }
                     else
@@ -190,7 +191,7 @@ namespace Nodegram
                         layoutViewOffset = localCenter - (localCenter - layoutViewOffset) * (newScale / oldScale);
                     }
                     layoutViewScale = newScale;
-                    layoutViewOffset += currentCenter - prevCenter;
+                    layoutViewOffset += (currentCenter - prevCenter) / canvasScale;
                     layoutLastMousePos = Input.mousePosition;
                 }
 
@@ -274,8 +275,9 @@ namespace Nodegram
             {
                 int playFps = GetSettingFps();
                 // Play logic is throttled to the document FPS (30 or 60) and runs only while
-                // isRunning. Outside play mode the engine runs every frame.
-                if (isRunning && (Time.time - lastPlayExecuteTime) >= (1f / playFps))
+                // isRunning. Outside play mode the engine runs every frame. A small tolerance lets a
+                // frame of one tick run the engine despite float rounding of the clock.
+                if (isRunning && (Time.time - lastPlayExecuteTime) >= (1f / playFps) - 0.001f)
                 {
                     executeNow = true;
                     lastPlayExecuteTime = Time.time;
@@ -610,7 +612,7 @@ namespace Nodegram
             if (document == null || playObjectContainer == null) return;
             
             // 1. 弾の物理移動と寿命管理
-            float dt = 1f / 30f;
+            float dt = 1f / GetSettingFps();
             float bounds = 3000f;
             
             // Iterates backward so that RemoveAt does not skip the element after each removal.

@@ -303,10 +303,6 @@ namespace Nodegram
             NodeData original = document.nodes.Find(n => n.id == nodeId);
             if (original == null) return;
 
-            // The undo snapshot is taken before any change, so undo restores the graph without the
-            // copy.
-            RecordStateForUndo();
-
             NodeData newNode = original.Clone();
             // The clone gets a fresh id. Its parent ids and connections are not copied by this
             // method.
@@ -327,10 +323,6 @@ namespace Nodegram
         private void DeleteNode(string nodeId)
         {
             if (string.IsNullOrEmpty(nodeId)) return;
-
-            // The snapshot comes before references are cleared, so undo brings back both the node
-            // and its links.
-            RecordStateForUndo();
 
             // 親子関係・UI上のグラフィック（parentNodeId/textureParentIds）をクリア
             foreach (NodeData n in document.nodes)

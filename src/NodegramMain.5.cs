@@ -789,8 +789,8 @@ namespace Nodegram
             closeButton.GetComponentInChildren<Text>().fontSize = 125;
 
             propertyInputFieldGroup = CreateInputRow("PropertyInputFieldGroup", "VALUE:", out propertyInputField, OnPropertyInputFieldChanged);
-            sizeInputGroup = CreateInputRow("SizeInputGroup", "SIZE:", out sizeInputField, text => { float.TryParse(text, out float size); OnFontSizeSliderChanged(size); });
-            widthRatioGroup = CreateInputRow("WidthRatioGroup", "WIDTH RATIO:", out widthRatioInputField, text => { float.TryParse(text, out float ratio); OnWidthRatioSliderChanged(ratio); });
+            sizeInputGroup = CreateInputRow("SizeInputGroup", "SIZE:", out sizeInputField, text => { float.TryParse(text, out float size); OnFontSizeSliderChanged(size); }, InputField.ContentType.DecimalNumber);
+            widthRatioGroup = CreateInputRow("WidthRatioGroup", "WIDTH RATIO:", out widthRatioInputField, text => { float.TryParse(text, out float ratio); OnWidthRatioSliderChanged(ratio); }, InputField.ContentType.DecimalNumber);
             widthRatioLabel = widthRatioGroup.transform.Find("Label").GetComponent<Text>();
             // The second cell of the width ratio group: the outline check, along its bottom.
             RectTransform outlineRt = CreateCheckRow(widthRatioGroup.transform, "OutlineToggle", "OUTLINE:", out outlineCheckMark, TogglePlayOutline).GetComponent<RectTransform>();
@@ -798,25 +798,25 @@ namespace Nodegram
             outlineRt.anchorMax = new Vector2(1f, 0f);
             outlineRt.pivot = new Vector2(0.5f, 0f);
             outlineRt.sizeDelta = new Vector2(0f, 120f);
-            rectWidthGroup = CreateInputRow("RectWidthGroup", "WIDTH:", out rectWidthInputField, text => float.TryParse(text, out editingNodeData.layoutWidthRatio));
-            rectHeightGroup = CreateInputRow("RectHeightGroup", "HEIGHT:", out rectHeightInputField, text => int.TryParse(text, out editingNodeData.fontSize));
-            layerInputGroup = CreateInputRow("LayerInputGroup", "LAYER:", out layerInputField, text => int.TryParse(text, out editingNodeData.layer));
-            settingGravityGroup = CreateInputRow("SettingGravityGroup", "GRAVITY:", out settingGravityInputField, text => float.TryParse(text, out editingNodeData.gravityValue));
-            settingFrictionGroup = CreateInputRow("SettingFrictionGroup", "FRICTION:", out settingFrictionInputField, text => float.TryParse(text, out editingNodeData.settingFriction));
-            settingBouncinessGroup = CreateInputRow("SettingBouncinessGroup", "BOUNCINESS:", out settingBouncinessInputField, text => float.TryParse(text, out editingNodeData.settingBounciness));
-            settingDragGroup = CreateInputRow("SettingDragGroup", "DRAG:", out settingDragInputField, text => float.TryParse(text, out editingNodeData.settingDrag));
-            triggerDelayGroup = CreateInputRow("TriggerDelayGroup", "DELAY:", out triggerDelayInputField, text => int.TryParse(text, out editingNodeData.triggerDelay));
-            velocityFramesGroup = CreateInputRow("VelocityFramesGroup", "FRAMES:", out velocityFramesInputField, text => int.TryParse(text, out editingNodeData.velocityFrames));
-            counterMinGroup = CreateInputRow("CounterMinGroup", "MIN:", out counterMinInputField, text => float.TryParse(text, out editingNodeData.counterMin));
-            counterMaxGroup = CreateInputRow("CounterMaxGroup", "MAX:", out counterMaxInputField, text => float.TryParse(text, out editingNodeData.counterMax));
-            contactSizeGroup = CreateInputRow("ContactSizeGroup", "SIZE:", out contactSizeInputField, text => int.TryParse(text, out editingNodeData.fontSize));
-            bulletCountGroup = CreateInputRow("BulletCountGroup", "BULLETS:", out bulletCountInputField, text => int.TryParse(text, out editingNodeData.bulletCount));
-            shootIntervalGroup = CreateInputRow("ShootIntervalGroup", "INTERVAL:", out shootIntervalInputField, text => int.TryParse(text, out editingNodeData.shootInterval));
-            shootSpeedGroup = CreateInputRow("ShootSpeedGroup", "SPEED:", out shootSpeedInputField, text => float.TryParse(text, out editingNodeData.shootSpeed));
-            soundVolumeGroup = CreateInputRow("SoundVolumeGroup", "VOLUME:", out soundVolumeInputField, text => float.TryParse(text, out editingNodeData.soundVolume));
+            rectWidthGroup = CreateInputRow("RectWidthGroup", "WIDTH:", out rectWidthInputField, text => float.TryParse(text, out editingNodeData.layoutWidthRatio), InputField.ContentType.DecimalNumber);
+            rectHeightGroup = CreateInputRow("RectHeightGroup", "HEIGHT:", out rectHeightInputField, text => int.TryParse(text, out editingNodeData.fontSize), InputField.ContentType.IntegerNumber);
+            layerInputGroup = CreateInputRow("LayerInputGroup", "LAYER:", out layerInputField, text => { int.TryParse(text, out editingNodeData.layer); ReapplySortLayer(); }, InputField.ContentType.IntegerNumber);
+            settingGravityGroup = CreateInputRow("SettingGravityGroup", "GRAVITY:", out settingGravityInputField, text => float.TryParse(text, out editingNodeData.gravityValue), InputField.ContentType.DecimalNumber);
+            settingFrictionGroup = CreateInputRow("SettingFrictionGroup", "FRICTION:", out settingFrictionInputField, text => float.TryParse(text, out editingNodeData.settingFriction), InputField.ContentType.DecimalNumber);
+            settingBouncinessGroup = CreateInputRow("SettingBouncinessGroup", "BOUNCINESS:", out settingBouncinessInputField, text => float.TryParse(text, out editingNodeData.settingBounciness), InputField.ContentType.DecimalNumber);
+            settingDragGroup = CreateInputRow("SettingDragGroup", "DRAG:", out settingDragInputField, text => float.TryParse(text, out editingNodeData.settingDrag), InputField.ContentType.DecimalNumber);
+            triggerDelayGroup = CreateInputRow("TriggerDelayGroup", "DELAY:", out triggerDelayInputField, text => int.TryParse(text, out editingNodeData.triggerDelay), InputField.ContentType.IntegerNumber);
+            velocityFramesGroup = CreateInputRow("VelocityFramesGroup", "FRAMES:", out velocityFramesInputField, text => int.TryParse(text, out editingNodeData.velocityFrames), InputField.ContentType.IntegerNumber);
+            counterMinGroup = CreateInputRow("CounterMinGroup", "MIN:", out counterMinInputField, text => float.TryParse(text, out editingNodeData.counterMin), InputField.ContentType.DecimalNumber);
+            counterMaxGroup = CreateInputRow("CounterMaxGroup", "MAX:", out counterMaxInputField, text => float.TryParse(text, out editingNodeData.counterMax), InputField.ContentType.DecimalNumber);
+            contactSizeGroup = CreateInputRow("ContactSizeGroup", "SIZE:", out contactSizeInputField, text => int.TryParse(text, out editingNodeData.fontSize), InputField.ContentType.IntegerNumber);
+            bulletCountGroup = CreateInputRow("BulletCountGroup", "BULLETS:", out bulletCountInputField, text => int.TryParse(text, out editingNodeData.bulletCount), InputField.ContentType.IntegerNumber);
+            shootIntervalGroup = CreateInputRow("ShootIntervalGroup", "INTERVAL:", out shootIntervalInputField, text => int.TryParse(text, out editingNodeData.shootInterval), InputField.ContentType.IntegerNumber);
+            shootSpeedGroup = CreateInputRow("ShootSpeedGroup", "SPEED:", out shootSpeedInputField, text => float.TryParse(text, out editingNodeData.shootSpeed), InputField.ContentType.DecimalNumber);
+            soundVolumeGroup = CreateInputRow("SoundVolumeGroup", "VOLUME:", out soundVolumeInputField, text => float.TryParse(text, out editingNodeData.soundVolume), InputField.ContentType.DecimalNumber);
             keyboardKeysGroup = CreateInputRow("KeyboardKeysGroup", "KEYS:", out keyboardKeysInputField, text => editingNodeData.keyboardKeys = text);
             // Shown in percent, stored as a fraction.
-            stickThresholdGroup = CreateInputRow("StickThresholdGroup", "THRESHOLD %:", out stickThresholdInputField, text => { float.TryParse(text, out float percent); editingNodeData.stickThreshold = percent / 100f; });
+            stickThresholdGroup = CreateInputRow("StickThresholdGroup", "THRESHOLD %:", out stickThresholdInputField, text => { float.TryParse(text, out float percent); editingNodeData.stickThreshold = percent / 100f; }, InputField.ContentType.DecimalNumber);
             // Comma separated, read back as NodegramYaml reads "av".
             arrayValuesGroup = CreateInputRow("ArrayValuesGroup", "VALUES:", out arrayValuesInputField, text => editingNodeData.arrayInitValues = Array.ConvertAll(text.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), part => float.TryParse(part, out float value) ? value : 0f));
 
@@ -975,11 +975,13 @@ namespace Nodegram
             rt.sizeDelta = new Vector2(width, 100f);
         }
 
-        // An input row: its text is written back when the user ends the edit.
-        GameObject CreateInputRow(string name, string label, out InputField field, Action<string> write)
+        // An input row: its text is written back when the user ends the edit. A number row takes
+        // only what its content type lets the user type.
+        GameObject CreateInputRow(string name, string label, out InputField field, Action<string> write, InputField.ContentType contentType = InputField.ContentType.Standard)
         {
             GameObject row = CreatePropertyRow(propertyScrollContent, name, label);
             field = CreateInputField(row.transform, "InputField", 48);
+            field.contentType = contentType;
             PlaceRowControl(field.GetComponent<RectTransform>(), PropertyControlWidth);
             field.onEndEdit.AddListener(text => ApplyPropertyEdit(() => write(text)));
             return row;

@@ -31,7 +31,7 @@ namespace UnityEngine.UI
     /// <summary>Takes clicks and drags (text selection in Unity), so those stop at it. No focus or caret.</summary>
     public class InputField : Selectable, IPointerClickHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
-        public enum ContentType { Standard, DecimalNumber = 3 }
+        public enum ContentType { Standard, IntegerNumber = 2, DecimalNumber = 3 }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
 
@@ -81,9 +81,10 @@ namespace UnityEngine.UI
             if (m_Placeholder != null) m_Placeholder.enabled = m_Text.Length == 0;
         }
 
-        /// <summary>Whether ch may follow text: a decimal number takes digits, a leading '-' and one '.'.</summary>
+        /// <summary>Whether ch may follow text: a number takes digits and a leading '-', a decimal one also one '.'.</summary>
         private bool Accepts(string text, char ch) => contentType == ContentType.Standard
-            || ch >= '0' && ch <= '9' || ch == '-' && text.Length == 0 || ch == '.' && !text.Contains('.');
+            || ch >= '0' && ch <= '9' || ch == '-' && text.Length == 0
+            || ch == '.' && contentType == ContentType.DecimalNumber && !text.Contains('.');
 
         /// <summary>
         /// As a user: selects all, types the characters one by one (the first accepted one replaces the old text; each

@@ -92,6 +92,41 @@ namespace Nodegram.Tests
             Assert.Equal(60f, Shown(shown), 1);   // 1 unit per tick at 60 ticks a second
         }
 
+        [Theory]
+        [InlineData(60, 60f)]
+        [InlineData(30, 30f)]
+        public void PlayRunsTheGraphAtTheSettingFps(int fps, float ticks)
+        {
+            StartEmpty();
+            Add(NodeType.Setting).settingFps = fps;
+            var one = Add(NodeType.Const);
+            one.constValue = 1f;
+            var counter = Add(NodeType.Counter);
+            Link(one, counter);
+            var shown = Show(counter);
+
+            Play(60);   // one second of 1/60 s frames, after the frame that starts play and runs a tick
+
+            Assert.Equal(ticks + 1f, Shown(shown));
+        }
+
+        [Fact]
+        public void AValueMovesAKinematicRectFromItsStartPosition()
+        {
+            StartEmpty();
+            var rect = Add(NodeType.Rect, 100f, 50f);
+            rect.rigidbodyMode = 3;   // KINEMATIC, relative coordMode
+            var c = Add(NodeType.Const);
+            c.constValue = 100f;
+            Link(c, rect);
+
+            Play(10);
+
+            Vector2 at = PlayObject(rect).GetComponent<RectTransform>().anchoredPosition;
+            Assert.Equal(200f, at.x, 2);
+            Assert.Equal(50f, at.y, 2);
+        }
+
         [Fact]
         public void RectHitByItsDestroyedByTagBreaksCountsAndShowsAnEffect()
         {

@@ -114,6 +114,62 @@ namespace Nodegram.Tests
         }
 
         [Fact]
+        public void OneUndoTakesBackOneDelete()
+        {
+            var main = StartPastDoubleTapWindow();
+            DoubleTap(Nodes(main)["const_1"]);
+            StandIn.Type(App.Get<InputField>(main, "propertyInputField"), "42");
+            TapField(main, "closeButton");
+            DoubleTap(Nodes(main)["const_2"]);
+            TapField(main, "deleteButton");
+
+            main.Undo();
+            Assert.True(Nodes(main).ContainsKey("const_2"));
+            main.Undo();
+            Assert.Equal("10", Nodes(main)["const_1"].valueText.text);
+        }
+
+        [Fact]
+        public void ClosingTheTextureEditorIsOneUndoStep()
+        {
+            var main = StartPastDoubleTapWindow();
+            main.Document.nodes.Add(new NodeData { id = "tex", type = NodeType.Texture, position = new Vector2(-140f, -350f) });
+            main.RecordStateForUndo();   // as adding a node from the menu does
+            App.Call(main, "RebuildUI");
+            DoubleTap(Nodes(main)["tex"]);
+            TapField(main, "textureOpenButton");
+            App.Tap(App.Get<Image[]>(main, "textureEditCells")[0].gameObject);
+            App.Tap(App.Get<GameObject>(main, "textureEditPanel").transform.Find("TexClose").gameObject);
+            NodeData Tex() => main.Document.nodes.Find(n => n.id == "tex");
+            int painted = Tex().texturePixels[0];
+            Assert.NotEqual(-1, painted);
+
+            main.Undo();
+            Assert.True(Tex().texturePixels == null || Tex().texturePixels[0] == -1);
+            main.Redo();
+            Assert.Equal(painted, Tex().texturePixels[0]);
+        }
+
+        [Fact]
+        public void NumberRowsRefuseTextAndALayerEditReordersTheObjectsAtOnce()
+        {
+            var main = StartPastDoubleTapWindow();
+            main.Document.nodes.Add(new NodeData { id = "rect", type = NodeType.Rect, layoutPosition = new Vector2(-500f, 0f), layoutWidthRatio = 200f, fontSize = 200 });
+            main.Document.nodes.Add(new NodeData { id = "circle", type = NodeType.Circle, layoutPosition = new Vector2(500f, 0f), layoutWidthRatio = 200f, fontSize = 200, layer = 50 });
+            NodegramStateManager.Instance.ChangeMode(AppMode.Layout);
+            StandIn.Step(30);
+            var objects = App.Get<Dictionary<string, LayoutObjectUI>>(main, "activeLayoutObjects");
+            DoubleTap(objects["rect"]);
+
+            StandIn.Type(App.Get<InputField>(main, "rectWidthInputField"), "abc");
+            Assert.Equal(200f, main.Document.nodes.Find(n => n.id == "rect").layoutWidthRatio);
+
+            Assert.True(objects["rect"].transform.GetSiblingIndex() < objects["circle"].transform.GetSiblingIndex());
+            StandIn.Type(App.Get<InputField>(main, "layerInputField"), "70");
+            Assert.True(objects["rect"].transform.GetSiblingIndex() > objects["circle"].transform.GetSiblingIndex());
+        }
+
+        [Fact]
         public void StopButtonTakesTheSettingColourWhenPlayStarts()
         {
             var main = App.Start();

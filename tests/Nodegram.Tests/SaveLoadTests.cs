@@ -136,10 +136,15 @@ namespace Nodegram.Tests
             try
             {
                 var main = App.Start();
+                SaveAs(main, "gamma");
                 OpenImport(main);
                 App.Tap(In(main, "importUrlDialog", "Panel/File"));
                 AssertImported(main);
                 Assert.False(App.Get<GameObject>(main, "importUrlDialog").activeSelf);
+                // The import starts unnamed, so auto-save does not write it over "gamma".
+                App.Tap(In(main, "loadDialog", "Panel/CloseBtn"));
+                Menu(main, m => m.saveButton);
+                Assert.Equal("untitled", App.Get<InputField>(main, "saveNameInput").text);
             }
             finally { Environment.SetEnvironmentVariable("NODEGRAM_PICK_FILE", null); }
         }
@@ -175,18 +180,24 @@ namespace Nodegram.Tests
         }
 
         /// <summary>Also slip 7.3: the red line must know it is a parent line and its child.</summary>
-        [Fact]
-        public void LongPressOnAParentLineThenYesUnlinksTheChild()
+        [Theory]
+        [InlineData(NodeType.Const)]
+        [InlineData(NodeType.Texture)]   // a Texture's links are its textureParentIds
+        public void LongPressOnAParentLineThenYesUnlinksTheChild(NodeType type)
         {
             var main = App.Start();
-            main.Document.nodes.Find(n => n.id == "const_2").parentNodeId = "const_1";
+            var child = new NodeData { id = "child", type = type, position = new Vector2(-140f, -350f) };
+            if (type == NodeType.Texture) child.textureParentIds.Add("const_1"); else child.parentNodeId = "const_1";
+            main.Document.nodes.Add(child);
             main.RebuildUI();
             var line = App.Get<List<ConnectionLineUI>>(main, "activeLines").Single(l => l.isParentChildLine);
             // A fifth of the way from the child's port, in the gap between the two nodes.
             App.LongPress(line.transform.TransformPoint(Vector2.Lerp(line.StartPoint, line.EndPoint, 0.2f)));
             App.Tap(In(main, "deleteConnectionDialog", "Panel/YESBtn"));
 
-            Assert.Equal("", main.Document.nodes.Find(n => n.id == "const_2").parentNodeId);
+            Assert.Equal("", child.parentNodeId);
+            Assert.Empty(child.textureParentIds);
+            Assert.DoesNotContain(App.Get<List<ConnectionLineUI>>(main, "activeLines"), l => l.isParentChildLine);
             Assert.Equal(3, main.Document.connections.Count);
         }
 

@@ -19,7 +19,10 @@ namespace Nodegram.Tests
 
             App.Drag(App.Corner(App.Get<GameObject>(main, "layoutPanel")) + new Vector2(40f, 40f), new Vector2(100f, 50f));
 
-            Assert.Equal(before + new Vector2(100f, 50f), view.anchoredPosition);
+            // The view follows the finger: screen pixels are turned into canvas units.
+            Vector2 expected = before + new Vector2(100f, 50f) / App.Get<Canvas>(main, "mainCanvas").scaleFactor;
+            Assert.Equal(expected.x, view.anchoredPosition.x, 3);
+            Assert.Equal(expected.y, view.anchoredPosition.y, 3);
         }
 
         [Fact]
