@@ -1730,8 +1730,6 @@ namespace Nodegram
         private void OnHandleBeginDrag(string handleName, PointerEventData eventData)
         {
             if (nodeData == null) return;
-            // ドラッグ開始前の状態をUndo用に記録
-            NodegramMain.Instance.RecordStateForUndo();
 
             if (handleName == "WidthHandle")
             {
@@ -1842,7 +1840,9 @@ namespace Nodegram
 
         private void OnHandleEndDrag(string handleName, PointerEventData eventData)
         {
-            // Undo記録はドラッグ開始時のみで完了
+            if (nodeData == null) return;
+            // ドラッグ終了後の状態をUndo用に記録
+            NodegramMain.Instance.RecordStateForUndo();
         }
 
         // ボタンテクスチャの生成

@@ -385,9 +385,6 @@ namespace Nodegram
         private void DuplicateSelectedNodes()
         {
             if (selectedNodeIds.Count == 0) return;
-            // The undo snapshot is taken before any change to the document, so one undo restores
-            // the state before the whole duplication.
-            RecordStateForUndo();
             Dictionary<string, string> oldIdToNewId = new Dictionary<string, string>();
             List<NodeData> newNodes = new List<NodeData>();
             float safeScale = Mathf.Max(0.1f, viewScale);
@@ -454,15 +451,15 @@ namespace Nodegram
             {
                 selectedNodeIds.Add(node.id);
             }
+            // The undo snapshot is taken once after the whole duplication, so one undo takes all
+            // the copies away.
+            RecordStateForUndo();
             RebuildUI();
         }
 
         private void DeleteSelectedNodes()
         {
             if (selectedNodeIds.Count == 0) return;
-            // The snapshot is taken before the removal, so undo brings back the nodes, their
-            // connections and their child links together.
-            RecordStateForUndo();
             document.nodes.RemoveAll(n => selectedNodeIds.Contains(n.id));
             // Any connection touching a deleted node on either end is removed, so no line is left
             // pointing at a missing node.
@@ -478,6 +475,9 @@ namespace Nodegram
                     node.textureParentIds.RemoveAll(pid => selectedNodeIds.Contains(pid));
             }
             selectedNodeIds.Clear();
+            // The snapshot is taken after the removal, so undo brings back the nodes, their
+            // connections and their child links together.
+            RecordStateForUndo();
             RebuildUI();
         }
 

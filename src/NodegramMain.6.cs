@@ -641,9 +641,6 @@ namespace Nodegram
             if (isInitializingDialog) return;
             if (editingNodeData != null)
             {
-                // The undo snapshot is taken before the mode changes, so undo restores the
-                // previous mode.
-                RecordStateForUndo();
                 editingNodeData.rigidbodyMode = DropdownIndexToRigidbodyMode(index);
                 UpdateVisualsForNode(editingNodeData.id);
             }

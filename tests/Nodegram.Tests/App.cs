@@ -50,11 +50,11 @@ namespace Nodegram.Tests
             StandIn.Step();
         }
 
-        /// <summary>Holds the pointer for a second, past the app's 0.8 s long press.</summary>
+        /// <summary>Holds the pointer for 70 frames, past the app's 0.8 s and 1 s long presses.</summary>
         public static void LongPress(Vector2 at)
         {
             StandIn.PointerDown(at);
-            StandIn.Step(60);
+            StandIn.Step(70);
             StandIn.PointerUp();
             StandIn.Step();
         }

@@ -130,6 +130,25 @@ namespace Nodegram.Tests
         }
 
         [Fact]
+        public void UndoBringsBackABandDeleteAndRedoTakesItAwayAgain()
+        {
+            var main = StartPastDoubleTapWindow();
+            Vector2 Pivot(string id) => Nodes(main)[id].transform.position;
+            Vector2 from = new Vector2(Pivot("const_1").x - 150f, Pivot("const_1").y + 150f);
+            Vector2 to = new Vector2((Pivot("plus_1").x + Pivot("print_1").x) / 2f, Pivot("const_2").y - 150f);
+            StandIn.PointerDown(from); StandIn.Step(); StandIn.PointerUp(); StandIn.Step();
+            App.Drag(from, to - from);   // a second press on the background draws a selection band
+            App.LongPress(App.Center(Nodes(main)["plus_1"]));
+            App.Tap(App.Get<GameObject>(main, "multiSelectMenu").transform.Find("Panel/DeleteButton").gameObject);
+            Assert.Equal(new[] { "print_1" }, Nodes(main).Keys);
+
+            main.Undo();
+            Assert.Equal(4, Nodes(main).Count);
+            main.Redo();
+            Assert.Equal(new[] { "print_1" }, Nodes(main).Keys);
+        }
+
+        [Fact]
         public void ClosingTheTextureEditorIsOneUndoStep()
         {
             var main = StartPastDoubleTapWindow();
