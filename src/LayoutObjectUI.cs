@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
+using System.Globalization;
 
 namespace Nodegram
 {
@@ -123,6 +124,8 @@ namespace Nodegram
 
         // プレイ開始時のレイアウト初期位置
         private Vector2 startLayoutPosition = Vector2.zero;
+        // Set once the start position is taken, so an object placed at the origin counts as taken.
+        private bool startLayoutCaptured = false;
 
 
         public void CaptureStartLayoutPosition()
@@ -132,6 +135,7 @@ namespace Nodegram
                 rectTransform = GetComponent<RectTransform>();
             }
             startLayoutPosition = rectTransform.anchoredPosition;
+            startLayoutCaptured = true;
         }
 
         public void UpdateVisuals()
@@ -526,9 +530,9 @@ namespace Nodegram
                 // val は "moveX,moveY,jumpValue" 形式を想定
                 string[] parts = val.Split(',');
                 float mx = 0f, my = 0f, jv = 0f;
-                if (parts.Length >= 1) float.TryParse(parts[0], out mx);
-                if (parts.Length >= 2) float.TryParse(parts[1], out my);
-                if (parts.Length >= 3) float.TryParse(parts[2], out jv);
+                if (parts.Length >= 1) float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out mx);
+                if (parts.Length >= 2) float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out my);
+                if (parts.Length >= 3) float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out jv);
 
                 pendingCharMoveX = Mathf.Clamp(mx, -1f, 1f);
                 pendingCharMoveY = Mathf.Clamp(my, -1f, 1f);
@@ -558,9 +562,10 @@ namespace Nodegram
                 string[] parts = val.Split(',');
 
                 // 相対指定時の基準となる初期位置を取得
-                if (startLayoutPosition == Vector2.zero && this.rectTransform != null)
+                if (!startLayoutCaptured && this.rectTransform != null)
                 {
                     startLayoutPosition = this.rectTransform.anchoredPosition;
+                    startLayoutCaptured = true;
                 }
                 float sx = startLayoutPosition.x;
                 float sy = startLayoutPosition.y;
@@ -571,13 +576,13 @@ namespace Nodegram
                 float x;
                 // Empty or unparsable parts leave that axis untouched, so "5," moves only x and
                 // ",5" moves only y.
-                if (parts.Length >= 1 && !string.IsNullOrEmpty(parts[0]) && float.TryParse(parts[0], out x))
+                if (parts.Length >= 1 && !string.IsNullOrEmpty(parts[0]) && float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x))
                 {
                     sx = x;
                     hasX = true;
                 }
                 float y;
-                if (parts.Length >= 2 && !string.IsNullOrEmpty(parts[1]) && float.TryParse(parts[1], out y))
+                if (parts.Length >= 2 && !string.IsNullOrEmpty(parts[1]) && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y))
                 {
                     sy = y;
                     hasY = true;
@@ -688,9 +693,10 @@ namespace Nodegram
                 if (shouldHaveCollider)
                 {
                     // プレイ開始時にレイアウトデザイン上の初期位置を保存（リセット用）
-                    if (startLayoutPosition == Vector2.zero && this.rectTransform != null)
+                    if (!startLayoutCaptured && this.rectTransform != null)
                     {
                         startLayoutPosition = this.rectTransform.anchoredPosition;
+                        startLayoutCaptured = true;
                     }
 
                     // 高機能設定（Setting）から物体共通のベース物理物性・力場を取得
@@ -817,9 +823,10 @@ namespace Nodegram
                 }
                 else if (isContact)
                 {
-                    if (startLayoutPosition == Vector2.zero && this.rectTransform != null)
+                    if (!startLayoutCaptured && this.rectTransform != null)
                     {
                         startLayoutPosition = this.rectTransform.anchoredPosition;
+                        startLayoutCaptured = true;
                     }
 
                     float contactBaseSize = nodeData.fontSize > 0 ? nodeData.fontSize : 100f;
@@ -877,7 +884,7 @@ namespace Nodegram
                     transform.SetParent(NodegramMain.Instance.LayoutObjectContainer, true);
                 }
 
-                if (startLayoutPosition != Vector2.zero && this.rectTransform != null)
+                if (startLayoutCaptured && this.rectTransform != null)
                 {
                     this.rectTransform.anchoredPosition = startLayoutPosition;
                     this.nodeData.layoutPosition = startLayoutPosition;
@@ -890,6 +897,7 @@ namespace Nodegram
 
                 // Clearing the start position lets the next play session capture a fresh one.
                 startLayoutPosition = Vector2.zero;
+                startLayoutCaptured = false;
             }
 
             ShowHandles(activeLayoutObject == this);
@@ -1457,6 +1465,7 @@ namespace Nodegram
             if (cachedButtonSprite != null && cachedButtonSprite.texture != null)
             {
                 Destroy(cachedButtonSprite.texture);
+                Destroy(cachedButtonSprite);
             }
         }
 
@@ -1957,6 +1966,7 @@ namespace Nodegram
             if (cachedButtonSprite != null && cachedButtonSprite.texture != null)
             {
                 Destroy(cachedButtonSprite.texture);
+                Destroy(cachedButtonSprite);
             }
 
             cachedButtonSprite = Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f));

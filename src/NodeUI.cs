@@ -1096,8 +1096,12 @@ namespace Nodegram
         {
             isHovered = false;
             // Hints stay up while this node or its child port is being dragged, even when the
-            // pointer has left the node.
-            if (activeDescriptionNode == this && !isDraggingThisNode && !isChildPortDragging)
+            // pointer has left the node. Hints shown only by hovering go with the pointer.
+            if (activeDescriptionNode != this)
+            {
+                HideAllPortDescriptions();
+            }
+            else if (!isDraggingThisNode && !isChildPortDragging)
             {
                 HideAllPortDescriptions();
                 activeDescriptionNode = null;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 namespace Nodegram
@@ -168,8 +169,8 @@ namespace Nodegram
                     bool c0 = document.connections.Exists(c => c.inputNodeId == node.id && c.inputPortIndex == 0);
                     bool c1 = document.connections.Exists(c => c.inputNodeId == node.id && c.inputPortIndex == 1);
 
-                    if (c0) val1 = GetInputValue(node.id, 0).ToString("0.#####");
-                    if (c1) val2 = GetInputValue(node.id, 1).ToString("0.#####");
+                    if (c0) val1 = GetInputValue(node.id, 0).ToString("0.#####", CultureInfo.InvariantCulture);
+                    if (c1) val2 = GetInputValue(node.id, 1).ToString("0.#####", CultureInfo.InvariantCulture);
 
                     onPrintValued?.Invoke(node.id, $"{val1},{val2}");
                 }
@@ -179,7 +180,7 @@ namespace Nodegram
                     float lockIt = GetInputValue(node.id, 1);
                     float coord = GetInputValue(node.id, 2);
 
-                    onPrintValued?.Invoke(node.id, $"{objId:0.#####},{lockIt:0.#####},{coord:0.#####}");
+                    onPrintValued?.Invoke(node.id, FormattableString.Invariant($"{objId:0.#####},{lockIt:0.#####},{coord:0.#####}"));
                 }
                 else if (node.type == NodeType.Rotate)
                 {

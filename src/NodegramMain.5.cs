@@ -3,6 +3,7 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Nodegram
 {
@@ -818,7 +819,7 @@ namespace Nodegram
             // Shown in percent, stored as a fraction.
             stickThresholdGroup = CreateInputRow("StickThresholdGroup", "THRESHOLD %:", out stickThresholdInputField, text => { float.TryParse(text, out float percent); editingNodeData.stickThreshold = percent / 100f; }, InputField.ContentType.DecimalNumber);
             // Comma separated, read back as NodegramYaml reads "av".
-            arrayValuesGroup = CreateInputRow("ArrayValuesGroup", "VALUES:", out arrayValuesInputField, text => editingNodeData.arrayInitValues = Array.ConvertAll(text.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), part => float.TryParse(part, out float value) ? value : 0f));
+            arrayValuesGroup = CreateInputRow("ArrayValuesGroup", "VALUES:", out arrayValuesInputField, text => editingNodeData.arrayInitValues = Array.ConvertAll(text.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), part => float.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : 0f));
 
             compareModeGroup = CreateDropdownRow("CompareModeGroup", "MODE:", new[] { "==", ">", "<", "!=", ">=", "<=" }, out compareModeDropdown, index => editingNodeData.compareMode = index);
             // The counter type and the stick signal mode show or hide rows, so the dialog refills.

@@ -225,9 +225,8 @@ namespace Nodegram
             for (int i = 0; i <= lastNonZeroIndex; i++)
             {
                 if (i > 0) sb.Append(",");
-                // ToString uses the current culture, so in some locales the decimal separator may
-                // itself be a comma.
-                sb.Append(vals[i].ToString());
+                // Invariant culture keeps the decimal point apart from the separating commas.
+                sb.Append(vals[i].ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
             arrayValuesInputField.text = sb.ToString();
         }

@@ -219,7 +219,7 @@ namespace Nodegram
             layoutIconRt.anchoredPosition = Vector2.zero;
             layoutIconRt.sizeDelta = new Vector2(128f, 128f);
             Image layoutIconImage = layoutIconGO.GetComponent<Image>();
-            layoutIconImage.sprite = Resources.Load<Sprite>("layoyt");
+            layoutIconImage.sprite = Resources.Load<Sprite>("layout");
             layoutIconImage.color = Color.white;
 
             // Undo/Redo/Layout/Edit references

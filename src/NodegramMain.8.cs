@@ -56,7 +56,7 @@ namespace Nodegram
             okRect.sizeDelta = new Vector2(100, 40);
             // OK and Cancel sit 80 units either side of center, on the same row below the color
             // button.
-            okRect.anchoredPosition = new Vector2(-80, -60);
+            okRect.anchoredPosition = new Vector2(-80, -80);
             okObj.GetComponent<Image>().sprite = null;
             okObj.GetComponent<Image>().color = new Color(0.2f, 0.6f, 0.3f);
             
@@ -72,7 +72,7 @@ namespace Nodegram
             cancelObj.transform.SetParent(editDialog.transform, false);
             RectTransform cancelRect = cancelObj.GetComponent<RectTransform>();
             cancelRect.sizeDelta = new Vector2(100, 40);
-            cancelRect.anchoredPosition = new Vector2(80, -60);
+            cancelRect.anchoredPosition = new Vector2(80, -80);
             cancelObj.GetComponent<Image>().sprite = null;
             cancelObj.GetComponent<Image>().color = new Color(0.7f, 0.2f, 0.2f);
             

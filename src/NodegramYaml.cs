@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using UnityEngine;
@@ -206,7 +207,7 @@ namespace Nodegram
                         for (int k = 0; k <= lastNz; k++)
                         {
                             if (k > 0) avSb.Append(",");
-                            avSb.Append(n.arrayInitValues[k].ToString("0.######"));
+                            avSb.Append(n.arrayInitValues[k].ToString("0.######", CultureInfo.InvariantCulture));
                         }
                         items.Add("av: \"" + avSb.ToString() + "\"");
                     }
@@ -423,7 +424,7 @@ namespace Nodegram
                 string[] parts = avStr.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 float[] arr = new float[parts.Length];
                 // A part that fails to parse stays 0.
-                for (int k = 0; k < parts.Length; k++) float.TryParse(parts[k], out arr[k]);
+                for (int k = 0; k < parts.Length; k++) float.TryParse(parts[k], NumberStyles.Float, CultureInfo.InvariantCulture, out arr[k]);
                 n.arrayInitValues = arr;
             }
         }
@@ -445,9 +446,10 @@ namespace Nodegram
             for (int i = 0; i < s.Length; i++)
             {
                 char ch = s[i];
-                // Inside quotes a backslash escapes the next character (\" or \\) as Serialize wrote
-                // it, so the character is kept unescaped and a \" does not end the string.
-                if (ch == '\\' && inQuote && i + 1 < s.Length) { cur.Append(s[++i]); continue; }
+                // Inside quotes a backslash escapes the next character (\" or \\, and \n for a line
+                // break) as Serialize wrote it, so the character is kept unescaped and a \" does not
+                // end the string.
+                if (ch == '\\' && inQuote && i + 1 < s.Length) { cur.Append(s[++i] == 'n' ? '\n' : s[i]); continue; }
                 // Commas inside double quotes don't split, so quoted strings may contain commas.
                 if (ch == '"') { inQuote = !inQuote; cur.Append(ch); continue; }
                 if (ch == ',' && !inQuote) { parts.Add(cur.ToString()); cur.Clear(); continue; }
@@ -477,19 +479,19 @@ namespace Nodegram
         /// Values within 0.0001 of the default are not written, so they load as exactly the
         /// default: friction 0.40005 comes back as 0.4. Written values keep at most six decimals.
         /// </summary>
-        static void AddF(List<string> p, string k, float v, float def) { if (Mathf.Abs(v - def) > 0.0001f) p.Add(k + ": " + v.ToString("0.######")); }
+        static void AddF(List<string> p, string k, float v, float def) { if (Mathf.Abs(v - def) > 0.0001f) p.Add(k + ": " + v.ToString("0.######", CultureInfo.InvariantCulture)); }
         static void AddB(List<string> p, string k, bool v, bool def) { if (v != def) p.Add(k + ": " + (v ? 1 : 0)); }
         static void AddStr(List<string> p, string k, string v, string def)
         {
             if (v == null) return; // null は保存しない
             if (v == def) return;
-            p.Add(k + ": \"" + v.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
+            p.Add(k + ": \"" + v.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n") + "\"");
         }
         /// <summary>
         /// A missing or unparseable value falls back to the given default.
         /// </summary>
         static int GetI(Dictionary<string, string> m, string k, int def) { string s; int v; return (m.TryGetValue(k, out s) && int.TryParse(s, out v)) ? v : def; }
-        static float GetF(Dictionary<string, string> m, string k, float def) { string s; float v; return (m.TryGetValue(k, out s) && float.TryParse(s, out v)) ? v : def; }
+        static float GetF(Dictionary<string, string> m, string k, float def) { string s; float v; return (m.TryGetValue(k, out s) && float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) ? v : def; }
         /// <summary>
         /// Only "1", "true" and "True" read as true. Any other present value is false, even where
         /// the default is true, as for "sl", "dy" and "vi".

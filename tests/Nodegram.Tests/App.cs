@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using Nodegram;
@@ -70,6 +71,15 @@ namespace Nodegram.Tests
             StandIn.Step();
             StandIn.PointerUp();
             StandIn.Step();
+        }
+
+        /// <summary>Runs the action with German number formats, whose decimal separator is a comma.</summary>
+        public static void InCommaCulture(System.Action action)
+        {
+            var old = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { action(); }
+            finally { CultureInfo.CurrentCulture = old; }
         }
 
         public static T Get<T>(object target, string field)

@@ -189,6 +189,25 @@ namespace Nodegram.Tests
         }
 
         [Fact]
+        public void ArrayValuesRowShowsAndReadsFractionsWithAPointUnderACommaCulture()
+        {
+            var main = StartPastDoubleTapWindow();
+            main.Document.nodes.Add(new NodeData { id = "array", type = NodeType.Array, position = new Vector2(0f, -300f), arrayInitValues = new[] { 1.5f, 2f } });
+            App.Call(main, "RebuildUI");
+
+            App.InCommaCulture(() =>
+            {
+                DoubleTap(Nodes(main)["array"]);
+                var field = App.Get<InputField>(main, "arrayValuesInputField");
+                Assert.Equal("1.5,2", field.text);
+                StandIn.Type(field, "2.5,3");
+                TapField(main, "closeButton");
+            });
+
+            Assert.Equal(new[] { 2.5f, 3f }, main.Document.nodes.Find(n => n.id == "array").arrayInitValues);
+        }
+
+        [Fact]
         public void StopButtonTakesTheSettingColourWhenPlayStarts()
         {
             var main = App.Start();

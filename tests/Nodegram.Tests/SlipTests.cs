@@ -62,12 +62,26 @@ namespace Nodegram.Tests
         public void YamlUnescapesQuotesAndBackslashesAndKeepsTheKeysAfterThem()
         {
             var doc = new NodegramDocument();
-            doc.nodes.Add(new NodeData { type = NodeType.Text, textValue = "He said \"hi\", ok \\o/", coordMode = 0, layer = 7 });
+            doc.nodes.Add(new NodeData { type = NodeType.Text, textValue = "He said \"hi\", ok \\o/\nbye", coordMode = 0, layer = 7 });
 
             var back = NodegramYaml.Deserialize(NodegramYaml.Serialize(doc)).nodes[0];
 
-            Assert.Equal("He said \"hi\", ok \\o/", back.textValue);
+            Assert.Equal("He said \"hi\", ok \\o/\nbye", back.textValue);
             Assert.Equal((0, 7), (back.coordMode, back.layer));
+        }
+
+        [Fact]
+        public void YamlWritesFractionsWithAPointUnderACommaCulture()
+        {
+            var doc = new NodegramDocument();
+            doc.nodes.Add(new NodeData { type = NodeType.Array, position = new Vector2(1.5f, -2.25f), arrayInitValues = new[] { 1.5f, 0f, 2f }, layer = 3 });
+            NodeData back = null;
+
+            App.InCommaCulture(() => back = NodegramYaml.Deserialize(NodegramYaml.Serialize(doc)).nodes[0]);
+
+            Assert.Equal(new Vector2(1.5f, -2.25f), back.position);
+            Assert.Equal(new[] { 1.5f, 0f, 2f }, back.arrayInitValues);
+            Assert.Equal(3, back.layer);
         }
     }
 }

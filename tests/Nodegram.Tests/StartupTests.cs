@@ -28,6 +28,23 @@ namespace Nodegram.Tests
         }
 
         [Fact]
+        public void PortHintsShownByHoverGoWhenThePointerLeaves()
+        {
+            var main = App.Start();
+            main.Document.nodes.Add(new NodeData { id = "minus", type = NodeType.Minus, position = new Vector2(0f, -300f) });
+            App.Call(main, "RebuildUI");
+            var minus = App.Get<Dictionary<string, NodeUI>>(main, "activeNodes")["minus"];
+            IEnumerable<bool> hints() => minus.GetComponentsInChildren<Text>(true).Where(t => t.name == "DescText").Select(t => t.gameObject.activeInHierarchy);
+
+            StandIn.PointerMove(App.Center(minus));
+            StandIn.Step();
+            Assert.Equal(new[] { true, true }, hints());
+            StandIn.PointerMove(Vector2.zero);
+            StandIn.Step();
+            Assert.Equal(new[] { false, false }, hints());
+        }
+
+        [Fact]
         public void LongPressOnBackgroundOpensCreateNodeAndPlusAddsANode()
         {
             var main = App.Start();
