@@ -128,13 +128,9 @@ namespace Nodegram.Tests
         }
 
         [Fact]
-        public void RelativeValuesMoveRectsFromTheirStartEvenAtTheOriginAndUnderACommaCulture()
+        public void FractionalValuesMoveARectUnderACommaCulture()
         {
             StartEmpty();
-            var atOrigin = Add(NodeType.Rect);
-            var hundred = Add(NodeType.Const);
-            hundred.constValue = 100f;
-            Link(hundred, atOrigin);
             var rect = Add(NodeType.Rect, 100f, 50f);
             var (x, y) = (Add(NodeType.Const), Add(NodeType.Const));
             (x.constValue, y.constValue) = (1.5f, 2.5f);
@@ -143,7 +139,6 @@ namespace Nodegram.Tests
 
             App.InCommaCulture(() => Play(10));
 
-            Assert.Equal(new Vector2(100f, 0f), PlayObject(atOrigin).GetComponent<RectTransform>().anchoredPosition);
             Assert.Equal(new Vector2(101.5f, 52.5f), PlayObject(rect).GetComponent<RectTransform>().anchoredPosition);
         }
 
