@@ -564,8 +564,7 @@ namespace Nodegram
                 // 相対指定時の基準となる初期位置を取得
                 if (!startLayoutCaptured && this.rectTransform != null)
                 {
-                    startLayoutPosition = this.rectTransform.anchoredPosition;
-                    startLayoutCaptured = true;
+                    CaptureStartLayoutPosition();
                 }
                 float sx = startLayoutPosition.x;
                 float sy = startLayoutPosition.y;
@@ -695,8 +694,7 @@ namespace Nodegram
                     // プレイ開始時にレイアウトデザイン上の初期位置を保存（リセット用）
                     if (!startLayoutCaptured && this.rectTransform != null)
                     {
-                        startLayoutPosition = this.rectTransform.anchoredPosition;
-                        startLayoutCaptured = true;
+                        CaptureStartLayoutPosition();
                     }
 
                     // 高機能設定（Setting）から物体共通のベース物理物性・力場を取得
@@ -825,8 +823,7 @@ namespace Nodegram
                 {
                     if (!startLayoutCaptured && this.rectTransform != null)
                     {
-                        startLayoutPosition = this.rectTransform.anchoredPosition;
-                        startLayoutCaptured = true;
+                        CaptureStartLayoutPosition();
                     }
 
                     float contactBaseSize = nodeData.fontSize > 0 ? nodeData.fontSize : 100f;
