@@ -1083,7 +1083,7 @@ namespace Nodegram
                 float now = Time.unscaledTime;
                 // Two left presses less than 0.3 seconds apart count as a double click;
                 // lastPointerDownTime is reset so a third quick press starts a new pair.
-                if (now - lastPointerDownTime < 0.3f)
+                if (now - lastPointerDownTime < DoubleClickThreshold)
                 {
                     doubleClickTriggered = true;
                     isPointerDown = false;
