@@ -1986,9 +1986,9 @@ namespace Nodegram
             {
                 for (int x = 0; x < size; x++)
                 {
-                    bool inOnline = (x < thickness || x >= size - thickness ||
+                    bool onBorder = (x < thickness || x >= size - thickness ||
                                      y < thickness || y >= size - thickness);
-                    pixels[y * size + x] = inOnline ? Color.white : Color.clear;
+                    pixels[y * size + x] = onBorder ? Color.white : Color.clear;
                 }
             }
             tex.SetPixels(pixels);
