@@ -566,8 +566,8 @@ namespace Nodegram
                 {
                     CaptureStartLayoutPosition();
                 }
-                float sx = startLayoutPosition.x;
-                float sy = startLayoutPosition.y;
+                float valueX = startLayoutPosition.x;
+                float valueY = startLayoutPosition.y;
 
                 bool hasX = false;
                 bool hasY = false;
@@ -577,13 +577,13 @@ namespace Nodegram
                 // ",5" moves only y.
                 if (parts.Length >= 1 && !string.IsNullOrEmpty(parts[0]) && float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x))
                 {
-                    sx = x;
+                    valueX = x;
                     hasX = true;
                 }
                 float y;
                 if (parts.Length >= 2 && !string.IsNullOrEmpty(parts[1]) && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y))
                 {
-                    sy = y;
+                    valueY = y;
                     hasY = true;
                 }
 
@@ -592,8 +592,8 @@ namespace Nodegram
                 {
                     // Dynamic bodies treat the parsed values as a force scaled by 500 rather than
                     // a position; an input of "1," pushes +500 on x and nothing on y.
-                    float fx = hasX ? sx * 500f : 0f;
-                    float fy = hasY ? sy * 500f : 0f;
+                    float fx = hasX ? valueX * 500f : 0f;
+                    float fy = hasY ? valueY * 500f : 0f;
                     rb.AddForce(new Vector2(fx, fy));
                 }
                 else if (rb != null && rb.simulated && rb.bodyType == RigidbodyType2D.Kinematic)
@@ -603,8 +603,8 @@ namespace Nodegram
                     // The target is worked out as without a body, in the parent's units, and handed
                     // on in world space, which MovePosition takes.
                     Vector2 target = this.rectTransform.anchoredPosition;
-                    if (hasX) target.x = nodeData.coordMode == 1 ? startLayoutPosition.x + sx : sx;
-                    if (hasY) target.y = nodeData.coordMode == 1 ? startLayoutPosition.y + sy : sy;
+                    if (hasX) target.x = nodeData.coordMode == 1 ? startLayoutPosition.x + valueX : valueX;
+                    if (hasY) target.y = nodeData.coordMode == 1 ? startLayoutPosition.y + valueY : valueY;
                     kinematicMoveTarget = this.rectTransform.parent.TransformPoint(target);
                     // Kinematic bodies move through MovePosition in FixedUpdate instead of setting
                     // the position here, so Dynamic bodies resting on them are carried along.
@@ -621,13 +621,13 @@ namespace Nodegram
 
                         if (nodeData.coordMode == 1) // 相対
                         {
-                            if (hasX) nx = startLayoutPosition.x + sx;
-                            if (hasY) ny = startLayoutPosition.y + sy;
+                            if (hasX) nx = startLayoutPosition.x + valueX;
+                            if (hasY) ny = startLayoutPosition.y + valueY;
                         }
                         else // 絶対
                         {
-                            if (hasX) nx = sx;
-                            if (hasY) ny = sy;
+                            if (hasX) nx = valueX;
+                            if (hasY) ny = valueY;
                         }
 
                         this.rectTransform.anchoredPosition = new Vector2(nx, ny);
