@@ -466,7 +466,7 @@ namespace Nodegram
             }
 
             // プレイモードの状態を即時反映
-            var mode = (AppMode)(NodegramStateManager.Instance != null ? (int)NodegramStateManager.Instance.CurrentMode : 1);
+            var mode = (NodegramStateManager.Instance != null ? NodegramStateManager.Instance.CurrentMode : AppMode.Layout);
             UpdateModeState(mode);
         }
 
@@ -922,7 +922,7 @@ namespace Nodegram
             // A drag cancels the pending long press, so moving an object never opens the dialog.
             isPointerDown = false;
 
-            var mode = (AppMode)(NodegramStateManager.Instance != null ? (int)NodegramStateManager.Instance.CurrentMode : 1);
+            var mode = (NodegramStateManager.Instance != null ? NodegramStateManager.Instance.CurrentMode : AppMode.Layout);
             if (mode == AppMode.Layout)
             {
                 // ドラッグ開始時に最前面に移動（描画順・タップ判定順の上位化）
@@ -940,7 +940,7 @@ namespace Nodegram
 
         public void OnDrag(PointerEventData eventData)
         {
-            var mode = (AppMode)(NodegramStateManager.Instance != null ? (int)NodegramStateManager.Instance.CurrentMode : 1);
+            var mode = (NodegramStateManager.Instance != null ? NodegramStateManager.Instance.CurrentMode : AppMode.Layout);
             if (mode == AppMode.Layout)
             {
                 if (canvas == null) canvas = GetComponentInParent<Canvas>();
@@ -1000,7 +1000,7 @@ namespace Nodegram
 
         public void OnEndDrag(PointerEventData eventData)
         {
-            var mode = (AppMode)(NodegramStateManager.Instance != null ? (int)NodegramStateManager.Instance.CurrentMode : 1);
+            var mode = (NodegramStateManager.Instance != null ? NodegramStateManager.Instance.CurrentMode : AppMode.Layout);
             if (mode == AppMode.Layout)
             {
                 if (DraggingObject == this) DraggingObject = null;
@@ -1065,7 +1065,7 @@ namespace Nodegram
 
         public void OnPointerDown(PointerEventData eventData)
         {
-            var mode = (AppMode)(NodegramStateManager.Instance != null ? (int)NodegramStateManager.Instance.CurrentMode : 1);
+            var mode = (NodegramStateManager.Instance != null ? NodegramStateManager.Instance.CurrentMode : AppMode.Layout);
             if (mode == AppMode.Play)
             {
                 if (nodeData != null && nodeData.type == NodeType.Button)
@@ -1110,7 +1110,7 @@ namespace Nodegram
         {
             isPointerDown = false;
 
-            var mode = (AppMode)(NodegramStateManager.Instance != null ? (int)NodegramStateManager.Instance.CurrentMode : 1);
+            var mode = (NodegramStateManager.Instance != null ? NodegramStateManager.Instance.CurrentMode : AppMode.Layout);
             if (mode == AppMode.Play)
             {
                 if (nodeData != null && nodeData.type == NodeType.Button)
@@ -1618,7 +1618,7 @@ namespace Nodegram
 
         private void ShowHandles(bool show)
         {
-            var mode = (AppMode)(NodegramStateManager.Instance != null ? (int)NodegramStateManager.Instance.CurrentMode : 1);
+            var mode = (NodegramStateManager.Instance != null ? NodegramStateManager.Instance.CurrentMode : AppMode.Layout);
             bool actualShow = show && (mode == AppMode.Layout);
 
             if (widthHandle != null) widthHandle.SetActive(actualShow);
@@ -2186,7 +2186,7 @@ namespace Nodegram
             }
             if (backgroundOutline != null)
             {
-                var mode = (AppMode)(NodegramStateManager.Instance != null ? (int)NodegramStateManager.Instance.CurrentMode : 1);
+                var mode = (NodegramStateManager.Instance != null ? NodegramStateManager.Instance.CurrentMode : AppMode.Layout);
                 bool showOutline = visible && (mode == AppMode.Play ? nodeData.showOutlineInPlay : true);
                 backgroundOutline.enabled = showOutline;
             }
