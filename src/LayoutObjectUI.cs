@@ -1526,16 +1526,16 @@ namespace Nodegram
             // layoutWidthRatio and fontSize, while circles, sticks and circular zones keep their
             // diameter in fontSize.
             bool supportsWidth = (nodeData.type == NodeType.Rect || nodeData.type == NodeType.Text || nodeData.type == NodeType.Button || nodeData.type == NodeType.Character);
-            bool supportsHeight = (nodeData.type == NodeType.Circle);
+            bool isCircle = (nodeData.type == NodeType.Circle);
             bool supportsStick = (nodeData.type == NodeType.Stick || nodeData.type == NodeType.Shot || nodeData.type == NodeType.Contact);
 
             // Contactの場合は、円以外の指定のみHeightHandle出し
             bool isContact = (nodeData.type == NodeType.Contact);
             bool supportsContactHeight = isContact && nodeData.contactShapeType != 1;
 
-            bool supportsRotate = (supportsWidth || supportsHeight || supportsStick || isContact);
+            bool supportsRotate = (supportsWidth || isCircle || supportsStick || isContact);
 
-            if (supportsWidth || supportsHeight || supportsStick || nodeData.type == NodeType.Shot || isContact)
+            if (supportsWidth || isCircle || supportsStick || nodeData.type == NodeType.Shot || isContact)
             {
                 widthHandle = CreateHandle("WidthHandle", new Vector2(1f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero);
             }
