@@ -25,9 +25,9 @@ namespace Nodegram
 
             // The silent clip is 0.1 s long but no shorter than 256 samples; its data is all zeros
             // and only keeps the source playing so the filter callback runs.
-            int buffer = Mathf.Max(256, (int)(sampleRate * 0.1));
-            float[] dummy = new float[buffer];
-            var clip = AudioClip.Create("toneDummy", buffer, 1, (int)sampleRate, false);
+            int lengthSamples = Mathf.Max(256, (int)(sampleRate * 0.1));
+            float[] dummy = new float[lengthSamples];
+            var clip = AudioClip.Create("toneDummy", lengthSamples, 1, (int)sampleRate, false);
             clip.SetData(dummy, 0);
 
             src.clip = clip;
