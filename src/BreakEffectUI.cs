@@ -183,8 +183,8 @@ namespace Nodegram
                 GameObject s = new GameObject("Smoke", typeof(RectTransform), typeof(Image));
                 s.transform.SetParent(transform, false);
                 RectTransform st = s.GetComponent<RectTransform>();
-                float sSize = Random.Range(0.8f, 1.3f);
-                st.sizeDelta = new Vector2(radius * sSize, radius * sSize);
+                float sizeScale = Random.Range(0.8f, 1.3f);
+                st.sizeDelta = new Vector2(radius * sizeScale, radius * sizeScale);
 
                 // Puffs start scattered within the middle 80% of the element on each axis.
                 Vector2 offset = new Vector2(
