@@ -160,8 +160,8 @@ namespace Nodegram
                 }
                 else if (node.type == NodeType.Rect || node.type == NodeType.Circle)
                 {
-                    string val1 = "";
-                    string val2 = "";
+                    string xText = "";
+                    string yText = "";
 
                     // Only ports 0 and 1 are reported even though Rect and Circle declare three
                     // inputs; an unwired port yields an empty field, for example ",3" when only
@@ -169,18 +169,18 @@ namespace Nodegram
                     bool c0 = document.connections.Exists(c => c.inputNodeId == node.id && c.inputPortIndex == 0);
                     bool c1 = document.connections.Exists(c => c.inputNodeId == node.id && c.inputPortIndex == 1);
 
-                    if (c0) val1 = GetInputValue(node.id, 0).ToString("0.#####", CultureInfo.InvariantCulture);
-                    if (c1) val2 = GetInputValue(node.id, 1).ToString("0.#####", CultureInfo.InvariantCulture);
+                    if (c0) xText = GetInputValue(node.id, 0).ToString("0.#####", CultureInfo.InvariantCulture);
+                    if (c1) yText = GetInputValue(node.id, 1).ToString("0.#####", CultureInfo.InvariantCulture);
 
-                    onPrintValued?.Invoke(node.id, $"{val1},{val2}");
+                    onPrintValued?.Invoke(node.id, $"{xText},{yText}");
                 }
                 else if (node.type == NodeType.Character)
                 {
-                    float objId = GetInputValue(node.id, 0);
-                    float lockIt = GetInputValue(node.id, 1);
-                    float coord = GetInputValue(node.id, 2);
+                    float moveX = GetInputValue(node.id, 0);
+                    float moveY = GetInputValue(node.id, 1);
+                    float jump = GetInputValue(node.id, 2);
 
-                    onPrintValued?.Invoke(node.id, FormattableString.Invariant($"{objId:0.#####},{lockIt:0.#####},{coord:0.#####}"));
+                    onPrintValued?.Invoke(node.id, FormattableString.Invariant($"{moveX:0.#####},{moveY:0.#####},{jump:0.#####}"));
                 }
                 else if (node.type == NodeType.Rotate)
                 {
