@@ -134,7 +134,7 @@ namespace Nodegram
         /// <summary>
         /// Main executing method. Evaluates the terminal nodes of the graph top-down.
         /// </summary>
-        public void Execute(Action<string, string> onPrintValued)
+        public void Execute(Action<string, string> onPrintValue)
         {
             // Clearing the cache first makes each Execute a fresh frame, so stateful nodes such as
             // Counter, Trigger, Var and Random advance once per call rather than once per read.
@@ -150,12 +150,12 @@ namespace Nodegram
                     bool hasInput = document.connections.Find(c => c.inputNodeId == node.id && c.inputPortIndex == 0) != null;
                     if (!hasInput)
                     {
-                        onPrintValued?.Invoke(node.id, node.textValue);
+                        onPrintValue?.Invoke(node.id, node.textValue);
                     }
                     else
                     {
                         float val = GetInputValue(node.id, 0);
-                        onPrintValued?.Invoke(node.id, val.ToString("0.#####"));
+                        onPrintValue?.Invoke(node.id, val.ToString("0.#####"));
                     }
                 }
                 else if (node.type == NodeType.Rect || node.type == NodeType.Circle)
@@ -172,7 +172,7 @@ namespace Nodegram
                     if (c0) xText = GetInputValue(node.id, 0).ToString("0.#####", CultureInfo.InvariantCulture);
                     if (c1) yText = GetInputValue(node.id, 1).ToString("0.#####", CultureInfo.InvariantCulture);
 
-                    onPrintValued?.Invoke(node.id, $"{xText},{yText}");
+                    onPrintValue?.Invoke(node.id, $"{xText},{yText}");
                 }
                 else if (node.type == NodeType.Character)
                 {
@@ -180,7 +180,7 @@ namespace Nodegram
                     float moveY = GetInputValue(node.id, 1);
                     float jump = GetInputValue(node.id, 2);
 
-                    onPrintValued?.Invoke(node.id, FormattableString.Invariant($"{moveX:0.#####},{moveY:0.#####},{jump:0.#####}"));
+                    onPrintValue?.Invoke(node.id, FormattableString.Invariant($"{moveX:0.#####},{moveY:0.#####},{jump:0.#####}"));
                 }
                 else if (node.type == NodeType.Rotate)
                 {
