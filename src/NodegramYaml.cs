@@ -270,10 +270,10 @@ namespace Nodegram
                 // flow-map parsing below.
                 if (mode == "tags" && line.StartsWith("-"))
                 {
-                    string tv = line.Substring(1).Trim();
-                    if (tv.Length >= 2 && tv[0] == '"' && tv[tv.Length - 1] == '"') tv = tv.Substring(1, tv.Length - 2);
-                    tv = tv.Replace("\\\"", "\"").Replace("\\\\", "\\");
-                    if (!string.IsNullOrEmpty(tv)) doc.tags.Add(tv);
+                    string tag = line.Substring(1).Trim();
+                    if (tag.Length >= 2 && tag[0] == '"' && tag[tag.Length - 1] == '"') tag = tag.Substring(1, tag.Length - 2);
+                    tag = tag.Replace("\\\"", "\"").Replace("\\\\", "\\");
+                    if (!string.IsNullOrEmpty(tag)) doc.tags.Add(tag);
                     continue;
                 }
 
