@@ -154,13 +154,13 @@ namespace Nodegram
                 AddStr(items, "otag", n.objectTag, ""); AddStr(items, "dbtag", n.destroyedByTag, "");
                 AddStr(items, "dbtag2", n.destroyedByTag2, ""); AddStr(items, "dbtag3", n.destroyedByTag3, "");
                 AddB(items, "tf", n.textureFlip, false);
-                AddI(items, "vf", n.velocityFrames, 1);
+                AddI(items, "vf", n.velocityFrames, dummy.velocityFrames);
                 AddI(items, "cst", n.contactShapeType, 0);
                 AddB(items, "dy", n.dynamicsEnabled, true);
                 AddB(items, "vi", n.visible, true);
                 AddI(items, "om", n.orientationMode, 0);
                 AddI(items, "sbc", n.stopButtonColorIndex, 0);
-                AddI(items, "fps", n.settingFps, 60);
+                AddI(items, "fps", n.settingFps, dummy.settingFps);
                 AddStr(items, "kk", n.keyboardKeys, "");
                 AddF(items, "cms", n.characterMoveSpeed, dummy.characterMoveSpeed);
                 AddF(items, "cjp", n.characterJumpPower, dummy.characterJumpPower);
@@ -188,8 +188,8 @@ namespace Nodegram
                 AddI(items, "os", n.objectStyle, 0);
                 AddB(items, "nl", n.isNull, false);
                 // --- Setting / Var / Array ---
-                AddF(items, "gv", n.gravityValue, 1f);
-                AddF(items, "sfr", n.settingFriction, 0.4f);
+                AddF(items, "gv", n.gravityValue, dummy.gravityValue);
+                AddF(items, "sfr", n.settingFriction, dummy.settingFriction);
                 AddF(items, "sbn", n.settingBounciness, 0f);
                 AddF(items, "sdr", n.settingDrag, 0f);
                 AddF(items, "vv", n.varInitValue, 0f);
@@ -387,13 +387,13 @@ namespace Nodegram
             if (m.TryGetValue("dbtag2", out v)) n.destroyedByTag2 = v;
             if (m.TryGetValue("dbtag3", out v)) n.destroyedByTag3 = v;
             n.textureFlip = GetB(m, "tf", false);
-            n.velocityFrames = GetI(m, "vf", 1);
+            n.velocityFrames = GetI(m, "vf", n.velocityFrames);
             n.contactShapeType = GetI(m, "cst", 0);
             n.dynamicsEnabled = GetB(m, "dy", true);
             n.visible = GetB(m, "vi", true);
             n.orientationMode = GetI(m, "om", 0);
             n.stopButtonColorIndex = GetI(m, "sbc", 0);
-            n.settingFps = GetI(m, "fps", 60);
+            n.settingFps = GetI(m, "fps", n.settingFps);
             if (m.TryGetValue("kk", out v)) n.keyboardKeys = v;
             n.characterMoveSpeed = GetF(m, "cms", n.characterMoveSpeed);
             n.characterJumpPower = GetF(m, "cjp", n.characterJumpPower);
@@ -413,8 +413,8 @@ namespace Nodegram
             n.objectStyle = GetI(m, "os", 0);
             n.isNull = GetB(m, "nl", false);
             // --- Setting / Var / Array ---
-            n.gravityValue = GetF(m, "gv", 1f);
-            n.settingFriction = GetF(m, "sfr", 0.4f);
+            n.gravityValue = GetF(m, "gv", n.gravityValue);
+            n.settingFriction = GetF(m, "sfr", n.settingFriction);
             n.settingBounciness = GetF(m, "sbn", 0f);
             n.settingDrag = GetF(m, "sdr", 0f);
             n.varInitValue = GetF(m, "vv", 0f);
