@@ -310,18 +310,18 @@ namespace Nodegram
                             // A null tag is treated as empty, which means any tag, so the node
                             // reads the total of all destroyed counts.
                             string tag = node.breakTargetTag ?? "";
-                            int maxCount = 0;
+                            int destroyedCount = 0;
                             if (string.IsNullOrEmpty(tag))
                             {
                                 // 任意ならすべてのタグ合計を参照
                                 foreach (var kvp in destroyedCountByTag)
                                 {
-                                    maxCount += kvp.Value;
+                                    destroyedCount += kvp.Value;
                                 }
                             }
                             else
                             {
-                                destroyedCountByTag.TryGetValue(tag, out maxCount);
+                                destroyedCountByTag.TryGetValue(tag, out destroyedCount);
                             }
 
                             // Adds 1 when this node's parent was broken this tick, so a parent
@@ -333,7 +333,7 @@ namespace Nodegram
                             }
                             // The signal is a count for the current tick only. The tallies are
                             // cleared after execution, at the end of the play block.
-                            node.breakSignalValue = maxCount + parentBreakBonus;
+                            node.breakSignalValue = destroyedCount + parentBreakBonus;
                         }
                     }
                 }
