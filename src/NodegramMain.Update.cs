@@ -432,9 +432,9 @@ namespace Nodegram
                     {
                         foreach (string pId in processedParentsForTexture)
                         {
-                            if (activePlayObjects.TryGetValue(pId, out LayoutObjectUI playObj2) && playObj2 != null)
+                            if (activePlayObjects.TryGetValue(pId, out LayoutObjectUI parentPlayObj) && parentPlayObj != null)
                             {
-                                playObj2.RefreshChildTexture();
+                                parentPlayObj.RefreshChildTexture();
                             }
                         }
                     }
