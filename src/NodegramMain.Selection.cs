@@ -99,7 +99,7 @@ namespace Nodegram
             // This sentinel slot value means ALL. Any collision counts except one with the
             // bullet's own tag, and only when ownTag is set. With an empty ownTag, every collision
             // matches.
-            if (slot == "\u0001ALL")
+            if (slot == NodeData.DestroyedByAll)
             {
                 // ALL = 除 ownTag 之外任意碰撞都生效
                 if (!string.IsNullOrEmpty(ownTag) && otherTag == ownTag) return false;
