@@ -16,7 +16,7 @@ namespace Nodegram
             PointerEventData eventData = baseEventData as PointerEventData;
             if (eventData != null)
             {
-                // 左クリック短処理によるデセレクト解除 (HV-015)
+                // 左クリック短処理によるデセレクト解除
                 if (!isBgDragSelecting && Vector2.Distance(pointerDownPos, eventData.position) < 10f)
                 {
                     selectedNodeIds.Clear();
@@ -26,7 +26,7 @@ namespace Nodegram
             }
         }
 
-        // 画面端（余白10%）自動パン (HV-015)
+        // 画面端（余白10%）自動パン
         private void HandleEdgeAutoPan()
         {
             // Two or more touches count as a pinch or manual pan gesture, so edge panning is
@@ -138,7 +138,7 @@ namespace Nodegram
             if (contextMenu != null) contextMenu.SetActive(false);
             NodeType type = (NodeType)Enum.Parse(typeof(NodeType), nodeTypeStr);
 
-            // 一意性校験 (HV-012)
+            // 一意性校験
             if (type == NodeType.Bg || type == NodeType.Setting)
             {
                 // Bg and Setting may exist only once; a second request shows a toast, centres the
@@ -168,7 +168,7 @@ namespace Nodegram
             // Editor view center position
             Vector2 placePos = -viewOffset / viewScale;
             
-            // (HV-010) Simple non-overlapping placement
+            // Simple non-overlapping placement
             float offsetY = 80f;
             bool posFound = false;
             // Steps diagonally by (80, -80) until no node lies within 50 units. Because each step
