@@ -103,9 +103,9 @@ namespace Nodegram
                 }
                 if (dragStartParentNode != null)
                 {
-                    PointerEventData edit = new PointerEventData(EventSystem.current);
-                    edit.position = Input.mousePosition;
-                    OnEditParentPortDrag(edit);
+                    PointerEventData eventData = new PointerEventData(EventSystem.current);
+                    eventData.position = Input.mousePosition;
+                    OnEditParentPortDrag(eventData);
                 }
             }
             else
@@ -169,7 +169,7 @@ namespace Nodegram
             Vector2 placePos = -viewOffset / viewScale;
             
             // Simple non-overlapping placement
-            float offsetY = 80f;
+            float placeStep = 80f;
             bool posFound = false;
             // Steps diagonally by (80, -80) until no node lies within 50 units. Because each step
             // moves at least 80, the loop ends once it passes all nodes.
@@ -180,7 +180,7 @@ namespace Nodegram
                 {
                     if (Vector2.Distance(n.position, placePos) < 50f)
                     {
-                        placePos += new Vector2(offsetY, -offsetY);
+                        placePos += new Vector2(placeStep, -placeStep);
                         posFound = false;
                         break;
                     }
@@ -191,11 +191,11 @@ namespace Nodegram
             Vector2 layoutPlacePos = (layoutViewScale > 0.0001f) ? (-layoutViewOffset / layoutViewScale) : Vector2.zero;
 
             // 3. Simple non-overlapping placement for LayoutPosition
-            float offsetLY = 80f;
-            bool layOutPosFound = false;
-            while (!layOutPosFound)
+            float layoutPlaceStep = 80f;
+            bool layoutPosFound = false;
+            while (!layoutPosFound)
             {
-                layOutPosFound = true;
+                layoutPosFound = true;
                 foreach(var n in document.nodes)
                 {
                     // Only node kinds that appear in the layout view take part in the layout
@@ -206,8 +206,8 @@ namespace Nodegram
                                        n.type == NodeType.Screen;
                     if (isAppearing && Vector2.Distance(n.layoutPosition, layoutPlacePos) < 50f)
                     {
-                        layoutPlacePos += new Vector2(offsetLY, -offsetLY);
-                        layOutPosFound = false;
+                        layoutPlacePos += new Vector2(layoutPlaceStep, -layoutPlaceStep);
+                        layoutPosFound = false;
                         break;
                     }
                 }
