@@ -42,7 +42,7 @@ namespace Nodegram
             // layout, so a new row must be handled in both places.
             bool showRectNull = type == NodeType.Rect;
             bool showSetting = type == NodeType.Setting;
-            bool showPropertyInstallationInput = (type == NodeType.Const || type == NodeType.Random || type == NodeType.Var || type == NodeType.Text);
+            bool showPropertyInput = (type == NodeType.Const || type == NodeType.Random || type == NodeType.Var || type == NodeType.Text);
             bool showTextInput = type == NodeType.Text;
             bool showSize = (type == NodeType.Rect || type == NodeType.Character || type == NodeType.Button);
             bool showWidthRatio = (type == NodeType.Text);
@@ -94,8 +94,8 @@ namespace Nodegram
 
             if (propertyInputFieldGroup != null)
             {
-                propertyInputFieldGroup.SetActive(showPropertyInstallationInput);
-                if (showPropertyInstallationInput && propertyInputField != null)
+                propertyInputFieldGroup.SetActive(showPropertyInput);
+                if (showPropertyInput && propertyInputField != null)
                 {
                     // Const and Random share constValue as the value shown in the one input field;
                     // Var shows its initial value instead, and Text switches the field to free
@@ -616,7 +616,7 @@ namespace Nodegram
             // and spacing are in layout units; taller rows hold help text or extra controls.
             List<UIRow> activeRows = new List<UIRow>();
 
-            if (showPropertyInstallationInput && propertyInputFieldGroup != null) activeRows.Add(new UIRow { go = propertyInputFieldGroup, height = 180, spacing = 30 });
+            if (showPropertyInput && propertyInputFieldGroup != null) activeRows.Add(new UIRow { go = propertyInputFieldGroup, height = 180, spacing = 30 });
             if (showTextInput && sizeInputGroup != null) activeRows.Add(new UIRow { go = sizeInputGroup, height = 120, spacing = 30 });
             // These use the type directly, which matches showArray.
             if (type == NodeType.Array && arrayValuesGroup != null) activeRows.Add(new UIRow { go = arrayValuesGroup, height = 120, spacing = 30 });
