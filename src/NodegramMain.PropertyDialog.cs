@@ -942,7 +942,7 @@ namespace Nodegram
 
         /// <summary>
         /// Writes one user edit of a dialog control into the edited node and refreshes it, as the
-        /// change handlers of NodegramMain.6.cs do; nothing is written while ShowPropertyDialog
+        /// change handlers of NodegramMain.PropertyControls.cs do; nothing is written while ShowPropertyDialog
         /// fills the controls. The undo snapshot is taken when the dialog closes (SubmitFontSizeDialog).
         /// </summary>
         void ApplyPropertyEdit(Action write)
