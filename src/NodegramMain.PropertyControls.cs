@@ -155,8 +155,8 @@ namespace Nodegram
             
             // Example: on a 1920x1080 screen with scale 2, a pointer at (1460, 540) gives (250,
             // 0).
-            float smX = (activePointerPos.x - origin.x) / scale;
-            float smY = (activePointerPos.y - origin.y) / scale;
+            float canvasX = (activePointerPos.x - origin.x) / scale;
+            float canvasY = (activePointerPos.y - origin.y) / scale;
 
             foreach(var nodeData in document.nodes)
             {
@@ -166,8 +166,8 @@ namespace Nodegram
                     // position, so a node can still read where the touch ended.
                     if (isAnyTouchActive)
                     {
-                        nodeData.touchScreenX = smX;
-                        nodeData.touchScreenY = smY;
+                        nodeData.touchScreenX = canvasX;
+                        nodeData.touchScreenY = canvasY;
                         nodeData.touchSignal = 1f;
                     }
                     else
@@ -310,11 +310,11 @@ namespace Nodegram
                 fRect.anchoredPosition = new Vector2(0, 30);
                 fRect.sizeDelta = new Vector2(720f, 80f);
                 fieldGo.GetComponent<Image>().color = Color.white;
-                GameObject ptext = CreateTextObject("Text", "", 30, Color.black, TextAnchor.MiddleLeft);
-                ptext.transform.SetParent(fieldGo.transform, false);
-                StretchToParent(ptext.GetComponent<RectTransform>(), new RectOffset(16, 16, 0, 0));
+                GameObject fieldText = CreateTextObject("Text", "", 30, Color.black, TextAnchor.MiddleLeft);
+                fieldText.transform.SetParent(fieldGo.transform, false);
+                StretchToParent(fieldText.GetComponent<RectTransform>(), new RectOffset(16, 16, 0, 0));
                 addTagInput = fieldGo.GetComponent<InputField>();
-                addTagInput.textComponent = ptext.GetComponent<Text>();
+                addTagInput.textComponent = fieldText.GetComponent<Text>();
                 // The tag length is capped at 24 characters at input time.
                 addTagInput.characterLimit = 24;
                 ConfigureInputCaret(addTagInput);
