@@ -65,7 +65,7 @@ namespace Nodegram
             // is out of range and gives "".
             if (nd.type == NodeType.Shot)
             {
-                if (val == 1) return "\u0001ALL"; // ALL
+                if (val == 1) return NodeData.DestroyedByAll; // ALL
                 int tIdx = val - 2;
                 if (document.tags != null && tIdx >= 0 && tIdx < document.tags.Count) return document.tags[tIdx];
                 return "";
@@ -87,7 +87,7 @@ namespace Nodegram
             bool isShot = nd.type == NodeType.Shot;
             // The ALL sentinel only maps to 1 on Shot nodes; on other types it falls through and,
             // not being a real tag, yields 0.
-            if (isShot && tag == "\u0001ALL") return 1; // ALL
+            if (isShot && tag == NodeData.DestroyedByAll) return 1; // ALL
             if (document.tags != null)
             {
                 int idx = document.tags.IndexOf(tag);
