@@ -416,18 +416,18 @@ namespace Nodegram
             int colCount = 0;
             Transform grid = createNodeGrid.transform;
 
-            Color op = new Color(0.12f, 0.45f, 0.88f);
-            Color cg = new Color(0f, 0.75f, 1f);
+            Color mathColor = new Color(0.12f, 0.45f, 0.88f);
+            Color cyanColor = new Color(0f, 0.75f, 1f);
 
             foreach (var node in nodeMenu)
             {
                 // Const and the cyan category are grouped under the math color only for the
                 // row-break check, so they share rows with the math buttons; the button itself
                 // still uses node.color.
-                Color nodeColorOriginal = (node.type == "Const" || node.color == cg) ? op : node.color;
+                Color rowGroupColor = (node.type == "Const" || node.color == cyanColor) ? mathColor : node.color;
 
                 // Category changed → fill row with clear spacers to keep columns aligned
-                if (lastColor != null && nodeColorOriginal != lastColor && colCount != 0)
+                if (lastColor != null && rowGroupColor != lastColor && colCount != 0)
                 {
                     int spacers = (cols - colCount);
                     for (int s = 0; s < spacers; s++)
@@ -439,7 +439,7 @@ namespace Nodegram
                     }
                     colCount = 0;
                 }
-                lastColor = nodeColorOriginal;
+                lastColor = rowGroupColor;
 
                 GameObject btnObj = new GameObject(node.type + "Btn", typeof(RectTransform), typeof(Image), typeof(Button));
                 btnObj.transform.SetParent(grid, false);
@@ -457,8 +457,8 @@ namespace Nodegram
                 StretchToParent(tObj.GetComponent<RectTransform>());
                 if (node.type == "Root")
                 {
-                    Text rt = tObj.GetComponent<Text>();
-                    if (rt != null && BlackFont != null) rt.font = BlackFont;
+                    Text labelText = tObj.GetComponent<Text>();
+                    if (labelText != null && BlackFont != null) labelText.font = BlackFont;
                 }
 
                 // The loop variable is copied into a local so each listener holds its own node
