@@ -282,8 +282,7 @@ namespace Nodegram
             if (lastOrientationCheckTime >= orientationCheckInterval)
             {
                 lastOrientationCheckTime = 0f;
-                bool currentIsLandscape = Screen.width > Screen.height;
-                isScreenLandscape = currentIsLandscape;
+                isScreenLandscape = Screen.width > Screen.height;
 
                 // Portrait is allowed; keep the warning panel hidden.
                 HideScreenOrientationWarning();
