@@ -437,8 +437,8 @@ namespace Nodegram
             GameObject closeTxt = CreateTextObject("CloseText", "\u00D7", 125, Color.white, TextAnchor.MiddleCenter);
             closeTxt.transform.SetParent(closeBtn.transform, false);
             StretchToParent(closeTxt.GetComponent<RectTransform>());
-            Text closeUxText = closeTxt.GetComponent<Text>();
-            if (closeUxText != null && BlackFont != null) closeUxText.font = BlackFont;
+            Text closeText = closeTxt.GetComponent<Text>();
+            if (closeText != null && BlackFont != null) closeText.font = BlackFont;
             closeBtn.GetComponent<Button>().onClick.AddListener(() =>
             {
                 if (NodegramStateManager.Instance != null)
