@@ -20,9 +20,9 @@ namespace Nodegram
             // Dialog overlay
             loadDialog = new GameObject("LoadDialog", typeof(RectTransform), typeof(Image));
             loadDialog.transform.SetParent(parent, false);
-            var cp = loadDialog.GetComponent<RectTransform>();
-            cp.anchorMin = Vector2.zero; cp.anchorMax = Vector2.one;
-            cp.offsetMin = Vector2.zero; cp.offsetMax = Vector2.zero;
+            var dialogRect = loadDialog.GetComponent<RectTransform>();
+            dialogRect.anchorMin = Vector2.zero; dialogRect.anchorMax = Vector2.one;
+            dialogRect.offsetMin = Vector2.zero; dialogRect.offsetMax = Vector2.zero;
             loadDialog.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0.6f);
 
             // Panel
