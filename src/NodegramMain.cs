@@ -469,7 +469,7 @@ namespace Nodegram
                 // The surviving instance persists across scene loads, so a copy in a newly loaded
                 // scene reaches the else branch and destroys itself.
                 DontDestroyOnLoad(this.gameObject);
-                SetupUIHierachy();
+                SetupUIHierarchy();
                 engine = new NodegramEngine(document);
                 RecordStateForUndo();
             }
@@ -505,7 +505,7 @@ namespace Nodegram
         /// view containers, the prefabs, and then every dialog builder. Later siblings draw and
         /// receive the pointer on top, so the dialogs come after the panels and the toast last.
         /// </summary>
-        private void SetupUIHierachy()
+        private void SetupUIHierarchy()
         {
             gameObject.AddComponent<iOSTouchFixInitializer>();
 
