@@ -103,21 +103,21 @@ namespace Nodegram
         // ==========================================
         // ドロップダウンの矢印表示を制御
         // ==========================================
-        void AddDropdownArrowAppender(Dropdown ddl)
+        void AddDropdownArrowStripper(Dropdown ddl)
         {
             if (ddl == null) return;
 
             // This strips the caption that is already showing before any selection is made.
-            AppendArrowText(ddl);
+            StripArrowText(ddl);
             
             // The caption text is rewritten after each selection, so the strip has to run again on
             // every value change, not just once.
             ddl.onValueChanged.AddListener((int _) => {
-                AppendArrowText(ddl);
+                StripArrowText(ddl);
             });
         }
 
-        void AppendArrowText(Dropdown ddl)
+        void StripArrowText(Dropdown ddl)
         {
             if (ddl != null && ddl.captionText != null)
             {

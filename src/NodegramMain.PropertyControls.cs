@@ -52,7 +52,7 @@ namespace Nodegram
                 if (tIdx >= 0) currentIndex = tIdx + 1;
             }
             objectTagDropdown.value = currentIndex;
-            AppendArrowText(objectTagDropdown);
+            StripArrowText(objectTagDropdown);
         }
 
         // ドロップダウン値→タグ変換（Shot以外: tags[val-1] / Shotは ALL=1, tags[val-2]）
@@ -113,7 +113,7 @@ namespace Nodegram
             // The value is set after AddOptions because Dropdown clamps value to the current
             // option count.
             dd.value = BreakByTagToValue(nd, currentTag);
-            AppendArrowText(dd);
+            StripArrowText(dd);
         }
 
         private void UpdateTouchNodes()
@@ -259,7 +259,7 @@ namespace Nodegram
                 if (tIdx >= 0) currentIndex = tIdx + 1;
             }
             breakTargetTagDropdown.value = currentIndex;
-            AppendArrowText(breakTargetTagDropdown);
+            StripArrowText(breakTargetTagDropdown);
         }
 
         private void PopulateContactTargetDropdown(NodeData nodeData)
@@ -281,7 +281,7 @@ namespace Nodegram
             // The clamp guards against a stored type or tag index beyond the options, for example
             // when tags were removed.
             contactTargetDropdown.value = Mathf.Clamp(currentIndex, 0, options.Count - 1);
-            AppendArrowText(contactTargetDropdown);
+            StripArrowText(contactTargetDropdown);
         }
 
         private void OpenAddTagDialog()

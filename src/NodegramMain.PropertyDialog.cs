@@ -321,10 +321,10 @@ namespace Nodegram
                 if (showBreakEffect && breakEffectDropdown != null)
                 {
                     // Dropdown values are assigned straight from the stored integers;
-                    // AppendArrowText is called after each value so the caption reflects the new
+                    // StripArrowText is called after each value so the caption reflects the new
                     // selection.
                     breakEffectDropdown.value = nodeData.breakEffectType;
-                    AppendArrowText(breakEffectDropdown);
+                    StripArrowText(breakEffectDropdown);
                 }
             }
 
@@ -334,7 +334,7 @@ namespace Nodegram
                 if (showStickKeyMode && stickKeyModeDropdown != null)
                 {
                     stickKeyModeDropdown.value = nodeData.stickKeyMode;
-                    AppendArrowText(stickKeyModeDropdown);
+                    StripArrowText(stickKeyModeDropdown);
                 }
             }
 
@@ -344,7 +344,7 @@ namespace Nodegram
                 if (showStickCntlMode && stickCntlModeDropdown != null)
                 {
                     stickCntlModeDropdown.value = nodeData.stickCntlMode;
-                    AppendArrowText(stickCntlModeDropdown);
+                    StripArrowText(stickCntlModeDropdown);
                 }
             }
 
@@ -354,7 +354,7 @@ namespace Nodegram
                 if (showButtonCntlMode && buttonCntlModeDropdown != null)
                 {
                     buttonCntlModeDropdown.value = nodeData.buttonCntlMode;
-                    AppendArrowText(buttonCntlModeDropdown);
+                    StripArrowText(buttonCntlModeDropdown);
                 }
             }
 
@@ -364,14 +364,14 @@ namespace Nodegram
                 if (showObjectStyle && objectStyleDropdown != null)
                 {
                     objectStyleDropdown.value = nodeData.objectStyle;
-                    AppendArrowText(objectStyleDropdown);
+                    StripArrowText(objectStyleDropdown);
                 }
             }
 
             if (showCounter && counterTypeDropdown != null)
             {
                 counterTypeDropdown.value = nodeData.counterType;
-                AppendArrowText(counterTypeDropdown);
+                StripArrowText(counterTypeDropdown);
             }
 
             if (showCounterMinMax)
@@ -385,13 +385,13 @@ namespace Nodegram
             if (showIntType && intTypeDropdown != null)
             {
                 intTypeDropdown.value = nodeData.intType;
-                AppendArrowText(intTypeDropdown);
+                StripArrowText(intTypeDropdown);
             }
 
             if (showContactTarget)
             {
                 PopulateContactTargetDropdown(nodeData);
-                if (contactShapeDropdown != null) { contactShapeDropdown.value = nodeData.contactShapeType; AppendArrowText(contactShapeDropdown); }
+                if (contactShapeDropdown != null) { contactShapeDropdown.value = nodeData.contactShapeType; StripArrowText(contactShapeDropdown); }
 
                 {
                     if (contactSizeInputField != null)
@@ -407,7 +407,7 @@ namespace Nodegram
                 // Clamped to 0 or 1 because the orientation dropdown has two entries; an
                 // out-of-range stored value shows as the nearest.
                 orientationModeDropdown.value = Mathf.Clamp(nodeData.orientationMode, 0, 1);
-                AppendArrowText(orientationModeDropdown);
+                StripArrowText(orientationModeDropdown);
             }
 
             if (showDynamics && dynamicsCheckMark != null)
@@ -416,7 +416,7 @@ namespace Nodegram
             if (showCoordMode && coordModeDropdown != null)
             {
                 coordModeDropdown.value = nodeData.coordMode;
-                AppendArrowText(coordModeDropdown);
+                StripArrowText(coordModeDropdown);
             }
 
             if (showLayerInput && layerInputField != null)
@@ -453,7 +453,7 @@ namespace Nodegram
                 if (shotShapeDropdown != null)
                 {
                     shotShapeDropdown.value = nodeData.shotShapeType;
-                    AppendArrowText(shotShapeDropdown);
+                    StripArrowText(shotShapeDropdown);
                 }
             }
 
@@ -467,7 +467,7 @@ namespace Nodegram
             {
                 // Only 30 maps to entry 1; any other stored fps, including 60 or 0, shows entry 0.
                 settingFpsDropdown.value = nodeData.settingFps == 30 ? 1 : 0;
-                AppendArrowText(settingFpsDropdown);
+                StripArrowText(settingFpsDropdown);
             }
 
             // Unlike the other dropdowns, no arrow text is appended here.
@@ -577,25 +577,25 @@ namespace Nodegram
             if (showButtonVisual && buttonVisualDropdown != null)
             {
                 buttonVisualDropdown.value = nodeData.buttonVisualType;
-                AppendArrowText(buttonVisualDropdown);
+                StripArrowText(buttonVisualDropdown);
             }
 
             if (showButtonOutput && buttonOutputDropdown != null)
             {
                 buttonOutputDropdown.value = nodeData.buttonOutputType;
-                AppendArrowText(buttonOutputDropdown);
+                StripArrowText(buttonOutputDropdown);
             }
 
             if (showStickVisual && stickVisualDropdown != null)
             {
                 stickVisualDropdown.value = nodeData.stickVisualType;
-                AppendArrowText(stickVisualDropdown);
+                StripArrowText(stickVisualDropdown);
             }
 
             if (showStickSignalMode && stickSignalModeDropdown != null)
             {
                 stickSignalModeDropdown.value = nodeData.stickSignalMode;
-                AppendArrowText(stickSignalModeDropdown);
+                StripArrowText(stickSignalModeDropdown);
             }
 
             if (showStickThreshold)
@@ -609,7 +609,7 @@ namespace Nodegram
             if (showCompareMode && compareModeDropdown != null)
             {
                 compareModeDropdown.value = nodeData.compareMode;
-                AppendArrowText(compareModeDropdown);
+                StripArrowText(compareModeDropdown);
             }
 
             // The order rows are added here is the order they are laid out top to bottom. Heights
@@ -1012,7 +1012,7 @@ namespace Nodegram
             dropdown.ClearOptions();
             if (options != null) dropdown.AddOptions(new List<string>(options));
             ResizeDropdownTemplate(dropdown);
-            AddDropdownArrowAppender(dropdown);
+            AddDropdownArrowStripper(dropdown);
             if (write != null) dropdown.onValueChanged.AddListener(index => ApplyPropertyEdit(() => write(index)));
             return row;
         }
