@@ -277,11 +277,11 @@ namespace Nodegram
 
         private void CheckDeviceOrientation()
         {
-            lastOrientationCheckTime += Time.deltaTime;
+            orientationCheckElapsed += Time.deltaTime;
             // Orientation is only sampled every orientationCheckInterval seconds, not every frame.
-            if (lastOrientationCheckTime >= orientationCheckInterval)
+            if (orientationCheckElapsed >= orientationCheckInterval)
             {
-                lastOrientationCheckTime = 0f;
+                orientationCheckElapsed = 0f;
                 isScreenLandscape = Screen.width > Screen.height;
 
                 // Portrait is allowed; keep the warning panel hidden.

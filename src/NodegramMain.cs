@@ -175,7 +175,7 @@ namespace Nodegram
         private GameObject orientationWarningPanel;
         private Text orientationWarningPanelText;
         private bool startupSizeCaptured = false;
-        private float lastOrientationCheckTime = 0f;
+        private float orientationCheckElapsed = 0f;
         private float lastAutoSaveTime = 0f;
         /// <summary>
         /// Seconds between auto-saves; 60 means at most one auto-save per minute.
