@@ -1090,7 +1090,7 @@ namespace Nodegram
                     lastPointerDownTime = 0f;
 
                     // ダブルクリック：文字の大きさダイアログを表示
-                    NodegramMain.Instance.ShowFontSizeDialog(this);
+                    NodegramMain.Instance.ShowPropertyDialog(this);
                     return;
                 }
                 else
@@ -1278,7 +1278,7 @@ namespace Nodegram
                     }
                     else
                     {
-                        NodegramMain.Instance.ShowFontSizeDialog(this);
+                        NodegramMain.Instance.ShowPropertyDialog(this);
                     }
                 }
             }

@@ -634,7 +634,7 @@ namespace Nodegram
                     // Resetting the last press time keeps a third quick press from counting as
                     // another double click.
                     lastPointerDownTime = 0f;
-                    NodegramMain.Instance.ShowEditDialog(this);
+                    NodegramMain.Instance.ShowPropertyDialog(this);
                     return;
                 }
 
@@ -713,7 +713,7 @@ namespace Nodegram
                     else
                     {
                         // 単独のまま長押しなら単体設定ダイアログを表示
-                        NodegramMain.Instance.ShowEditDialog(this);
+                        NodegramMain.Instance.ShowPropertyDialog(this);
                     }
                 }
             }

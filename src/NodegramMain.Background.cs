@@ -253,12 +253,12 @@ namespace Nodegram
             }
         }
 
-        public void ShowEditDialog(NodeUI nodeUI)
+        public void ShowPropertyDialog(NodeUI nodeUI)
         {
             ShowPropertyDialog(nodeUI.nodeData);
         }
 
-        public void ShowFontSizeDialog(LayoutObjectUI layoutObj)
+        public void ShowPropertyDialog(LayoutObjectUI layoutObj)
         {
             ShowPropertyDialog(layoutObj.nodeData);
         }

@@ -454,15 +454,15 @@ namespace Nodegram
             }
         }
 
-        public void SubmitFontSizeDialog()
+        public void SubmitPropertyDialog()
         {
             // The undo snapshot is recorded when the dialog closes, not on each slider step, so
             // one edit session is one undo step.
             RecordStateForUndo();
 
-            if (fontSizeDialog != null)
+            if (propertyDialog != null)
             {
-                fontSizeDialog.SetActive(false);
+                propertyDialog.SetActive(false);
             }
             
             if (colorPaletteDialog != null)

@@ -24,10 +24,10 @@ namespace Nodegram
 
             // Without the dialog root there is nothing to fill; the node is still recorded as
             // being edited.
-            if (fontSizeDialog == null)
+            if (propertyDialog == null)
                 return;
 
-            fontSizeDialog.SetActive(true);
+            propertyDialog.SetActive(true);
             // Set while fields and dropdowns are being filled so change handlers can tell
             // programmatic writes from user edits. It is cleared only at the very end, so an
             // exception in between would leave it set.
@@ -729,7 +729,7 @@ namespace Nodegram
             UpdatePropertyDialogLayout();
 
 
-            ScrollRect scroll = fontSizeDialog.GetComponentInChildren<ScrollRect>();
+            ScrollRect scroll = propertyDialog.GetComponentInChildren<ScrollRect>();
             if (scroll != null)
             {
                 // 1 is the top in ScrollRect's normalized range, so each open starts scrolled to
@@ -754,13 +754,13 @@ namespace Nodegram
         void SetupPropertyDialogUI()
         {
             Transform parent = mainCanvas != null ? mainCanvas.transform : transform;
-            fontSizeDialog = CreateFullScreenPanel("PropertyDialog", parent);
-            fontSizeDialog.GetComponent<Image>().color = new Color(0.10f, 0.10f, 0.12f, 0.96f);
+            propertyDialog = CreateFullScreenPanel("PropertyDialog", parent);
+            propertyDialog.GetComponent<Image>().color = new Color(0.10f, 0.10f, 0.12f, 0.96f);
 
             // The scroll view is the first ScrollRect under the dialog, as ShowPropertyDialog
             // expects; the dropdown templates below it are inactive.
             GameObject scrollObj = new GameObject("PropertyScroll", typeof(RectTransform), typeof(Image), typeof(ScrollRect), typeof(RectMask2D));
-            scrollObj.transform.SetParent(fontSizeDialog.transform, false);
+            scrollObj.transform.SetParent(propertyDialog.transform, false);
             StretchToParent(scrollObj.GetComponent<RectTransform>(), new RectOffset(0, 0, 170, 0));
             scrollObj.GetComponent<Image>().color = Color.clear;
             GameObject contentObj = new GameObject("Content", typeof(RectTransform));
@@ -774,7 +774,7 @@ namespace Nodegram
             propertyScrollContent = contentObj.transform;
 
             separatorLine = new GameObject("SeparatorLine", typeof(RectTransform), typeof(Image));
-            separatorLine.transform.SetParent(fontSizeDialog.transform, false);
+            separatorLine.transform.SetParent(propertyDialog.transform, false);
             RectTransform lineRt = separatorLine.GetComponent<RectTransform>();
             lineRt.anchorMin = new Vector2(0f, 1f);
             lineRt.anchorMax = Vector2.one;
@@ -783,7 +783,7 @@ namespace Nodegram
             separatorLine.GetComponent<Image>().color = new Color(1f, 1f, 1f, 0.3f);
             separatorLine.GetComponent<Image>().raycastTarget = false;
 
-            closeButton = CreatePropertyButton(fontSizeDialog.transform, "CloseButton", "\u00D7", new Color(0.75f, 0.15f, 0.15f), SubmitFontSizeDialog);
+            closeButton = CreatePropertyButton(propertyDialog.transform, "CloseButton", "\u00D7", new Color(0.75f, 0.15f, 0.15f), SubmitPropertyDialog);
             RectTransform closeRt = closeButton.GetComponent<RectTransform>();
             closeRt.anchorMin = closeRt.anchorMax = closeRt.pivot = Vector2.one;
             closeRt.sizeDelta = new Vector2(160f, 160f);
@@ -882,7 +882,7 @@ namespace Nodegram
             arrayHelpGroup = CreatePropertyRow(propertyScrollContent, "ArrayHelpGroup", "Values separated by commas,\ne.g. 1,2,3");
             StretchToParent(keyboardHelpGroup.transform.Find("Label").GetComponent<RectTransform>());
             StretchToParent(arrayHelpGroup.transform.Find("Label").GetComponent<RectTransform>());
-            fontSizeDialog.SetActive(false);
+            propertyDialog.SetActive(false);
 
             // The palette: one swatch per RGB8 colour, shown over the dialog by OpenColorPalette.
             colorPaletteDialog = new GameObject("ColorPaletteDialog", typeof(RectTransform), typeof(Image), typeof(GridLayoutGroup));
@@ -943,7 +943,7 @@ namespace Nodegram
         /// <summary>
         /// Writes one user edit of a dialog control into the edited node and refreshes it, as the
         /// change handlers of NodegramMain.PropertyControls.cs do; nothing is written while ShowPropertyDialog
-        /// fills the controls. The undo snapshot is taken when the dialog closes (SubmitFontSizeDialog).
+        /// fills the controls. The undo snapshot is taken when the dialog closes (SubmitPropertyDialog).
         /// </summary>
         void ApplyPropertyEdit(Action write)
         {

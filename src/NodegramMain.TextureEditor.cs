@@ -228,12 +228,12 @@ namespace Nodegram
             // Cells are refreshed from the node's pixels before the panel is shown, so stale
             // colours from the previously edited node never appear.
             RefreshAllTextureCells();
-            // Opening always resets to draw mode, and the palette and font size dialog are hidden
+            // Opening always resets to draw mode, and the palette and property dialog are hidden
             // so they do not cover the grid.
             SetTextureMode(true);
             UpdateSelectedColorBox();
             if (texturePaletteObj != null) texturePaletteObj.SetActive(false);
-            if (fontSizeDialog != null) fontSizeDialog.SetActive(false);
+            if (propertyDialog != null) propertyDialog.SetActive(false);
             textureEditPanel.SetActive(true);
         }
 

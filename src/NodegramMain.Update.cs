@@ -50,7 +50,7 @@ namespace Nodegram
                 bgRect.sizeDelta = new Vector2(layoutW, layoutH);
             }
 
-            if (fontSizeDialog != null && fontSizeDialog.activeSelf)
+            if (propertyDialog != null && propertyDialog.activeSelf)
             {
                 float currentW = Screen.width;
                 float currentH = Screen.height;

@@ -316,7 +316,7 @@ namespace Nodegram
             newNode.layoutPosition += offset;
 
             document.nodes.Add(newNode);
-            SubmitFontSizeDialog();
+            SubmitPropertyDialog();
             RebuildUI();
         }
 
@@ -343,7 +343,7 @@ namespace Nodegram
             // Removes wires on either side of the node before the node itself.
             document.connections.RemoveAll(c => c.outputNodeId == nodeId || c.inputNodeId == nodeId);
             document.nodes.RemoveAll(n => n.id == nodeId);
-            SubmitFontSizeDialog();
+            SubmitPropertyDialog();
             RebuildUI();
         }
 

@@ -203,7 +203,7 @@ namespace Nodegram
         private GameObject editColorButton;
         private Text editColorText;
         private int tempColorIndex;
-        private GameObject fontSizeDialog;
+        private GameObject propertyDialog;
         private Slider fontSizeSlider;
         private Text fontSizeLabel;
         private LayoutObjectUI editingLayoutObject; // 編集対象のレイアウトオブジェクト

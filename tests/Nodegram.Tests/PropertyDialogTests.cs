@@ -37,7 +37,7 @@ namespace Nodegram.Tests
 
             StandIn.Type(field, "42");
             TapField(main, "closeButton");
-            Assert.False(App.Get<GameObject>(main, "fontSizeDialog").activeSelf);
+            Assert.False(App.Get<GameObject>(main, "propertyDialog").activeSelf);
             Assert.Equal("42", Nodes(main)["const_1"].valueText.text);
             StandIn.Step();
             Assert.Equal("47", Nodes(main)["print_1"].valueText.text);
