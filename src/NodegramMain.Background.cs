@@ -35,9 +35,9 @@ namespace Nodegram
             {
                 return;
             }
-            int currentMode = NodegramStateManager.Instance != null ? (int)NodegramStateManager.Instance.CurrentMode : 0;
-            bool isEditorMode = (currentMode == 0);
-            bool isLayoutMode = (currentMode == 1);
+            AppMode currentMode = NodegramStateManager.Instance != null ? NodegramStateManager.Instance.CurrentMode : AppMode.Editor;
+            bool isEditorMode = (currentMode == AppMode.Editor);
+            bool isLayoutMode = (currentMode == AppMode.Layout);
 
             if (!isEditorMode && !isLayoutMode) return;
 
