@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Nodegram.Tests
 {
-    /// <summary>Issue 6: the NodegramMain members that the engine and the play objects call, run in Play.</summary>
+    /// <summary>The NodegramMain members that the engine and the play objects call, run in Play.</summary>
     public class PlayTests
     {
         static NodegramMain main;

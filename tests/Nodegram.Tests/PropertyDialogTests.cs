@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Nodegram.Tests
 {
-    /// <summary>Issue 4: the property dialog and its palette, opened and used through the pointer.</summary>
+    /// <summary>The property dialog and its palette, opened and used through the pointer.</summary>
     public class PropertyDialogTests
     {
         static NodegramMain StartPastDoubleTapWindow()

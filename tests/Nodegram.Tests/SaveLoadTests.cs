@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Nodegram.Tests
 {
-    /// <summary>Issue 5: save, load, import, quit and delete-connection dialogs, driven by the pointer.</summary>
+    /// <summary>Save, load, import, quit and delete-connection dialogs, driven by the pointer.</summary>
     public class SaveLoadTests
     {
         const string Yaml = "nodegram: 2\nnodes:\n  - {t: Const, cv: 7}\n  - {t: Text}\nconns:\n  - {o: 0, op: 0, i: 1, ip: 0}\n";

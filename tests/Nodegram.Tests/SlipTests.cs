@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Nodegram.Tests
 {
-    /// <summary>Issue 7: each slip that gave a wrong result, one test each.</summary>
+    /// <summary>Each slip that gave a wrong result, one test each.</summary>
     public class SlipTests
     {
         [Fact]

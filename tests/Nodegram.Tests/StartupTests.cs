@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Nodegram.Tests
 {
-    /// <summary>Issue 3: the UI that SetupUIHierarchy builds, seen through the boot and the pointer.</summary>
+    /// <summary>The UI that SetupUIHierarchy builds, seen through the boot and the pointer.</summary>
     public class StartupTests
     {
         [Fact]
